@@ -1,0 +1,9 @@
+global using global::System;
+global using global::System.Collections.Generic;
+global using global::System.ComponentModel;
+global using global::System.Data;
+global using global::System.Drawing;
+global using global::System.Linq;
+global using global::System.Text;
+global using global::System.Windows.Forms;
+global using global::DDSServer;
