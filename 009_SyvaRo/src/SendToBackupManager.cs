@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 
-using WELDAVIKSendToHelperLibrary;
-using WELDAVIKClientServices;
+using DDSSendToHelperLibrary;
+using DDSClientServices;
 using DorsaLix;
 
 namespace SyvaRo
@@ -22,7 +22,7 @@ namespace SyvaRo
         private string m_szTrueLocalPath = null;
 		private string m_szMachine;
 		private string m_szOurMachineName;
-		private WELDAVIKClientPeerRemotingServices m_peerServices = new WELDAVIKClientPeerRemotingServices();
+		private DDSClientPeerRemotingServices m_peerServices = new DDSClientPeerRemotingServices();
 
 		public SendToBackupManager(string szMachineName)
         {
@@ -148,8 +148,8 @@ namespace SyvaRo
             if (m_szTrueLocalPath == null)
             {
                 // See if we're a virtual drive
-                WELDAVIKInteropServices.CDDSLocalInteropServicesClass objWELDAVIKInteropServices =
-                    new WELDAVIKInteropServices.CDDSLocalInteropServicesClass();
+                DDSInteropServices.CDDSLocalInteropServicesClass objWELDAVIKInteropServices =
+                    new DDSInteropServices.CDDSLocalInteropServicesClass();
 
                 string szShare;
                 if (objWELDAVIKInteropServices.GetShareNameFromDriveLetter(szPathname.Substring(0, 2), out szShare) == 0)
@@ -171,10 +171,10 @@ namespace SyvaRo
                             szPart2 = szPart2.Substring(0, iSlashSlash);
                         }
 
-                        DBackupCommsEngine.WELDAVIKBrowserCommsEngine myComms = new DBackupCommsEngine.WELDAVIKBrowserCommsEngine();
+                        DBackupCommsEngine.DDSBrowserCommsEngine myComms = new DBackupCommsEngine.DDSBrowserCommsEngine();
 
                         m_szTrueLocalPath = "";
-                        myComms.GetWELDAVIKClientNativeDriveLetter(m_szMachine,
+                        myComms.GetDDSClientNativeDriveLetter(m_szMachine,
                             szPart2,
                             ref m_szTrueLocalPath);
 
@@ -236,7 +236,7 @@ namespace SyvaRo
 			string szError = "";
 			bResult = m_BrowserEngine.BackupRemoteFile(m_peerServices, szTrueLocalPath, ref szError);
 			// A send can report success and still return an error text, so both are checked.
-			if(!bResult || WELDAVIKErrors.IsError(szError))
+			if(!bResult || DDSErrors.IsError(szError))
 			{
 				szErrorMsg = szError;
 				m_eventProgress(this, new BackupManagerProgressEventArgs(false, "Warning: Failed to send file to Network Backup", iFileCount));
