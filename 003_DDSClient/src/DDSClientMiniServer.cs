@@ -148,15 +148,15 @@ namespace DDSClient
 			{
 				switch(msgHeader.msgType)
 				{
-					case DBackupMsgType.DBKMSGTYPE_NATIVE_DRIVE_REQUEST: 
+					case DBackupMsgType.DBackupMsgType_DDSClient_NativeDriveRequest: 
 						ok = HandleNativeDriveRequest(ref msgHeader, socket, msgHeader.lDataSize);
 						break;
 
-					case DBackupMsgType.DBKMSGTYPE_FILE_RESTORE_REQUEST: 
+					case DBackupMsgType.DBackupMsgType_DDSClient_Peer_RestoreFileRequest: 
 						ok = HandleFileRestoreRequest(ref msgHeader, socket, msgHeader.lDataSize, ipcSendTo);
 						break;
 
-					case DBackupMsgType.DBKMSGTYPE_FILE_BACKUP_REQUEST: 
+					case DBackupMsgType.DBackupMsgType_DDSClient_Peer_BackupFileRequest: 
 						ok = HandleFileBackupRequest(ref msgHeader, socket, msgHeader.lDataSize, ipcSendTo);
 						break;
 				}
@@ -184,8 +184,8 @@ namespace DDSClient
 					// Setup to Return to the caller
 					msgHeader.lDataSize		= 1;
 					msgHeader.szSignature	= szDDSMsgSignature;
-					msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_NATIVE_DRIVE_REPLY;
-					msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_STRING;
+					msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_NativeDriveResponse;
+					msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_String;
 					
 					// Return the path to the caller
 					ok = SendMsgHeader(socket, msgHeader, path+@"::");
@@ -195,8 +195,8 @@ namespace DDSClient
 					// Setup to Return to the caller
 					msgHeader.lDataSize		= 0; 
 					msgHeader.szSignature	= szDDSMsgSignature;
-					msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_NATIVE_DRIVE_REPLY;
-					msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_ERROR;
+					msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_NativeDriveResponse;
+					msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_Literal;
 					
 					// Return a 0 to the caller as the pkt size
 					ok = SendMsgHeader(socket, msgHeader);
@@ -207,8 +207,8 @@ namespace DDSClient
 				// Setup to Return to the caller
 				msgHeader.lDataSize		= 0; 
 				msgHeader.szSignature	= szDDSMsgSignature;
-				msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_NATIVE_DRIVE_REPLY;
-				msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_ERROR;
+				msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_NativeDriveResponse;
+				msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_Literal;
 					
 				// Return a 0 to the caller as the pkt size
 				ok = SendMsgHeader(socket, msgHeader);
@@ -244,8 +244,8 @@ namespace DDSClient
 					// Setup to Return to the caller
 					msgHeader.lDataSize		= 1;
 					msgHeader.szSignature	= szDDSMsgSignature;
-					msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_FILE_RESTORE_REPLY;
-					msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_STRING;
+					msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_Peer_RestoreFileResponse;
+					msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_String;
 					
 					// Return the restored filename to the caller
 					ok = SendMsgHeader(socket, msgHeader, szRestoredFilename+@"::");
@@ -255,8 +255,8 @@ namespace DDSClient
 					// Setup to Return to the caller
 					msgHeader.lDataSize		= 0; 
 					msgHeader.szSignature	= szDDSMsgSignature;
-					msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_FILE_RESTORE_REPLY;
-					msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_ERROR;
+					msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_Peer_RestoreFileResponse;
+					msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_Literal;
 					
 					// Return a 0 to the caller as the pkt size
 					ok = SendMsgHeader(socket, msgHeader);
@@ -309,8 +309,8 @@ namespace DDSClient
 					// Setup to Return to the caller
 					msgHeader.lDataSize		= 1;
 					msgHeader.szSignature	= szDDSMsgSignature;
-					msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_FILE_BACKUP_REPLY;
-					msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_STRING;
+					msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_Peer_BackupFileResponse;
+					msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_String;
 					
 					// Return the completion data to the caller
 					ok = SendMsgHeader(socket, msgHeader, szCompletionData + @"::");
@@ -320,8 +320,8 @@ namespace DDSClient
 					// Setup to Return to the caller
 					msgHeader.lDataSize		= 0; 
 					msgHeader.szSignature	= szDDSMsgSignature;
-					msgHeader.msgType		= DBackupMsgType.DBKMSGTYPE_FILE_BACKUP_REPLY;
-					msgHeader.dataType		= DBackupMsgDataType.DBKMSGDATATYPE_ERROR;
+					msgHeader.msgType		= DBackupMsgType.DBackupMsgType_DDSClientMiniServer_Peer_BackupFileResponse;
+					msgHeader.dataType		= DBackupMsgDataType.DBackupMsgDataType_Literal;
 					
 					// Return a 0 to the caller as the pkt size
 					ok = SendMsgHeader(socket, msgHeader);
