@@ -306,7 +306,7 @@ namespace DDSClientServices
 			string szBackupData = "GETFILESD_JOB\n" + szData;
 			Byte [] bdata=null;
 			//Get the security descriptor for this file from the backup service
-			bool bRetVal =m_ipcSendTo.SignalBackupRequired(szBackupData,ref bdata) ;
+			bool bRetVal =m_ipcSendTo.SignalBackupRequired(szBackupData,out bdata) ;
 
 			if (bRetVal==true)
 			{
