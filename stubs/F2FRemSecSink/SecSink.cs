@@ -55,6 +55,11 @@ namespace F2FRemSecSink
 	//----------------------------------------------------------------
 	// Client side
 	//----------------------------------------------------------------
+	/// <summary>
+	/// Builds the client chain: the security sink in front (where the proxy's messages enter, so
+	/// that GetChannelSinkProperties finds it first), the binary formatter, the header sink that
+	/// adds the caller's name, then the transport.
+	/// </summary>
 	public class SecurityClientChannelSinkProvider : IClientChannelSinkProvider
 	{
 		private IClientChannelSinkProvider m_next;
@@ -71,14 +76,18 @@ namespace F2FRemSecSink
 
 		public IClientChannelSink CreateSink(IChannelSender channel, string url, object remoteChannelData)
 		{
-			IClientChannelSink next = m_next.CreateSink(channel, url, remoteChannelData);
-			return next == null ? null : new SecurityClientChannelSink(next);
+			IClientChannelSink transport = m_next.CreateSink(channel, url, remoteChannelData);
+			if (transport == null)
+				return null;
+			SecurityClientChannelSink sink = new SecurityClientChannelSink();
+			sink.m_formatter = new BinaryClientFormatterSink(new SecurityHeaderSink(sink, transport));
+			return sink;
 		}
 	}
 
-	public class SecurityClientChannelSink : IClientChannelSink, IClientSecurity, ILoggingSink
+	public class SecurityClientChannelSink : IMessageSink, IClientChannelSink, IClientSecurity, ILoggingSink
 	{
-		private IClientChannelSink m_next;
+		internal BinaryClientFormatterSink m_formatter;
 		private Hashtable m_props = new Hashtable();
 		private Credential.Package m_package = Credential.Package.Negotiate;
 		private string m_szServerPrincipalName;
@@ -86,9 +95,8 @@ namespace F2FRemSecSink
 		private SecSink.ImpersonationLevel m_impLevel = SecSink.ImpersonationLevel.Impersonate;
 		private string m_szLogFile;
 
-		public SecurityClientChannelSink(IClientChannelSink next)
+		public SecurityClientChannelSink()
 		{
-			m_next = next;
 			m_props[typeof(SecuritySinkKey)] = this;
 		}
 
@@ -107,10 +115,7 @@ namespace F2FRemSecSink
 			m_szLogFile = null;
 		}
 
-		public IDictionary Properties { get { return m_props; } }
-		public IClientChannelSink NextChannelSink { get { return m_next; } }
-
-		private void AddHeaders(IMessage msg, ITransportHeaders headers)
+		internal void AddHeaders(IMessage msg, ITransportHeaders headers)
 		{
 			headers[SecSink.szHeaderPackage] = m_package.ToString();
 			headers[SecSink.szHeaderCaller] = Environment.UserName;
@@ -123,16 +128,63 @@ namespace F2FRemSecSink
 			}
 		}
 
+		// IMessageSink: the proxy's messages go on to the formatter
+		public IMessage SyncProcessMessage(IMessage msg) { return m_formatter.SyncProcessMessage(msg); }
+		public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink) { return m_formatter.AsyncProcessMessage(msg, replySink); }
+		public IMessageSink NextSink { get { return m_formatter; } }
+
+		// IClientChannelSink
+		public IDictionary Properties { get { return m_props; } }
+		public IClientChannelSink NextChannelSink { get { return m_formatter; } }
+
 		public void ProcessMessage(IMessage msg, ITransportHeaders requestHeaders, Stream requestStream,
 			out ITransportHeaders responseHeaders, out Stream responseStream)
 		{
-			AddHeaders(msg, requestHeaders);
+			m_formatter.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
+		}
+
+		public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)
+		{
+			m_formatter.AsyncProcessRequest(sinkStack, msg, headers, stream);
+		}
+
+		public void AsyncProcessResponse(IClientResponseChannelSinkStack sinkStack, object state, ITransportHeaders headers, Stream stream)
+		{
+			sinkStack.AsyncProcessResponse(headers, stream);
+		}
+
+		public Stream GetRequestStream(IMessage msg, ITransportHeaders headers)
+		{
+			return null;
+		}
+	}
+
+	/// <summary>After the formatter: adds the caller's name and package as transport headers.</summary>
+	internal class SecurityHeaderSink : IClientChannelSink
+	{
+		private SecurityClientChannelSink m_security;
+		private IClientChannelSink m_next;
+		private Hashtable m_props = new Hashtable();
+
+		public SecurityHeaderSink(SecurityClientChannelSink security, IClientChannelSink next)
+		{
+			m_security = security;
+			m_next = next;
+		}
+
+		public IDictionary Properties { get { return m_props; } }
+		public IClientChannelSink NextChannelSink { get { return m_next; } }
+
+		public void ProcessMessage(IMessage msg, ITransportHeaders requestHeaders, Stream requestStream,
+			out ITransportHeaders responseHeaders, out Stream responseStream)
+		{
+			m_security.AddHeaders(msg, requestHeaders);
 			m_next.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
 		}
 
 		public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)
 		{
-			AddHeaders(msg, headers);
+			m_security.AddHeaders(msg, headers);
 			m_next.AsyncProcessRequest(sinkStack, msg, headers, stream);
 		}
 
