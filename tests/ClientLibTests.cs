@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using DDSClient;
+using DDSInteropServices;
+using Microsoft.Win32;
+using Xunit;
+
+namespace LANBak.Tests
+{
+	/// <summary>The client's local services, through DDSDataProcessor and the lookups their callers make.</summary>
+	public class ClientLibTests : IDisposable
+	{
+		private string m_szDir = Path.Combine(Path.GetTempPath(), "clientlib-" + Guid.NewGuid().ToString("N"));
+		private byte[] m_key = new byte[32];
+		private byte[] m_iv = new byte[16];
+		private CDDSLocalInteropServicesClass m_iop = new CDDSLocalInteropServicesClass();
+
+		public ClientLibTests()
+		{
+			Directory.CreateDirectory(m_szDir);
+			new Random(7).NextBytes(m_key);
+			new Random(8).NextBytes(m_iv);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(m_szDir, true);
+		}
+
+		private bool PreProcess(string szPath, ref string szEncrypted, ref bool bSharingViolation)
+		{
+			long lMaxSize = 0, lFinalSize = 0;
+			string szInfo = "";
+			object objSD;
+			uint uiSize = 0;
+			bool ok = DDSDataProcessor.PreProcessDataForTransmission(szPath, m_key, m_iv, m_iop, ref lMaxSize,
+				ref szEncrypted, ref lFinalSize, ref szInfo, out objSD, ref uiSize, ref bSharingViolation);
+			Assert.True(!ok || szInfo.EndsWith("|SD=0"));
+			return ok;
+		}
+
+		[Fact]
+		public void BackupDataRoundTrip()
+		{
+			string szSource = Path.Combine(m_szDir, "source.bin");
+			byte[] data = new byte[200000];
+			new Random(1).NextBytes(data);
+			Array.Clear(data, 0, 50000);
+			File.WriteAllBytes(szSource, data);
+
+			string szEncrypted = "";
+			bool bSharingViolation = false;
+			Assert.True(PreProcess(szSource, ref szEncrypted, ref bSharingViolation));
+			Assert.False(bSharingViolation);
+
+			string szTarget = Path.Combine(m_szDir, "restored", "target.bin");
+			Assert.Equal(DorsaLix.DDSErrors.DDSERROR.ERROR_SUCCESS,
+				DDSDataProcessor.DecryptAndDecompressData(szEncrypted, szTarget, m_key, m_iv, m_iop, false));
+			Assert.Equal(data, File.ReadAllBytes(szTarget));
+		}
+
+		[Fact]
+		public void FileOpenForWritingIsSharingViolation()
+		{
+			string szSource = Path.Combine(m_szDir, "busy.txt");
+			File.WriteAllText(szSource, "busy");
+			string szEncrypted = "";
+			bool bSharingViolation = false;
+			using (FileStream writer = new FileStream(szSource, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+			{
+				Assert.False(PreProcess(szSource, ref szEncrypted, ref bSharingViolation));
+				Assert.True(bSharingViolation);
+			}
+			Assert.Equal(0u, m_iop.BackupFileNT(szSource, Path.Combine(m_szDir, "stream"), ""));
+		}
+
+		[Fact]
+		public void ShareLookup()
+		{
+			const string szKey = @"SYSTEM\CurrentControlSet\Services\LanmanServer\Shares";
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(szKey))
+				key.SetValue("LANBakTestShare", new string[] { "CSCFlags=0", "MaxUses=4294967295", "Path=" + m_szDir, "Permissions=0", "Remark=", "Type=0" });
+			try
+			{
+				string szPath;
+				Assert.Equal(0u, m_iop.GetLocalPathFromShareName("lanbaktestshare", out szPath));
+				Assert.Equal(m_szDir, szPath);
+				Assert.NotEqual(0u, m_iop.GetLocalPathFromShareName("LANBakNoSuchShare", out szPath));
+			}
+			finally
+			{
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(szKey, true))
+					key.DeleteValue("LANBakTestShare");
+			}
+		}
+
+		[Fact]
+		public void MappedDriveLookup()
+		{
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Network\Q"))
+				key.SetValue("RemotePath", @"\\fileserver\docs");
+			try
+			{
+				string szShare;
+				Assert.Equal(0u, m_iop.GetShareNameFromDriveLetter("Q:", out szShare));
+				Assert.Equal(@"\\fileserver\docs", szShare);
+				Assert.NotEqual(0u, m_iop.GetShareNameFromDriveLetter("R:", out szShare));
+			}
+			finally
+			{
+				Registry.CurrentUser.DeleteSubKeyTree(@"Network\Q");
+			}
+		}
+	}
+}
