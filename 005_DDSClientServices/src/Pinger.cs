@@ -23,13 +23,19 @@ namespace DDSClientServices
 		public static int PingHost(string host)
 		{
 			IPAddress address = null;
-			foreach (IPAddress a in Dns.GetHostAddresses(host))
+			try
 			{
-				if (a.AddressFamily == AddressFamily.InterNetwork)
+				foreach (IPAddress a in Dns.GetHostAddresses(host))
 				{
-					address = a;
-					break;
+					if (a.AddressFamily == AddressFamily.InterNetwork)
+					{
+						address = a;
+						break;
+					}
 				}
+			}
+			catch (SocketException)
+			{
 			}
 			if (address == null)
 				return -1;
@@ -44,9 +50,11 @@ namespace DDSClientServices
 			packet.CheckSum = CheckSum(Serialize(packet));
 			byte[] request = Serialize(packet);
 
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
+			Socket socket = null;
 			try
 			{
+				// A raw socket: needs root (or CAP_NET_RAW), else no ping (-1)
+				socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
 				socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, PING_TIMEOUT_MS);
 
 				long lFreq = 0, lStart = 0, lNow = 0;
@@ -81,7 +89,8 @@ namespace DDSClientServices
 			}
 			finally
 			{
-				socket.Close();
+				if (socket != null)
+					socket.Close();
 			}
 		}
 
