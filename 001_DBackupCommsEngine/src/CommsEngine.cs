@@ -178,10 +178,9 @@ namespace DBackupCommsEngine
         {
             bool bResult = false;
 
-            // Marshal.SizeOf measures the in-memory struct layout, not the serialized size, so
-            // this only loosely checks that the buffer is long enough. A short buffer still ends
-            // in EndOfStreamException below.
-            if(dataLengthInBuffer < Marshal.SizeOf(msgHeader))
+            // A header on the wire is 19 bytes: the length-prefixed signature (1 + 6) and three
+            // 32-bit fields. A short buffer still ends in EndOfStreamException below.
+            if(dataLengthInBuffer < 1 + szDDSMsgSignature.Length + 12)
             {
                 return false;
             }

@@ -228,14 +228,6 @@ namespace DDSServer
 				// A refused endpoint is still handed to the engine, with bAllowed false.
 				bool bAllowed = m_RemoteEndPointTracker.AllowConnection ( clientEndPoint );
 
-				// Thread.CurrentThread used by F2FDDSDataStore to determine apartment state.  Set it explicitly.
-                Thread.CurrentThread.SetApartmentState(ApartmentState.MTA);
-
-                if (Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.MTA)
-                {
-                    Trace.WriteLine("ERROR: MTA not initialized");
-                }
-
 				// Receiving runs on this pool thread; an exception is only traced and the client
 				// socket is not closed here.
 				DBackupCommsEngine.DDSServerCommsEngineAsync ddsServerETS = 

@@ -130,9 +130,8 @@ namespace DDSServer
 				RegistryKey rkLANBak = Registry.LocalMachine.OpenSubKey(szKey, bReadWrite);
 				oValue = rkLANBak.GetValue( szVarName );
 				m_szDDSPath = oValue.ToString();
-				// The drive is the path up to and including its first backslash, e.g. "d:\LBD"
-				// gives "d:\".
-				m_szDDSDrive = m_szDDSPath.Substring(0, m_szDDSPath.IndexOf("\\")+1);
+				// The drive is the path's root, e.g. "d:\LBD" gives "d:\" and "/srv/LBD" gives "/".
+				m_szDDSDrive = Path.GetPathRoot(m_szDDSPath);
 
 				oValue = rkLANBak.GetValue("DDSMinFreeSpaceMBytes");
 				// A missing DDSMinFreeSpaceMBytes converts to 0, so the free-space target is zero.
@@ -217,9 +216,6 @@ namespace DDSServer
 				// Cleared here so a module restarted after InitStop starts with a clear quit flag.
 				Interlocked.Exchange(ref m_iQuitFlag, 0);
 				Init();             
-
-                    // MTA required by F2FDDSDataStore
-                    Thread.CurrentThread.SetApartmentState(ApartmentState.MTA);
 
 					m_f2fDDSDataStore = new CDDSDataStoreClass();
 					// The index lives in the DDS directory, e.g. "c:\LBD\ddsindex.fdb", and the
@@ -534,7 +530,7 @@ namespace DDSServer
 
 				object oValue = rkLANBak.GetValue( "DDSPath" );
 				string szDDSPath = oValue.ToString();
-				m_szDDSDrive = szDDSPath.Substring(0, szDDSPath.IndexOf("\\")+1);
+				m_szDDSDrive = Path.GetPathRoot(szDDSPath);
 
 				oValue = rkLANBak.GetValue ( "UDPMulticastPort" );
 				if ( oValue != null )
@@ -634,7 +630,7 @@ namespace DDSServer
 			uint uiPartitionFreeLow = 0;
 			// Sent when free space is unknown; otherwise the high and low 32-bit halves follow on
 			// separate lines.
-			string szCombined = "\n0-0";
+			string szCombined = "\n0\n0";
 			CDDSDataStoreClass f2fDDSDataStore;
 
 			try

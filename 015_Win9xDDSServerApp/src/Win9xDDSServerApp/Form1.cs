@@ -26,7 +26,7 @@ namespace Win9xDDSServerApp
 
 			// A failed start only shows the message. The form still runs, and the server is still
 			// stopped on dispose.
-			if(m_ddsServer.Start(SystemInformation.ComputerName, out sErrorMessage) == false)
+			if(m_ddsServer.Start(SystemInformation.ComputerName, ref sErrorMessage) == false)
 				MessageBox.Show(sErrorMessage);
 
 
