@@ -224,9 +224,9 @@ namespace DBackupCommsEngine
                         if(outMsg.msgType == DBackupMsgType.DBackupMsgType_DDSServer_FolderDeleteResponse
                             && DDSErrors.IsError(outMsg.lDataSize) == false)
                         {
-                            // The reply has no body; lDataSize itself is the result, and only the
-                            // value 1 means the folder was deleted.
-                            bSuccessful = (outMsg.lDataSize == 1);
+                            // The reply has no body; lDataSize itself is the result, and only
+                            // NoErrorSeen (0) means the folder was deleted.
+                            bSuccessful = (outMsg.lDataSize == 0);
                         }
                         else
                         {

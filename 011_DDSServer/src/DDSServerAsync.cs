@@ -141,7 +141,8 @@ namespace DDSServer
 				 
 						// backup servers with 2 or more nics are configured so that the ddsserver listens
 						// on the nic assgined to the first entry in the enumerated list - iff the nic is not
-						// loopback. 
+						// loopback. Where the host name resolves to loopback for good (a Unix hosts
+						// file), that is the address the clients reach it by, so it is used.
 						
 						ipAddress = info.AddressList[0];      
 
@@ -151,7 +152,7 @@ namespace DDSServer
 						
 						// Same as 127.0.0.1
 
-						if (s != localHost)
+						if (s != localHost || Environment.OSVersion.Platform == PlatformID.Unix)
 						{
 							break;
 						}
