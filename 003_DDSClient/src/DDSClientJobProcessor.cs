@@ -338,7 +338,6 @@ namespace DDSClient
 				return result;
 			}
 
-			Directory.CreateDirectory(Path.GetDirectoryName(szTarget));
 			return DDSDataProcessor.DecryptAndDecompressData(szRawPathname, szTarget, s_RijnKey, s_RijnIV, m_Interop, bSetPermissions);
 		}
 

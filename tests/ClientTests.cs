@@ -1,0 +1,312 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DBackupCommsEngine;
+using DDSClient;
+using DDSSendToHelperLibrary;
+using DorsaLix;
+using Xunit;
+
+namespace LANBak.Tests
+{
+	/// <summary>
+	/// A server on this machine and the client service's parts, started once for the client tests.
+	/// </summary>
+	public class ClientFixture : IDisposable
+	{
+		public string ServerName = Dns.GetHostName().ToUpper();
+		public string Machine = Environment.MachineName;
+		// The monitor ignores windir and the temp folder, so the watched folder is elsewhere
+		public string Watch = "/var/tmp/lanbak-client-" + Guid.NewGuid().ToString("N");
+		public string Outside;
+		public DDSServer.DDSServerAsync Server = new DDSServer.DDSServerAsync();
+		public ClientParts Client;
+
+		public ClientFixture()
+		{
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Server", "ServerPort", 11000, "DDSPath", TestEnv.NewDir("clientstore"),
+				"DDSMinFreeSpaceMBytes", "0", "DDSMaxPreviousVersions", "5", "UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1");
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11000, "MiniServerPort", 11001,
+				"SLT", 70, "PrimaryServer", ServerName, "UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1");
+			TestEnv.SetValues(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Shares", "LANBAKDOCS", new string[] { "MaxUses=4294967295", "Path=/srv/docs", "Type=0" });
+			Directory.CreateDirectory(Watch + "/skip");
+			Outside = TestEnv.NewDir("outside");
+			File.WriteAllText(Path.Combine(TestEnv.DataDir, "ddsclient.ini"),
+				"WatchDir=" + Watch + "\nExcludedFolder=" + Watch + "/skip\nExcludedFileType=.tmp\n");
+
+			Client = new ClientParts(Machine);
+			string szError = "";
+			Server.Start(ServerName, ref szError);
+			for(int i = 0; i != 300 && !File.Exists(Path.Combine(TestEnv.DataDir, "ddsserverlist.ini")); i++)
+				Thread.Sleep(100);
+		}
+
+		public void Dispose()
+		{
+			Client.Dispose();
+			Server.Stop();
+			Directory.Delete(Watch, true);
+		}
+	}
+
+	public class ClientTests : IClassFixture<ClientFixture>
+	{
+		private ClientFixture m_fx;
+
+		public ClientTests(ClientFixture fx)
+		{
+			m_fx = fx;
+		}
+
+		private string DDSPath(string szPathname)
+		{
+			return DDSClientJobProcessor.GetDDSPathname(m_fx.Machine, szPathname);
+		}
+
+		private static string Ipc(string szJob)
+		{
+			SendToIPC ipc = new SendToIPC();
+			Assert.True(ipc.OpenIPC(false));
+			string szReply = "";
+			Assert.True(ipc.SignalBackupRequired(szJob, ref szReply));
+			ipc.CloseIPC();
+			return szReply;
+		}
+
+		/// <summary>
+		/// The backup times of the stored versions of a local file, current first, as the server lists them.
+		/// </summary>
+		private ArrayList Versions(string szPathname)
+		{
+			string szDDS = DDSPath(szPathname);
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.Connect(Dns.GetHostEntry(m_fx.ServerName).AddressList[0], 11000);
+			string szListing = new DDSBrowserCommsEngine().GetDDSFolderData(socket, szDDS.Substring(0, szDDS.LastIndexOf('\\')));
+			socket.Close();
+
+			ArrayList versions = new ArrayList();
+			foreach(string szRecord in szListing.Split(new string[] { "\nx" }, StringSplitOptions.None))
+			{
+				if(szRecord.IndexOf("\nN=" + Path.GetFileName(szPathname) + "\nT=FILE\n") == -1)
+					continue;
+				int i = szRecord.IndexOf("\nBT=") + 4;
+				versions.Add(szRecord.Substring(i, szRecord.IndexOf('\n', i) - i));
+			}
+			return versions;
+		}
+
+		private bool WaitForVersions(string szPathname, int iCount)
+		{
+			for(int i = 0; i != 600; i++)
+			{
+				if(Versions(szPathname).Count >= iCount)
+					return true;
+				Thread.Sleep(100);
+			}
+			return false;
+		}
+
+		private string NewFile(string szName, string szText)
+		{
+			string szPathname = Path.Combine(m_fx.Outside, szName);
+			File.WriteAllText(szPathname, szText);
+			return szPathname;
+		}
+
+		private string Backup(string szPathname)
+		{
+			Assert.Equal("Success.", Ipc("BACKUP_JOB\n" + szPathname));
+			return (string)Versions(szPathname)[0];
+		}
+
+		private string RestoreData(string szPathname, string szBT)
+		{
+			FileInfo fi = new FileInfo(szPathname);
+			return m_fx.ServerName + "\n" + DDSPath(szPathname) + "\n" + szBT + "\n" + fi.CreationTime.Ticks + "\n" + fi.LastWriteTime.Ticks;
+		}
+
+		[Fact]
+		public void ServerIsDiscoveredAndListed()
+		{
+			Assert.Contains("DDSServer=" + m_fx.ServerName, File.ReadAllText(Path.Combine(TestEnv.DataDir, "ddsserverlist.ini")));
+		}
+
+		[Fact]
+		public void ChangedFilesInWatchedFolderAreStored()
+		{
+			File.WriteAllText(m_fx.Watch + "/one.txt", "one");
+			File.WriteAllText(m_fx.Watch + "/two.txt", "two");
+			Assert.True(WaitForVersions(m_fx.Watch + "/one.txt", 1));
+			Assert.True(WaitForVersions(m_fx.Watch + "/two.txt", 1));
+		}
+
+		[Fact]
+		public void ExcludedPathsAreNotStored()
+		{
+			File.WriteAllText(m_fx.Watch + "/skip/folder.txt", "x");
+			File.WriteAllText(m_fx.Watch + "/type.tmp", "x");
+			File.WriteAllText(m_fx.Watch + "/kept.txt", "x");
+			Assert.True(WaitForVersions(m_fx.Watch + "/kept.txt", 1));
+			Assert.Empty(Versions(m_fx.Watch + "/skip/folder.txt"));
+			Assert.Empty(Versions(m_fx.Watch + "/type.tmp"));
+		}
+
+		[Fact]
+		public void BackupJobStoresFileOutsideWatchedFolders()
+		{
+			string szFile = NewFile("backup.txt", "backup job");
+			Assert.Equal("Success.", Ipc("BACKUP_JOB\n" + szFile));
+			Assert.Single(Versions(szFile));
+			Assert.True(DDSErrors.IsError(Ipc("BACKUP_JOB\n" + szFile + ".missing")));
+		}
+
+		[Fact]
+		public void RestoreJobToTargetAndToOriginalPlace()
+		{
+			string szFile = NewFile("restore.txt", "first version");
+			string szBT = Backup(szFile);
+			File.WriteAllText(szFile, "second version");
+
+			string szTarget = Path.Combine(m_fx.Outside, "named", "target.txt");
+			Assert.Equal(szTarget, Ipc("RESTORE_JOB\n" + RestoreData(szFile, szBT) + "\n" + szTarget));
+			Assert.Equal("first version", File.ReadAllText(szTarget));
+
+			Assert.Equal(szFile, Ipc("NP_RESTORE_JOB\n" + RestoreData(szFile, szBT)));
+			Assert.Equal("first version", File.ReadAllText(szFile));
+		}
+
+		[Fact]
+		public void PreviewJobRestoresIntoTemp()
+		{
+			string szFile = NewFile("preview.txt", "preview me");
+			string szBT = Backup(szFile);
+
+			string szPreview = Ipc("NP_PREVIEW_JOB\n" + RestoreData(szFile, szBT) + "\n");
+			Assert.StartsWith(Path.GetTempPath(), szPreview);
+			Assert.EndsWith("preview.txt", szPreview);
+			Assert.Equal("preview me", File.ReadAllText(szPreview));
+			File.Delete(szPreview);
+		}
+
+		[Fact]
+		public void DeleteJobRemovesVersion()
+		{
+			string szFile = NewFile("delete.txt", "delete me");
+			string szBT = Backup(szFile);
+
+			Assert.False(DDSErrors.IsError(Ipc("DELETE_JOB\n" + m_fx.ServerName + "\n" + DDSPath(szFile) + "\n" + szBT)));
+			Assert.Empty(Versions(szFile));
+		}
+
+		[Fact]
+		public void GetFileSDJobGivesSDOrErrorCode()
+		{
+			string szFile = NewFile("sd.txt", "sd");
+			string szBT = Backup(szFile);
+
+			SendToIPC ipc = new SendToIPC();
+			Assert.True(ipc.OpenIPC(false));
+			byte[] sd;
+			Assert.True(ipc.SignalBackupRequired("GETFILESD_JOB\n" + m_fx.ServerName + "\n" + DDSPath(szFile) + "\n" + szBT, out sd));
+			Assert.Empty(sd);
+			Assert.True(ipc.SignalBackupRequired("GETFILESD_JOB\n" + m_fx.ServerName + "\n" + DDSPath(szFile) + ".missing\n" + szBT, out sd));
+			Assert.Equal(4, sd.Length);
+			Assert.True(DDSErrors.IsError(BitConverter.ToInt32(sd, 0)));
+			ipc.CloseIPC();
+		}
+
+		[Fact]
+		public void InfoJobGivesPrimaryServer()
+		{
+			Assert.Equal(m_fx.ServerName, Ipc("INFO_JOB\nPrimaryServer"));
+		}
+
+		[Fact]
+		public void MiniServerAnswersNativeDriveRequest()
+		{
+			string szPath = "";
+			DDSBrowserCommsEngine browser = new DDSBrowserCommsEngine();
+			Assert.True(browser.GetDDSClientNativeDriveLetter(Dns.GetHostName(), "lanbakdocs", ref szPath));
+			Assert.Equal("/srv/docs", szPath);
+			Assert.False(browser.GetDDSClientNativeDriveLetter(Dns.GetHostName(), "nosuchshare", ref szPath));
+		}
+
+		[Fact]
+		public void ServiceStopsAtProductKeyCheck()
+		{
+			string szError = "";
+			Assert.False(new DDSClientMain().Start(m_fx.Machine, ref szError));
+			Assert.StartsWith("Invalid product key.", szError);
+		}
+
+		[Fact]
+		public void DuplicateJobsAreDroppedWhileQueued()
+		{
+			string szBig = NewFile("big.bin", "");
+			byte[] data = new byte[4000000];
+			new Random(3).NextBytes(data);
+			File.WriteAllBytes(szBig, data);
+			string szFile = NewFile("dup.txt", "once");
+
+			m_fx.Client.JobProcessor.AddNewJob(DDSClientJobProcessor.JobType.DDSClient_FileChangeJob, szBig);
+			for(int i = 0; i != 3; i++)
+				m_fx.Client.JobProcessor.AddNewJob(DDSClientJobProcessor.JobType.DDSClient_FileChangeJob, szFile);
+			Assert.True(WaitForVersions(szFile, 1));
+			Thread.Sleep(2000);
+			Assert.Single(Versions(szFile));
+		}
+
+		[Fact]
+		public void RefusingServerPassesFileToNextServer()
+		{
+			// A server at another loopback address that refuses every store request
+			TcpListener refuser = new TcpListener(IPAddress.Parse("127.0.0.3"), 11000);
+			refuser.Start();
+			int iRefused = 0;
+			Thread thread = new Thread(delegate()
+			{
+				try
+				{
+					while(true)
+					{
+						Socket s = refuser.AcceptSocket();
+						NetworkStream stream = new NetworkStream(s, true);
+						BinaryReader reader = new BinaryReader(stream);
+						BinaryWriter writer = new BinaryWriter(stream);
+						try
+						{
+							while(reader.ReadString() == "F2FDDS")
+							{
+								reader.ReadBytes(12);
+								Interlocked.Increment(ref iRefused);
+								writer.Write("F2FDDS"); writer.Write(0u); writer.Write(0); writer.Write(2u);
+							}
+						}
+						catch(IOException)
+						{
+						}
+					}
+				}
+				catch(SocketException)
+				{
+				}
+			});
+			thread.Start();
+			m_fx.Client.AliveServers.ProcessDDSServerAliveIP("127.0.0.3\n0\n1", true);
+
+			for(int i = 0; i != 20 && iRefused == 0; i++)
+			{
+				string szFile = NewFile("refused" + i + ".txt", "refused " + i);
+				Assert.Equal(DDSErrors.DDSERROR.DDSERROR_SUCCESS, m_fx.Client.JobProcessor.BackupFile(szFile));
+				Assert.Single(Versions(szFile));
+			}
+			m_fx.Client.AliveServers.ProcessDDSServerShutdown("127.0.0.3");
+			refuser.Stop();
+			thread.Join();
+			Assert.NotEqual(0, iRefused);
+		}
+	}
+}
