@@ -17,7 +17,8 @@ namespace LANBak.Tests
 	/// </summary>
 	public class ClientFixture : IDisposable
 	{
-		public string ServerName = Dns.GetHostName().ToUpper();
+		// The server is named by the address it listens on (its host name's), which every client resolves alike
+		public string ServerName = Dns.Resolve(Dns.GetHostName()).AddressList[0].ToString();
 		public string Machine = Environment.MachineName;
 		// The monitor ignores windir and the temp folder, so the watched folder is elsewhere
 		public string Watch = "/var/tmp/lanbak-client-" + Guid.NewGuid().ToString("N");
@@ -27,10 +28,10 @@ namespace LANBak.Tests
 
 		public ClientFixture()
 		{
-			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Server", "ServerPort", 11000, "DDSPath", TestEnv.NewDir("clientstore"),
-				"DDSMinFreeSpaceMBytes", "0", "DDSMaxPreviousVersions", "5", "UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1");
-			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11000, "MiniServerPort", 11001,
-				"SLT", 70, "PrimaryServer", ServerName, "UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1");
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Server", "ServerPort", 11300, "DDSPath", TestEnv.NewDir("clientstore"),
+				"DDSMinFreeSpaceMBytes", "0", "DDSMaxPreviousVersions", "5", "UDPMulticastPort", 8380, "UDPMulticastAddress", "224.0.0.1");
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11300, "MiniServerPort", 11301,
+				"SLT", 70, "PrimaryServer", ServerName, "UDPMulticastPort", 8380, "UDPMulticastAddress", "224.0.0.1");
 			TestEnv.SetValues(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Shares", "LANBAKDOCS", new string[] { "MaxUses=4294967295", "Path=/srv/docs", "Type=0" });
 			Directory.CreateDirectory(Watch + "/skip");
 			Outside = TestEnv.NewDir("outside");
@@ -83,7 +84,7 @@ namespace LANBak.Tests
 		{
 			string szDDS = DDSPath(szPathname);
 			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			socket.Connect(Dns.GetHostEntry(m_fx.ServerName).AddressList[0], 11000);
+			socket.Connect(IPAddress.Parse(m_fx.ServerName), 11300);
 			string szListing = new DDSBrowserCommsEngine().GetDDSFolderData(socket, szDDS.Substring(0, szDDS.LastIndexOf('\\')));
 			socket.Close();
 
@@ -263,7 +264,7 @@ namespace LANBak.Tests
 		public void RefusingServerPassesFileToNextServer()
 		{
 			// A server at another loopback address that refuses every store request
-			TcpListener refuser = new TcpListener(IPAddress.Parse("127.0.0.3"), 11000);
+			TcpListener refuser = new TcpListener(IPAddress.Parse("127.0.0.3"), 11300);
 			refuser.Start();
 			int iRefused = 0;
 			Thread thread = new Thread(delegate()
