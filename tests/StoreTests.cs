@@ -173,6 +173,7 @@ namespace LANBak.Tests
 			Assert.Contains("BT=0:1", List("$ROOT\\PC\\d"));
 			Assert.DoesNotContain("BT=0:2", List("$ROOT\\PC\\d"));
 			Assert.NotEqual(0u, m_store.DoesFileExist("$ROOT\\PC\\d\\f.txt", "0:2", ""));
+			Assert.Equal(2u, m_store.RestoreFile("$ROOT\\PC\\d\\f.txt", "0:2", "", Path.Combine(m_szDir, "out")));
 			Assert.Equal(0u, m_store.DoMaintenance("DataDiscard", "DiscardAmountRequired=0", ref bForce));
 			Assert.Equal(2, LbaCount());
 

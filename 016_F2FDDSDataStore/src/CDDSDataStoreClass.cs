@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -21,6 +22,7 @@ namespace F2FDDSDataStore
 		private const uint ERROR_PATH_NOT_FOUND = 3;
 		private const uint ERROR_INVALID_DATA = 13;
 		private const uint ERROR_GEN_FAILURE = 31;
+		private const uint ERROR_HANDLE_DISK_FULL = 39;
 		private const uint ERROR_DISK_FULL = 112;
 		private const uint ERROR_BUSY = 170;
 		private const uint ERROR_NOT_FOUND = 1168;
@@ -116,8 +118,25 @@ namespace F2FDDSDataStore
 		{
 			try
 			{
-				string szPath = (szDrive == null || szDrive == "") ? (m_szRoot ?? Path.GetPathRoot(Environment.CurrentDirectory)) : FsPath(szDrive);
-				ulong ulFree = (ulong) new DriveInfo(Path.GetFullPath(szPath)).AvailableFreeSpace;
+				string szPath = Path.GetFullPath((szDrive == null || szDrive == "") ? (m_szRoot ?? Path.GetPathRoot(Environment.CurrentDirectory)) : FsPath(szDrive));
+				ulong ulFree;
+				if (Path.DirectorySeparatorChar == '/' && IntPtr.Size == 8)
+				{
+					// Mono's DriveInfo knows only some mounts; statvfs asks the volume itself.
+					// struct statvfs of 64-bit Linux: f_frsize at 8, f_bavail at 32.
+					byte[] byBuf = new byte[256];
+					while (statvfs(szPath, byBuf) != 0)
+					{
+						szPath = Path.GetDirectoryName(szPath);
+						if (szPath == null)
+							return false;
+					}
+					ulFree = BitConverter.ToUInt64(byBuf, 32) * BitConverter.ToUInt64(byBuf, 8);
+				}
+				else
+				{
+					ulFree = (ulong) new DriveInfo(szPath).AvailableFreeSpace;
+				}
 				uiFreeHigh = (uint)(ulFree >> 32);
 				uiFreeLow = (uint)(ulFree & 0xffffffff);
 				return true;
@@ -127,6 +146,9 @@ namespace F2FDDSDataStore
 				return false;
 			}
 		}
+
+		[DllImport("libc")]
+		private static extern int statvfs(string szPath, byte[] byBuf);
 
 		/// <summary>
 		/// Stores szTempFile (SD bytes then data) as the new current version of szDDSPathname.
@@ -158,7 +180,9 @@ namespace F2FDDSDataStore
 			try
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(szLbaFile));
-				File.Copy(szTempFile, szLbaFile);
+				using (FileStream fsIn = new FileStream(szTempFile, FileMode.Open, FileAccess.Read))
+				using (FileStream fsOut = new FileStream(szLbaFile, FileMode.CreateNew, FileAccess.Write))
+					fsIn.CopyTo(fsOut);
 				fv.lCS = new FileInfo(szLbaFile).Length - fv.iSD;
 				uint uiRC = (fv.iSD < 0 || fv.lCS < 0) ? ERROR_INVALID_DATA : Run(() =>
 				{
@@ -482,8 +506,10 @@ namespace F2FDDSDataStore
 
 		private static uint ErrorCode(Exception e)
 		{
-			// IOExceptions carry the Win32 code as HRESULT 0x8007xxxx, e.g. 0x80070070 for a full disk
-			return (((uint) e.HResult >> 16) == 0x8007) ? (uint)(e.HResult & 0xffff) : ERROR_GEN_FAILURE;
+			// IOExceptions carry the Win32 code as HRESULT 0x8007xxxx, e.g. 0x80070070 for a full disk;
+			// a full disk met while writing is ERROR_HANDLE_DISK_FULL (39)
+			uint uiCode = (((uint) e.HResult >> 16) == 0x8007) ? (uint)(e.HResult & 0xffff) : ERROR_GEN_FAILURE;
+			return (uiCode == ERROR_HANDLE_DISK_FULL) ? ERROR_DISK_FULL : uiCode;
 		}
 
 		private bool FindNext(bool bFirst, ref string szFileName, ref string szType, ref string szStgName, ref string szDDSPathname, ref uint uiStgSize, ref string szDateTime)
