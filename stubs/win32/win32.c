@@ -249,22 +249,23 @@ static struct obj *obj_open(const char *lpName, int type, int bCreate, uint64_t 
 			hold(s, 1);
 			goto done;
 		}
-		/* left behind by processes that ended: it no longer exists */
+		/* left behind by processes that ended: it no longer exists, and is made anew in place */
 		if (s != MAP_FAILED)
 			munmap(s, sizeof *s);
 		s = MAP_FAILED;
-		close(fd);
-		unlink(o->path);
+		if (!bCreate)
+			unlink(o->path);
 	}
 	if (!bCreate) {
 		g_dwLastError = ERROR_FILE_NOT_FOUND;
 		goto fail;
 	}
-	fd = open(o->path, O_RDWR | O_CREAT | O_EXCL | O_CLOEXEC, mode);
+	if (fd < 0)
+		fd = open(o->path, O_RDWR | O_CREAT | O_EXCL | O_CLOEXEC, mode);
 	if (fd < 0)
 		goto fail_errno;
 	fchmod(fd, mode);
-	if (ftruncate(fd, len) != 0)
+	if (ftruncate(fd, 0) != 0 || ftruncate(fd, len) != 0)
 		goto fail_errno;
 	s = mmap(NULL, sizeof *s, PROT_READ | PROT_WRITE, MAP_SHARED, fd, 0);
 	if (s == MAP_FAILED)
