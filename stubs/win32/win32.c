@@ -246,7 +246,10 @@ static struct obj *obj_open(const char *lpName, int type, int bCreate, uint64_t 
 				g_dwLastError = ERROR_INVALID_HANDLE;
 				goto fail;
 			}
-			hold(s, 1);
+			if (!hold(s, 1)) {
+				g_dwLastError = ERROR_NOT_ENOUGH_MEMORY;	/* MAXHOLDERS processes hold it */
+				goto fail;
+			}
 			goto done;
 		}
 		/* left behind by processes that ended: it no longer exists, and is made anew in place */
