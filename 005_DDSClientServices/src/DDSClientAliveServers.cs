@@ -740,9 +740,9 @@ namespace DDSClientServices
 		}
 
 		/// <summary>
-		/// Same random selection as GetDDSServerIP, but it also requires a live connection and
-		/// borrows the socket, which must be released with ReleaseSocket. Unreachable servers are
-		/// not added to excludedIPs.
+		/// Starts at a random entry and tries each server once until one not in excludedIPs
+		/// connects; it requires a live connection and borrows the socket, which must be released
+		/// with ReleaseSocket. Unreachable servers are not added to excludedIPs.
 		/// </summary>
 		public bool GetDDSServerSocket (ref ArrayList excludedIPs, ref string szIP, ref Socket sock )
 		{
@@ -751,11 +751,12 @@ namespace DDSClientServices
 			lock ( aliveDDSServerArray.SyncRoot )
 			{
 				int iRandIndex = 0;
+				int iRandStart = randomNumbers.Next((aliveDDSServerArray.Count));
 
 				// Now try and find a server that is not in the exclude list.
 				for ( int i = 0; i != aliveDDSServerArray.Count; i++ )
 				{
-					iRandIndex = randomNumbers.Next((aliveDDSServerArray.Count));
+					iRandIndex = (iRandStart + i) % aliveDDSServerArray.Count;
 
 					bool bOk = false;
 					string szServerIP = ((AliveDDSServer)aliveDDSServerArray[iRandIndex]).IP;
