@@ -110,7 +110,7 @@ namespace LANBak.Tests
 			m_iPort = Interlocked.Increment(ref s_iPort);
 			m_szStore = Path.Combine(TestEnv.NewDir("server"), "store");
 			TestEnv.SetValues(KEY, "ServerPort", m_iPort, "DDSPath", m_szStore, "DDSMinFreeSpaceMBytes", "0",
-				"DDSMaxPreviousVersions", "2", "HoursBetweenMaintenance", 168, "NextMaintenanceTime", "",
+				"DDSMaxPreviousVersions", "2", "HoursBetweenMaintenance", 168, "NextMaintenanceTime", NextWeek(),
 				"UDPMulticastPort", MCAST_PORT, "UDPMulticastAddress", "224.0.0.1", "SMTPServer", "127.0.0.1",
 				"NotificationDomain", "LANBak_Server@localhost", "NotificationToEMailAddresses", "admin@localhost;");
 			TestEnv.SetValues(KEY, extraValues);
@@ -135,6 +135,12 @@ namespace LANBak.Tests
 					Thread.Sleep(100);
 				}
 			}
+		}
+
+		// A time already stored keeps the maintenance thread from writing the key while Start reads it
+		private static string NextWeek()
+		{
+			return DateTime.Now.AddDays(7).ToString("dd/MM/yyyy HH:mm", new System.Globalization.CultureInfo("en-GB"));
 		}
 
 		private void Stop()
