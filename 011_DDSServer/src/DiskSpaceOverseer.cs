@@ -130,8 +130,9 @@ namespace DDSServer
 				RegistryKey rkLANBak = Registry.LocalMachine.OpenSubKey(szKey, bReadWrite);
 				oValue = rkLANBak.GetValue( szVarName );
 				m_szDDSPath = oValue.ToString();
-				// The drive is the path's root, e.g. "d:\LBD" gives "d:\" and "/srv/LBD" gives "/".
-				m_szDDSDrive = Path.GetPathRoot(m_szDDSPath);
+				// The drive is the path up to and including its first backslash, e.g. "d:\LBD"
+				// gives "d:\"; a Unix path ("/srv/LBD") stands for its own volume.
+				m_szDDSDrive = m_szDDSPath.StartsWith("/") ? m_szDDSPath : m_szDDSPath.Substring(0, m_szDDSPath.IndexOf("\\")+1);
 
 				oValue = rkLANBak.GetValue("DDSMinFreeSpaceMBytes");
 				// A missing DDSMinFreeSpaceMBytes converts to 0, so the free-space target is zero.
@@ -530,7 +531,7 @@ namespace DDSServer
 
 				object oValue = rkLANBak.GetValue( "DDSPath" );
 				string szDDSPath = oValue.ToString();
-				m_szDDSDrive = Path.GetPathRoot(szDDSPath);
+				m_szDDSDrive = szDDSPath.StartsWith("/") ? szDDSPath : szDDSPath.Substring(0, szDDSPath.IndexOf("\\")+1);
 
 				oValue = rkLANBak.GetValue ( "UDPMulticastPort" );
 				if ( oValue != null )
