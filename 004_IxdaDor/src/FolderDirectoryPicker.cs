@@ -148,6 +148,8 @@ namespace IxdaDor
 				{
 					strNodePath += "\\";
 				}
+				// Where the root is "/" (no drive letters), "/" joined with "\" would read as a UNC path.
+				strNodePath = strNodePath.Replace("/\\", "/");
 
 				// Get directories in selected path
 				string[] strDirectories = Directory.GetDirectories(strNodePath);
@@ -158,7 +160,7 @@ namespace IxdaDor
 				// Loop through directories and add to tree
 				for (i = 0; i < strDirectories.Length; i++)
 				{
-					int j = strDirectories[i].LastIndexOf("\\");
+					int j = strDirectories[i].LastIndexOfAny(new char[] {'\\', '/'});
 
 					TreeNode subNode;
 					if (j != -1 || j != strDirectories[i].Length - 1)
@@ -267,7 +269,7 @@ namespace IxdaDor
 					}
 					else
 					{
-						m_strPath = FolderPickerTreeView.SelectedNode.FullPath;
+						m_strPath = FolderPickerTreeView.SelectedNode.FullPath.Replace("/\\", "/");
 					}
 				}
 				

@@ -17,7 +17,7 @@ namespace IxdaDor
 		/// </summary>
 		private System.Windows.Forms.CheckBox DoInitialBackupCB;
 		/// <summary>
-		/// No DialogResult or handler is set on these buttons here.
+		/// Each button closes ShowDialog with its answer, Yes or No.
 		/// </summary>
 		private System.Windows.Forms.Button NButton;
 		private System.Windows.Forms.Button YButton;
@@ -93,6 +93,7 @@ namespace IxdaDor
 			// 
 			// NButton
 			// 
+			this.NButton.DialogResult = System.Windows.Forms.DialogResult.No;
 			this.NButton.Location = new System.Drawing.Point(304, 144);
 			this.NButton.Name = "NButton";
 			this.NButton.TabIndex = 3;
@@ -100,6 +101,7 @@ namespace IxdaDor
 			// 
 			// YButton
 			// 
+			this.YButton.DialogResult = System.Windows.Forms.DialogResult.Yes;
 			this.YButton.Location = new System.Drawing.Point(216, 144);
 			this.YButton.Name = "YButton";
 			this.YButton.TabIndex = 4;

@@ -1109,8 +1109,8 @@ namespace DDSServerManager
 				m_locationTB.Text = dlg.Path;
 				
 				// A trailing '\' is added only when missing: "D:\" gives "D:\LBD_DEMO" and
-				// "D:\Data" gives "D:\Data\LBD_DEMO".
-				if(dlg.Path[dlg.Path.Length-1] != '\\')
+				// "D:\Data" gives "D:\Data\LBD_DEMO"; the root "/" here gives "/LBD_DEMO".
+				if(dlg.Path[dlg.Path.Length-1] != '\\' && dlg.Path[dlg.Path.Length-1] != '/')
 				{
 					m_locationTB.Text += "\\";
 				}
@@ -1123,8 +1123,6 @@ namespace DDSServerManager
 
 		private void m_OKButton_Click(object sender, System.EventArgs e)
 		{
-			m_ServiceController.Refresh();
-
 			string szNotiList = "";
 			foreach(string szName in NotificationRecipeintsLB.Items)
 			{
@@ -1166,6 +1164,7 @@ namespace DDSServerManager
 					{
 						return;
 					}
+					m_ServiceController.Refresh();
 
 					// A running service is stopped, polled once a second until it stops, then
 					// started and polled until it runs, so that it picks up the new values. bStop
@@ -1195,6 +1194,7 @@ namespace DDSServerManager
 				{
 					// When nothing changed, the user is asked to start the service only if it is
 					// not running.
+					m_ServiceController.Refresh();
 					bStop = (m_ServiceController.CanStop == false);
 				}
 
