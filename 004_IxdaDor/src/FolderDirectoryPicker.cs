@@ -192,6 +192,8 @@ namespace IxdaDor
 
 		private void FolderPickerTreeView_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
+			// Mono's TreeView drops its selection when the dialog closes, so Path keeps the last one.
+			m_strPath = e.Node.FullPath.Replace("/\\", "/");
 			if (e.Node != null && e.Node.Nodes != null)
 			{
 				// This skips nodes with no children or several real ones. A node with a single

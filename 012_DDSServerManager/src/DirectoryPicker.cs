@@ -170,6 +170,8 @@ namespace DDSServerManager
 
 		private void m_DirectoryPickerTreeView_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
+			// Mono's TreeView drops its selection when the dialog closes, so Path keeps the last one.
+			m_strPath = e.Node.FullPath;
 			if((e.Node != null) &&(e.Node.Nodes != null) )
 			{
 				if((e.Node.Nodes.Count <= 1) || (e.Node.Nodes[0].Text == "xxxnotpopulated"))
