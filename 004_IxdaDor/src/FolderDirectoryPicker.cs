@@ -148,6 +148,8 @@ namespace IxdaDor
 				{
 					strNodePath += "\\";
 				}
+				// Where the root is "/" (no drive letters), "/" joined with "\" would read as a UNC path.
+				strNodePath = strNodePath.Replace("/\\", "/");
 
 				// Get directories in selected path
 				string[] strDirectories = Directory.GetDirectories(strNodePath);
@@ -158,7 +160,7 @@ namespace IxdaDor
 				// Loop through directories and add to tree
 				for (i = 0; i < strDirectories.Length; i++)
 				{
-					int j = strDirectories[i].LastIndexOf("\\");
+					int j = strDirectories[i].LastIndexOfAny(new char[] {'\\', '/'});
 
 					TreeNode subNode;
 					if (j != -1 || j != strDirectories[i].Length - 1)
@@ -190,6 +192,8 @@ namespace IxdaDor
 
 		private void FolderPickerTreeView_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
+			// Mono's TreeView drops its selection when the dialog closes, so Path keeps the last one.
+			m_strPath = e.Node.FullPath.Replace("/\\", "/");
 			if (e.Node != null && e.Node.Nodes != null)
 			{
 				// This skips nodes with no children or several real ones. A node with a single
@@ -267,7 +271,7 @@ namespace IxdaDor
 					}
 					else
 					{
-						m_strPath = FolderPickerTreeView.SelectedNode.FullPath;
+						m_strPath = FolderPickerTreeView.SelectedNode.FullPath.Replace("/\\", "/");
 					}
 				}
 				
