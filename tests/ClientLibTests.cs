@@ -17,6 +17,7 @@ namespace LANBak.Tests
 
 		public ClientLibTests()
 		{
+			TestEnv.Init();
 			Directory.CreateDirectory(m_szDir);
 			new Random(7).NextBytes(m_key);
 			new Random(8).NextBytes(m_iv);
