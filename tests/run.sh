@@ -17,7 +17,7 @@ for c in $classes; do
 	[ -n "$p" ] || { p=0; f=1; rc=1; }
 	passed=$((passed + p)); failed=$((failed + f))
 	echo "${c%.}: $p passed, $f failed"
-	[ "$f" = 0 ] && [ -n "$line" ] || printf '%s\n' "$out" | grep -E '\[FAIL\]|Error Message|^\s+at LANBak|Exception' | head -40
+	[ "$f" = 0 ] && [ -n "$line" ] || printf '%s\n' "$out" | grep -A4 -E '\[FAIL\]|Error Message' | grep -v 'wrapper managed' | head -60
 done
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ] || rc=1
