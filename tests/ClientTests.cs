@@ -21,7 +21,7 @@ namespace LANBak.Tests
 		public string ServerName = Dns.Resolve(Dns.GetHostName()).AddressList[0].ToString();
 		public string Machine = Environment.MachineName;
 		// The monitor ignores windir and the temp folder, so the watched folder is elsewhere
-		public string Watch = "/var/tmp/lanbak-client-" + Guid.NewGuid().ToString("N");
+		public string Watch = "/var/tmp/LANBak-client-" + Guid.NewGuid().ToString("N");
 		public string Outside;
 		public DDSServer.DDSServerAsync Server = new DDSServer.DDSServerAsync();
 		public ClientParts Client;

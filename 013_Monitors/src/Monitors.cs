@@ -190,10 +190,11 @@ namespace Monitors
 				do
 				{
 					// Get the value from the .ini file
-					string szValue = streamReader.ReadLine();
+					string szLine = streamReader.ReadLine();
 					// The whole line is lower-cased before parsing, so property names are
-					// case-insensitive. All values also reach the lists lower-cased.
-					szValue = szValue.ToLower();
+					// case-insensitive. The other values reach the lists lower-cased; a watched
+					// folder keeps its case, which a case-sensitive file system needs.
+					string szValue = szLine.ToLower();
 
 					// Look for an = sign
 					int index = szValue.IndexOf("=");
@@ -216,7 +217,7 @@ namespace Monitors
 							}
 							else
 							{
-								dirsToWatch.Add(szReadValue);
+								dirsToWatch.Add(szLine.Substring(index + 1).Trim());
 							}
 						}
 						else if (szProperty == "excludedfiletype")
