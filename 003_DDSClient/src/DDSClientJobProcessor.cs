@@ -195,6 +195,7 @@ namespace DDSClient
 			ArrayList excludedIPs = new ArrayList();
 			string szIP = "";
 			Socket socket = null;
+			bool bBusy = false;
 
 			lock(m_CommsLock)
 			{
@@ -211,8 +212,13 @@ namespace DDSClient
 						break;
 
 					Trace.WriteLine("Backup of " + szPathname + " to " + szIP + " failed: " + DDSErrors.GetErrorString(result));
+					bBusy |= (result == DDSErrors.DDSERROR.BackupDataChannelLocked);
 				}
 			}
+
+			// The senders wait and try again on "The server is busy."
+			if(bBusy && result != DDSErrors.DDSERROR.DDSERROR_SUCCESS)
+				result = DDSErrors.DDSERROR.SERVER_BUSY;
 
 			File.Delete(szDataPathname);
 			return result;
