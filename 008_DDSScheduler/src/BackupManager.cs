@@ -178,8 +178,8 @@ namespace DDSScheduler
 		// returns an unc file, minus the server name  (\c$\dir1\file1.txt)
 		private bool GetTrueLocalPathname( string szPathname, ref string szTrueLocalPathname )
 		{
-			// check for invalid pathname
-			if( szPathname.Length < 3 || szPathname[1] != ':' )
+			// check for invalid pathname (an absolute "/..." path stands for "X:..." here)
+			if( szPathname.Length < 3 || ( szPathname[1] != ':' && szPathname[0] != '/' ) )
 				return false;
 
 			// The mapped prefix is worked out once from the first file's drive and reused for

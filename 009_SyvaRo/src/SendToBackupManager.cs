@@ -138,9 +138,9 @@ namespace SyvaRo
 		/// <returns>returns false if failed</returns>
 		private bool GetTrueLocalPathname(string szPathname,ref string szTrueLocalPathname)
 		{
-			// Only drive-letter paths such as "X:..." can be mapped; UNC or relative paths fail
-			// here.
-			if(szPathname.Length < 3 || szPathname[1] != ':')
+			// Only drive-letter paths such as "X:..." can be mapped, and an absolute "/..." path
+			// stands for one here; UNC or relative paths fail here.
+			if(szPathname.Length < 3 || (szPathname[1] != ':' && szPathname[0] != '/'))
 				return false;
 
             // Worked out once from the first path and reused for every later file, on the
@@ -234,7 +234,7 @@ namespace SyvaRo
 
 
 			string szError = "";
-			bResult = m_BrowserEngine.BackupRemoteFile(m_peerServices, szTrueLocalPath, ref szError);
+			bResult = m_BrowserEngine.BackupRemoteFile(m_peerServices, szTrueLocalPath, out szError);
 			// A send can report success and still return an error text, so both are checked.
 			if(!bResult || DDSErrors.IsError(szError))
 			{
