@@ -111,4 +111,43 @@ namespace LANBak.Tests
 			Assert.Equal(File.GetLastWriteTime(szIni).Ticks.ToString(), Reg("DDSClientIniStamp"));
 		}
 	}
+	/// <summary>
+	/// A scheduled run against the client service's parts and a server (ClientFixture).
+	/// </summary>
+	public class SchedulerRunTests : IClassFixture<ClientFixture>
+	{
+		private ClientFixture m_fx;
+
+		public SchedulerRunTests(ClientFixture fx)
+		{
+			m_fx = fx;
+		}
+
+		[Fact]
+		public void ScheduledRunStoresWatchFolderButExcluded()
+		{
+			string szDir = TestEnv.NewDir("sched-run");
+			string[] aNames = { "a.txt", "sub/b.txt", "c.tmp", "excl/d.txt" };
+			foreach(string szName in aNames)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(szDir, szName)));
+				File.WriteAllText(Path.Combine(szDir, szName), szName);
+			}
+			DDSSchedulerMain main = SchedulerTests.RunOnce("WatchDir=" + szDir + "\nExcludedFileType=.tmp\nExcludedFolder=" + szDir + "/excl\nScheduler_StartTime=1:00\nScheduler_Interval=Daily\nScheduler_RandomizeHours=0\n");
+			string szLog = Path.Combine(TestEnv.DataDir, "LANBakScheduler.log");
+			for(int i = 0; i < 300 && !SendToTests.Stored(m_fx, szLog); i++)
+				Thread.Sleep(100);
+			main.Stop();
+
+			Assert.True(SendToTests.Stored(m_fx, Path.Combine(szDir, "a.txt")));
+			Assert.True(SendToTests.Stored(m_fx, Path.Combine(szDir, "sub/b.txt")));
+			Assert.False(SendToTests.Stored(m_fx, Path.Combine(szDir, "c.tmp")));
+			Assert.False(SendToTests.Stored(m_fx, Path.Combine(szDir, "excl/d.txt")));
+			Assert.True(SendToTests.Stored(m_fx, szLog));
+			string szLogText = File.ReadAllText(szLog);
+			Assert.Contains("Backing up: " + szDir, szLogText);
+			Assert.Contains("Excluding folder: " + szDir + "/excl", szLogText);
+			Assert.Contains("Successfully backed up 2 files.", szLogText);
+		}
+	}
 }
