@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using DBackupCommsEngine;
 using DDSClient;
+using Microsoft.Win32;
 using SyvaRo;
 using Xunit;
 
@@ -48,7 +49,9 @@ namespace LANBak.Tests
 		{
 			string szDDS = DDSClientJobProcessor.GetDDSPathname(fx.Machine, szPathname);
 			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			socket.Connect(IPAddress.Loopback, 11000);
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\TelroLin Software\LANBak\LANBak Server");
+			socket.Connect(IPAddress.Parse(fx.ServerName), (int)key.GetValue("ServerPort"));
+			key.Close();
 			string szListing = new DDSBrowserCommsEngine().GetDDSFolderData(socket, szDDS.Substring(0, szDDS.LastIndexOf('\\')));
 			socket.Close();
 			return szListing.IndexOf("\nN=" + szDDS.Substring(szDDS.LastIndexOf('\\') + 1) + "\nT=FILE\n") != -1;
