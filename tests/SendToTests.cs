@@ -20,7 +20,7 @@ namespace LANBak.Tests
 		private SendToBackupManager m_Manager = new SendToBackupManager(Environment.MachineName);
 		private int m_iTotal = -1;
 		private int m_iProgress = 0;
-		private int m_iCancelAt = 0;
+		private int m_iCancelAt = -1;
 
 		public SendToTests(ClientFixture fx)
 		{
