@@ -8,6 +8,7 @@ using System.Threading;
 using DDSClientServices;
 using DorsaLix;
 using DDSSendToHelperLibrary;
+using ShellFileVersionsApp;
 
 namespace DDSBrowser{
 	/// <summary>
@@ -118,7 +119,7 @@ namespace DDSBrowser{
 			for(int i=0; i!=selectedListViewItems.Count; ++i) {
 				DDSListViewItem lvi = (DDSListViewItem)selectedListViewItems[i];
 				if(lvi.m_bfe != null) {
-					if(lvi.m_bfe.EntryType == DDSEntryType.FILE) {
+					if(lvi.m_bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE) {
 						if(bJustCount == true) {
 							m_iTotalFilesToDelete++;
 							if(m_bDeletePreviousVersions) {
@@ -229,14 +230,14 @@ namespace DDSBrowser{
 								 string szOriginalFolderPath,
 								 bool bJustCount)
 		{
-			if(baseTreeNodeFolder.m_tnStatus == NodeStatus.NEEDS_POPULATE) {
+			if(baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED) {
 				System.Windows.Forms.Cursor.Current = Cursors.WaitCursor;
 				m_MainForm.PopulateTreeNodes(baseTreeNodeFolder);
 				System.Windows.Forms.Cursor.Current = Cursors.Default;
 			}
 
 			// Population failed; the folder cannot be counted or deleted.
-			if(baseTreeNodeFolder.m_tnStatus == NodeStatus.NEEDS_POPULATE) {
+			if(baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED) {
 				System.Diagnostics.Trace.Assert(false);
 				return false;
 			}
@@ -262,7 +263,7 @@ namespace DDSBrowser{
 			for ( int i = 0; i < baseTreeNodeFolder.m_alFolderContents.Count ; ++i ) {
 				BaseFolderEntry bfe = (BaseFolderEntry)baseTreeNodeFolder.m_alFolderContents[i];
 
-				if(bfe.EntryType == DDSEntryType.FILE) {
+				if(bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE) {
 
 					if(bJustCount == true) {
 						m_iTotalFilesToDelete++;

@@ -4,6 +4,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Diagnostics;
+using ShellFileVersionsApp;
 
 namespace DDSBrowser
 {
@@ -253,9 +254,9 @@ namespace DDSBrowser
 
          // Child nodes may not be loaded yet, so they are populated on demand. If the node is
          // still unpopulated afterwards, the scan stops and returns false.
-         if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TreeNodeStatus.UNPOPULATED)
+         if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
             m_MainForm.PopulateTreeNodes(baseTreeNodeFolder);
-         if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TreeNodeStatus.UNPOPULATED)
+         if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
          {
             Trace.Assert(false);
             return false;

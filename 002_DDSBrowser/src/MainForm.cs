@@ -5,6 +5,9 @@ using System.ComponentModel;
 using System.Windows.Forms;
 
 using DDSClientServices;
+using ShellFileVersionsApp;
+using DeleteConfirmDlg = ShellFileVersionsApp.SFVADeleteConfirmDlg;
+using BrowserDirectoryPickerDlg = IxdaDor.FolderPickerDlg;
 
 
 namespace DDSBrowser
@@ -233,7 +236,7 @@ namespace DDSBrowser
 			{
 				string [] aszServerNames = null;
 			
-				if( m_BrowserEngine.GetActiveServers( out aszServerNames ) )
+				if( m_BrowserEngine.GetActiveServers( ref aszServerNames ) )
 				{
 					if( aszServerNames != null )
 					{
@@ -709,9 +712,9 @@ namespace DDSBrowser
 
 							// Icons are cached per file type. The ImageList only grows when a file
 							// type has not been seen before.
-							if( !m_shellIconManager.GetIconForThisFile( bfe.m_szName, out nImageIndex ) )
+							if( !m_shellIconManager.GetIconForThisFile( bfe.m_szName, ref nImageIndex ) )
 							{
-								m_shellIconManager.AddIcon( bfe.m_szName, m_FolderContentsImageList, out nImageIndex );
+								m_shellIconManager.AddIcon( bfe.m_szName, m_FolderContentsImageList, ref nImageIndex );
 							}
 						}
 						else
@@ -787,9 +790,9 @@ namespace DDSBrowser
 						// versions share the primary file's name.
 						if( nImageIndex == -1 )
 						{
-							if( !m_shellIconManager.GetIconForThisFile( ffe.m_szName, out nImageIndex ) )
+							if( !m_shellIconManager.GetIconForThisFile( ffe.m_szName, ref nImageIndex ) )
 							{
-								m_shellIconManager.AddIcon( ffe.m_szName, m_FolderContentsImageList, out nImageIndex );
+								m_shellIconManager.AddIcon( ffe.m_szName, m_FolderContentsImageList, ref nImageIndex );
 							}
 						}
 
@@ -1260,7 +1263,7 @@ namespace DDSBrowser
 			szInstructions += "\n" + szTargetPathname;
 
 			string szOutput = "";
-			bRet = HelperIPC.SignalBackupRequired( szInstructions, out szOutput );
+			bRet = HelperIPC.SignalBackupRequired( szInstructions, ref szOutput );
 
 			// Success needs both a delivered IPC call and an output string that DDSErrors does not
 			// class as an error.

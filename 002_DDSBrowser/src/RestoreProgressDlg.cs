@@ -10,10 +10,8 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
 
-using DDSTCPStreaming;
-using BACKUPENGINE;
 using DorsaLix;
-using PathnameClass;
+using ShellFileVersionsApp;
 using DDSClientServices;
 using DDSSendToHelperLibrary;
 
@@ -143,7 +141,7 @@ namespace DDSBrowser
 				DDSListViewItem item = (DDSListViewItem) selectedListViewItems[i];
 				if (item.m_bfe != null)
 				{
-					if ( item.m_bfe.EntryType == _FileEntryType.FILE )
+					if ( item.m_bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE )
 					{
 						if (bJustCount)
 						{
@@ -259,7 +257,7 @@ namespace DDSBrowser
 		{
 			// Children must be loaded before they can be counted or restored. PopulateTreeNodes is
 			// expected to change m_tnStatus.
-			if (baseTreeNodeFolder.m_tnStatus == TreeNodeStatus.NOT_POPULATED)
+			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 			{	
 				// load the child items...
 				Cursor.Current = Cursors.WaitCursor;
@@ -267,7 +265,7 @@ namespace DDSBrowser
 				Cursor.Current = Cursors.Default;
 			}
 
-			if (baseTreeNodeFolder.m_tnStatus == TreeNodeStatus.NOT_POPULATED)
+			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 			{	
 				Trace.Assert( false );	// this should't happen since we call the above anyway...
 				return false;
@@ -297,7 +295,7 @@ namespace DDSBrowser
 			for( int i = 0; i != baseTreeNodeFolder.m_alFolderContents.Count; i++)
 			{
 				BaseFolderEntry fileFolderEntry = (BaseFolderEntry) baseTreeNodeFolder.m_alFolderContents[i];
-				if (fileFolderEntry.EntryType == _FileEntryType.FILE)
+				if (fileFolderEntry.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE)
 				{
 					if (bJustCount)
 					{

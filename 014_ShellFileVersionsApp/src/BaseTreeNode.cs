@@ -11,6 +11,8 @@ namespace ShellFileVersionsApp
 	{
 		public enum TREENODE_STATUS {TNS_NOTPOPULATED=0,TNS_POPULATED=1};
 		public TREENODE_STATUS m_tnStatus = TREENODE_STATUS.TNS_NOTPOPULATED;
+		public enum TREENODE_TYPE {TNT_FOLDER=0,TNT_ROOT=1,TNT_MACHINE=2,TNT_DRIVE=3};
+		public TREENODE_TYPE m_tntType = TREENODE_TYPE.TNT_FOLDER;
 
 		public System.Collections.ArrayList m_alFolderContents = new ArrayList();
 

@@ -105,9 +105,12 @@ namespace ShellFileVersionsApp
 			if (m_szaCommandLineParams.Length == 0)
 				return false;
 
-			// Only drive-letter paths of the form "X:..." with at least three characters are
-			// accepted. UNC paths and empty arguments make the window exit.
-			if ((m_szaCommandLineParams[0].Length< 3) || (m_szaCommandLineParams[0][1] != ':'))
+			// Only drive-letter paths of the form "X:..." with at least three characters, or an
+			// absolute path "/a/b" (taken on as "\a\b"), are accepted. UNC paths and empty
+			// arguments make the window exit.
+			if (m_szaCommandLineParams[0].StartsWith("/"))
+				m_szaCommandLineParams[0] = m_szaCommandLineParams[0].Replace('/', '\\');
+			else if ((m_szaCommandLineParams[0].Length< 3) || (m_szaCommandLineParams[0][1] != ':'))
 				return false;
 	
 			// See if a trailing quote exists; if so, remove it and it's directory mode
@@ -366,7 +369,7 @@ namespace ShellFileVersionsApp
 					{
 						// Local paths are rooted under "$ROOT\<this computer name>\". Remote paths
 						// already begin with "\computer\".
-						this.m_szFullDDSPath = "$ROOT\\" + SystemInformation.ComputerName + "\\" + m_szFilePath;
+						this.m_szFullDDSPath = "$ROOT\\" + SystemInformation.ComputerName + "\\" + m_szFilePath.TrimStart('\\');
 					}
 					else
 					{
@@ -382,7 +385,7 @@ namespace ShellFileVersionsApp
 					this.m_szFileName = m_szaCommandLineParams[0].Substring(iPos+1);
 					if(m_bPathnameIsLocal)
 					{
-						this.m_szFullDDSPath = "$ROOT\\" + SystemInformation.ComputerName + "\\" + m_szFilePath;
+						this.m_szFullDDSPath = "$ROOT\\" + SystemInformation.ComputerName + "\\" + m_szFilePath.TrimStart('\\');
 					}
 					else
 					{
@@ -1817,7 +1820,7 @@ namespace ShellFileVersionsApp
 				szLastModifiedTicks,
 				"",																	// the path where the file will be restored to; if "" then restore to the user's %TEMP%
 				true,																// its a preview
-				ref szTempFilename													// } return path names
+				out szTempFilename													// } return path names
 				);
 						
 			if(restoreFileSuccessful)

@@ -146,7 +146,7 @@ namespace ShellFileVersionsApp
 
 				if (bfe != null)
 				{
-					if (bfe.EntryType == BaseFolderEntry.ENTRY_TYPE.ENTRY_FILE)
+					if (bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE)
 					{
 						if (bJustCount)
 						{
@@ -278,14 +278,14 @@ namespace ShellFileVersionsApp
 		bool DeleteFolder (BaseTreeNode baseTreeNodeFolder, string szOriginalFolderPath, bool bJustCount)
 		{
 			// read in the folder contents if this treenode hasn't been opened yet
-			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.FOLDER_UNREAD)
+			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 			{
 				Cursor.Current = Cursors.WaitCursor;
 				m_MainForm.PopulateTreeNodes (baseTreeNodeFolder);
 				Cursor.Current = Cursors.Default;
 			}
 
-			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.FOLDER_UNREAD)
+			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 			{
 				Trace.Assert (false);
 				return (false);
@@ -319,7 +319,7 @@ namespace ShellFileVersionsApp
 			{								   
 				BaseFolderEntry bfe = (BaseFolderEntry) baseTreeNodeFolder.m_alFolderContents[i];
 
-				if (bfe.EntryType == BaseFolderEntry.ENTRY_TYPE.ENTRY_FILE)
+				if (bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE)
 				{
 					if (bJustCount)
 					{

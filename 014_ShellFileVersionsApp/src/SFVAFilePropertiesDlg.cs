@@ -129,7 +129,7 @@ namespace ShellFileVersionsApp
 				{
 					// Validate.
 				}
-				else if (li.m_bfe.EntryType == EntryTypes.EntryTypePrimaryFile)
+				else if (li.m_bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE)
 				{
 					//
 					//   Selected item is a file
@@ -221,10 +221,10 @@ namespace ShellFileVersionsApp
 			// Children may not be loaded yet; PopulateTreeNodes is asked to load them before Nodes
 			// is read. If the node is still not populated, the scan gives up rather than report
 			// short totals.
-			if (baseTreeNodeFolder.m_tnStatus == TREENODESTATUS.TREENODESTATUS_NOT_POPULATED)
+			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 				m_MainForm.PopulateTreeNodes(baseTreeNodeFolder);
 
-			if (baseTreeNodeFolder.m_tnStatus == TREENODESTATUS.TREENODESTATUS_NOT_POPULATED)
+			if (baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 			{
 				Trace.Assert(false);
 				return false;
@@ -245,7 +245,7 @@ namespace ShellFileVersionsApp
 			for (i=0; i!=baseTreeNodeFolder.m_alFolderContents.Count; i++)
 			{
 				BaseFolderEntry bfe = (BaseFolderEntry)  baseTreeNodeFolder.m_alFolderContents[i];
-				if (bfe.EntryType == EntryTypes.EntryTypePrimaryFile)
+				if (bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE)
 				{
 					int	j;
 

@@ -127,7 +127,7 @@ namespace ShellFileVersionsApp
 				DDSListViewItem dllvi = (DDSListViewItem)selectedListViewItems[i];
 				if(dllvi.m_bfe != null) 
 				{
-					if(dllvi.m_bfe.EntryType == FolderEntryType.File) 
+					if(dllvi.m_bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE) 
 					{
 						if(bJustCount) m_iTotalFilesToRestore++;
 						else
@@ -204,17 +204,17 @@ namespace ShellFileVersionsApp
 		{
 			// Folder contents are loaded on demand; both passes need the node populated, so the
 			// counting pass usually triggers the load.
-			if(baseTreeNodeFolder.m_tnStatus == NodeStatus.NotPopulated)
+			if(baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED)
 			{
 				Cursor.Current = Cursors.WaitCursor;
 				m_MainForm.PopulateTreeNodes(baseTreeNodeFolder);
 				Cursor.Current = Cursors.Default;
 			}
 
-			Trace.Assert(baseTreeNodeFolder.m_tnStatus != NodeStatus.NotPopulated);
+			Trace.Assert(baseTreeNodeFolder.m_tnStatus != BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED);
 			// If population still left the node empty of data, the folder is treated as failed so
 			// the count and restore passes stay in step.
-			if(baseTreeNodeFolder.m_tnStatus == NodeStatus.NotPopulated) return false;
+			if(baseTreeNodeFolder.m_tnStatus == BaseTreeNode.TREENODE_STATUS.TNS_NOTPOPULATED) return false;
 			
 			// Subfolders are handled before this folder's own files, depth first, in both passes
 			// so the progress order matches the count.
@@ -236,7 +236,7 @@ namespace ShellFileVersionsApp
 			for(int j = 0; j != baseTreeNodeFolder.m_alFolderContents.Count; j++) 
 			{
 				BaseFolderEntry bfe = (BaseFolderEntry)baseTreeNodeFolder.m_alFolderContents[j];
-				if(bfe.EntryType == FolderEntryType.File) 
+				if(bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE) 
 				{
 					if(bJustCount)
 					{
