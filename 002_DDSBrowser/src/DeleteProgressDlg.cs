@@ -135,7 +135,7 @@ namespace DDSBrowser{
 							}
 						}
 						else {
-							BaseFileFolderEntry bffe = lvi.m_bfe;
+							BaseFileFolderEntry bffe = (BaseFileFolderEntry)lvi.m_bfe;
 
 							if(m_bDeletePreviousVersions) {
 
