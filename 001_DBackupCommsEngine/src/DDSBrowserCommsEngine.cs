@@ -225,8 +225,8 @@ namespace DBackupCommsEngine
                             && DDSErrors.IsError(outMsg.lDataSize) == false)
                         {
                             // The reply has no body; lDataSize itself is the result, and only the
-                            // value 0 means the folder was deleted.
-                            bSuccessful = (outMsg.lDataSize == 0);
+                            // value 1 means the folder was deleted.
+                            bSuccessful = (outMsg.lDataSize == 1);
                         }
                         else
                         {
