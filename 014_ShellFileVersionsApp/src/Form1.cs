@@ -1590,7 +1590,7 @@ namespace ShellFileVersionsApp
 			// Restore the currently selected folder contents from Network Backup:
 			string szRestorePath;
 			bool bConfirmed=false;
-			szRestorePath = "";
+			szRestorePath = m_szOriginalPath + "\\";	// the local folder shown, so that existing files are found
 
 			bConfirmed=true;
 
