@@ -78,7 +78,7 @@ namespace LANBak.Tests
 				node.Expand();
 				BaseTreeNode next = null;
 				foreach(BaseTreeNode child in node.Nodes)
-					if(child.Text == szName)
+					if(String.Compare(child.Text, szName, true) == 0)	// top folders show as drives do, in capitals
 						next = child;
 				Assert.True(next != null, szName + " under " + node.FullPath);
 				node = next;
@@ -121,10 +121,11 @@ namespace LANBak.Tests
 				Assert.NotEqual("", a.SubItems[3].Text.Trim());
 				Assert.Equal(1, List(form, "FileVersionsListView").Items.Count);
 
-				GuiStack.Call(form, "FolderContentsListView_ColumnClick", new ColumnClickEventArgs(0));
 				Assert.Equal("sub", contents.Items[0].Text);
 				GuiStack.Call(form, "FolderContentsListView_ColumnClick", new ColumnClickEventArgs(0));
 				Assert.Equal("a.txt", contents.Items[0].Text);
+				GuiStack.Call(form, "FolderContentsListView_ColumnClick", new ColumnClickEventArgs(0));
+				Assert.Equal("sub", contents.Items[0].Text);
 			}
 		}
 
@@ -210,6 +211,7 @@ namespace LANBak.Tests
 		[Fact]
 		public void RefreshAndAboutOpen()
 		{
+			BackedUpFolder("bref");
 			using(MainForm form = Open())
 			{
 				GuiStack.Call(form, "aboutMenuItem_Click", null, GuiStack.Press("OK", "AboutDlg"));

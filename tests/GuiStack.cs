@@ -36,6 +36,8 @@ namespace LANBak.Tests
 			for(int i = 0; i < 600 && Parts.AliveServers.PrimaryServer == ""; i++)
 				Thread.Sleep(100);
 			Assert.NotEqual("", Parts.AliveServers.PrimaryServer);
+			for(int i = 0; i < 100 && !File.Exists(Path.Combine(szData, "ddsserverlist.ini")); i++)
+				Thread.Sleep(100);
 		}
 
 		public void Dispose()

@@ -82,7 +82,7 @@ namespace LANBak.Tests
 				Assert.Equal("b.txt", contents.Items[0].Text);
 				Assert.Equal(1, contents.Items.Count);
 
-				GuiStack.Call(form, "m_BackLinkLabel_LinkClicked", null);
+				GuiStack.Call(form, "m_BackLinkLabel_LinkClicked", new LinkLabelLinkClickedEventArgs(null));
 				Assert.Equal(2, contents.Items.Count);
 			}
 		}
