@@ -27,9 +27,10 @@ namespace LANBak.Tests
 			string szLANBak = @"Software\TelroLin Software\LANBak\";
 			TestEnv.SetValues(szLANBak + "LANBak Server", "ServerPort", 11000, "DDSPath", TestEnv.NewDir("store"),
 				"DDSMinFreeSpaceMBytes", "0", "DDSMaxPreviousVersions", "3", "HoursBetweenMaintenance", 168,
-				"UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1", "SMTPServer", "127.0.0.1");
+				"UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1", "SMTPServer", "127.0.0.1",
+				"NextMaintenanceTime", DateTime.Now.AddDays(7).ToString("dd/MM/yyyy HH:mm", new System.Globalization.CultureInfo("en-GB")));
 			TestEnv.SetValues(szLANBak + "LANBak Client", "ClientPort", 11000, "MiniServerPort", 11001, "SLT", 70,
-				"UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1");
+				"UDPMulticastPort", 8080, "UDPMulticastAddress", "224.0.0.1", "PrimaryServer", null);
 			string szError = "";
 			Assert.True(m_server.Start(Machine, ref szError), szError);
 			Parts = new ClientParts(Machine);
