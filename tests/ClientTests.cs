@@ -30,8 +30,9 @@ namespace LANBak.Tests
 		{
 			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Server", "ServerPort", 11300, "DDSPath", TestEnv.NewDir("clientstore"),
 				"DDSMinFreeSpaceMBytes", "0", "DDSMaxPreviousVersions", "5", "UDPMulticastPort", 8380, "UDPMulticastAddress", "224.0.0.1");
+			// SLT 0: every link counts as slow, so backups never go to the primary alone (whenever its pings end)
 			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11300, "MiniServerPort", 11301,
-				"SLT", 70, "PrimaryServer", ServerName, "UDPMulticastPort", 8380, "UDPMulticastAddress", "224.0.0.1");
+				"SLT", 0, "PrimaryServer", ServerName, "UDPMulticastPort", 8380, "UDPMulticastAddress", "224.0.0.1");
 			TestEnv.SetValues(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Shares", "LANBAKDOCS", new string[] { "MaxUses=4294967295", "Path=/srv/docs", "Type=0" });
 			Directory.CreateDirectory(Watch + "/skip");
 			Outside = TestEnv.NewDir("outside");
