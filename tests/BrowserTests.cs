@@ -140,6 +140,7 @@ namespace LANBak.Tests
 				GuiStack.Call(form, "FCC_MenuPreview_Click", null);
 				ArrayList previews = (ArrayList)GuiStack.Get(form, "m_alTempPreviewPathnames");
 				Assert.Equal("two", File.ReadAllText((string)previews[0]));
+				File.Delete((string)previews[0]);
 			}
 		}
 

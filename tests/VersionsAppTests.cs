@@ -97,6 +97,7 @@ namespace LANBak.Tests
 				GuiStack.Call(form, "FVCM_PreviewMenuItem_Click", null);
 				ArrayList previews = (ArrayList)GuiStack.Get(form, "m_alTempPreviewPathnames");
 				Assert.Equal("one", File.ReadAllText((string)previews[0]));
+				File.Delete((string)previews[0]);
 			}
 		}
 
