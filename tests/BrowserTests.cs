@@ -145,7 +145,7 @@ namespace LANBak.Tests
 		}
 
 		[Fact]
-		public void RestoreAFileToAChosenNameAfterAskingToOverwrite()
+		public void RestoreAFileToAChosenNameAfterAskingToOverwriteThenAFolderToAPickedFolder()
 		{
 			string szDir = BackedUpFolder("brest");
 			string szTarget = Path.Combine(TestEnv.NewDir("bto"), "copy.txt");
@@ -161,8 +161,28 @@ namespace LANBak.Tests
 					return GuiStack.Press("Save")(f);
 				};
 				GuiStack.Call(form, "FCC_menuRestore_Click", null, saveAs, GuiStack.Press("No"), GuiStack.Press("Yes", "FileOverwriteDlg"));
+
+				Select(List(form, "FolderContentsListView"), "sub");
+				Func<Form, bool> pick = delegate(Form f)
+				{
+					if(!(f is IxdaDor.FolderPickerDlg))
+						return false;
+					TreeView tree = (TreeView)GuiStack.Get(GuiStack.Get(f, "folderDirectoryPicker2"), "FolderPickerTreeView");
+					TreeNode node = tree.Nodes[0];
+					tree.SelectedNode = node;
+					foreach(string szPart in Path.GetDirectoryName(szTarget).Substring(1).Split('/'))
+						foreach(TreeNode child in node.Nodes)
+							if(child.Text == szPart)
+							{
+								tree.SelectedNode = node = child;
+								break;
+							}
+					return GuiStack.Press("OK")(f);
+				};
+				GuiStack.Call(form, "FCC_menuRestore_Click", null, pick, GuiStack.Press("No"));
 			}
 			Assert.Equal("two", File.ReadAllText(szTarget));
+			Assert.Equal("bee", File.ReadAllText(Path.Combine(Path.GetDirectoryName(szTarget), "sub", "b.txt")));
 		}
 
 		[Fact]
