@@ -111,14 +111,13 @@ namespace F2FDDSDataStore
 
 		/// <summary>
 		/// Free bytes of the volume holding szDrive: a drive ("c:\") or any path on the volume
-		/// ("/srv/lbd", which need not exist yet). An empty one stands for the open store's folder,
-		/// else the current volume.
+		/// ("/srv/lbd", which need not exist yet).
 		/// </summary>
 		public bool GetFreeDiskSpace(string szDrive, ref uint uiFreeHigh, ref uint uiFreeLow)
 		{
 			try
 			{
-				string szPath = Path.GetFullPath((szDrive == null || szDrive == "") ? (m_szRoot ?? Path.GetPathRoot(Environment.CurrentDirectory)) : FsPath(szDrive));
+				string szPath = Path.GetFullPath(FsPath(szDrive));
 				ulong ulFree;
 				if (Path.DirectorySeparatorChar == '/' && IntPtr.Size == 8)
 				{

@@ -1,6 +1,4 @@
-using System;
 using System.Threading;
-using DDSServer;
 
 namespace Win9xDDSServerApp
 {
