@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -195,53 +193,18 @@ namespace LANBak.Tests
 		[Fact]
 		public void TestSendsTheMailToEveryRecipient()
 		{
-			ArrayList recipients = ArrayList.Synchronized(new ArrayList());
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 25);
-			listener.Start();
-			Thread smtp = new Thread(delegate() { try { ServeSmtp(listener, recipients); } catch { } });
-			smtp.IsBackground = true;
-			smtp.Start();
-			try
+			using(SmtpSink sink = new SmtpSink())
 			{
 				OnForm(delegate(Form1 form)
 				{
 					Recipients(form).Items.Add("bob@localhost");
 					m_driver.Call(form, "TestButton_Click", DialogDriver.Press("OK"));
 				});
-			}
-			finally
-			{
-				listener.Stop();
+				Assert.True(sink.WaitFor("RCPT"));
+				Assert.Matches("RCPT TO: ?<root@localhost>", (string)sink.Messages[0]);
+				Assert.Matches("RCPT TO: ?<bob@localhost>", (string)sink.Messages[0]);
 			}
 			Assert.Equal(new object[] { "Notification sent successfully.  Please check reception." }, m_driver.Messages.ToArray());
-			Assert.Equal(new object[] { "RCPT TO:<root@localhost>", "RCPT TO:<bob@localhost>" }, recipients.ToArray());
-		}
-
-		// A small SMTP listener: answers one message and keeps its RCPT lines.
-		private static void ServeSmtp(TcpListener listener, ArrayList recipients)
-		{
-			using(TcpClient c = listener.AcceptTcpClient())
-			{
-				StreamReader r = new StreamReader(c.GetStream());
-				StreamWriter w = new StreamWriter(c.GetStream());
-				w.AutoFlush = true;
-				w.Write("220 localhost\r\n");
-				string szLine;
-				while((szLine = r.ReadLine()) != null && !szLine.ToUpper().StartsWith("QUIT"))
-				{
-					if(szLine.ToUpper().StartsWith("RCPT"))
-						recipients.Add(szLine.Replace(": <", ":<"));
-					if(szLine.ToUpper() == "DATA")
-					{
-						w.Write("354 go\r\n");
-						while((szLine = r.ReadLine()) != null && szLine != ".")
-						{
-						}
-					}
-					w.Write("250 OK\r\n");
-				}
-				w.Write("221 bye\r\n");
-			}
 		}
 
 		[Fact]

@@ -13,7 +13,8 @@ using Xunit;
 namespace LANBak.Tests
 {
 	/// <summary>
-	/// A small SMTP listener on 127.0.0.1:25 that keeps the text of every message it is sent.
+	/// A small SMTP listener on 127.0.0.1:25 that keeps, per session, every line it is sent
+	/// (the commands and the message).
 	/// </summary>
 	public class SmtpSink : IDisposable
 	{
@@ -40,19 +41,20 @@ namespace LANBak.Tests
 						StreamWriter w = new StreamWriter(c.GetStream());
 						w.AutoFlush = true;
 						w.Write("220 sink\r\n");
+						StringBuilder sb = new StringBuilder();
 						string szLine;
 						while((szLine = r.ReadLine()) != null && !szLine.ToUpper().StartsWith("QUIT"))
 						{
+							sb.Append(szLine + "\n");
 							if(szLine.ToUpper() == "DATA")
 							{
 								w.Write("354 go\r\n");
-								StringBuilder sb = new StringBuilder();
 								while((szLine = r.ReadLine()) != null && szLine != ".")
 									sb.Append(szLine + "\n");
-								Messages.Add(sb.ToString());
 							}
 							w.Write("250 OK\r\n");
 						}
+						Messages.Add(sb.ToString());
 						w.Write("221 bye\r\n");
 					}
 				}
@@ -63,7 +65,7 @@ namespace LANBak.Tests
 		}
 
 		/// <summary>
-		/// Waits up to 60 s for a message whose text holds szText.
+		/// Waits up to 60 s for a session whose text holds szText.
 		/// </summary>
 		public bool WaitFor(string szText)
 		{
@@ -194,7 +196,7 @@ namespace LANBak.Tests
 		}
 
 		// The BT of each listed version of szName, in listing order
-		private ArrayList Versions(string szListing, string szName)
+		internal static ArrayList Versions(string szListing, string szName)
 		{
 			ArrayList al = new ArrayList();
 			foreach(string szRecord in szListing.Split(new string[] { "\nx" }, StringSplitOptions.None))
