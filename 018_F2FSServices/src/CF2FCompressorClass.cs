@@ -26,7 +26,7 @@ namespace F2FSServices
 
 		private static bool CopyStream(string szInPathname, string szOutPathname, CompressionMode mode)
 		{
-			bool ok = false;
+			bool bResult = false;
 			try
 			{
 				using (FileStream inputStream = new FileStream(szInPathname, FileMode.Open, FileAccess.Read))
@@ -43,12 +43,12 @@ namespace F2FSServices
 							zip.CopyTo(outputStream);
 					}
 				}
-				ok = true;
+				bResult = true;
 			}
 			catch (Exception)
 			{
 			}
-			return ok;
+			return bResult;
 		}
 	}
 }
