@@ -10,7 +10,6 @@ namespace LANBak.Tests
 	/// The client service's parts, started the way DDSClientMain.Start starts them after its product
 	/// key check (which stays in force, so tests and tries start the parts behind it), and stopped by
 	/// DDSClientMain.Stop. Needs windir (ddsclient.ini) and the LANBak Client registry key.
-	/// Also compiled by /work/tools/clientparts.sh, so it stays plain C# without xunit.
 	/// </summary>
 	public class ClientParts : IDisposable
 	{

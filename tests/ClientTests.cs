@@ -88,16 +88,7 @@ namespace LANBak.Tests
 			socket.Connect(IPAddress.Parse(m_fx.ServerName), 11300);
 			string szListing = new DDSBrowserCommsEngine().GetDDSFolderData(socket, szDDS.Substring(0, szDDS.LastIndexOf('\\')));
 			socket.Close();
-
-			ArrayList versions = new ArrayList();
-			foreach(string szRecord in szListing.Split(new string[] { "\nx" }, StringSplitOptions.None))
-			{
-				if(szRecord.IndexOf("\nN=" + Path.GetFileName(szPathname) + "\nT=FILE\n") == -1)
-					continue;
-				int i = szRecord.IndexOf("\nBT=") + 4;
-				versions.Add(szRecord.Substring(i, szRecord.IndexOf('\n', i) - i));
-			}
-			return versions;
+			return ServerTests.Versions(szListing, Path.GetFileName(szPathname));
 		}
 
 		private bool WaitForVersions(string szPathname, int iCount)

@@ -15,10 +15,6 @@ namespace DDSClientServices
 		private const int PING_TIMEOUT_MS = 1000;
 		private static int s_iSequence = 0;
 
-		public Pinger()
-		{
-		}
-
 		/// <summary>Returns the round trip in ms, or -1 when no reply came.</summary>
 		public static int PingHost(string host)
 		{

@@ -11,7 +11,7 @@ namespace ShellFileVersionsApp
 		public bool SetTimeFromTicksString( string szTicks, ref DateTime dt )
 		{
 			long lTicks;
-			if ( !Int64.TryParse( szTicks, out lTicks ) || lTicks < DateTime.MinValue.Ticks || lTicks > DateTime.MaxValue.Ticks )
+			if ( !Int64.TryParse( szTicks, out lTicks ) )
 				return false;
 
 			dt = new DateTime( lTicks );

@@ -1590,7 +1590,8 @@ namespace ShellFileVersionsApp
 			// Restore the currently selected folder contents from Network Backup:
 			string szRestorePath;
 			bool bConfirmed=false;
-			szRestorePath = m_szOriginalPath + "\\";	// the local folder shown, so that existing files are found
+			// the local folder shown, so that existing files are found
+			szRestorePath = m_szOriginalPath + "\\";
 
 			bConfirmed=true;
 
