@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Builds, then runs each test class in a test host of its own: the parts keep process-wide state
 # (the remoting configuration, the registry root, the client's singletons). Each host runs in a
-# private network namespace (loopback only), with a private /dev/shm for the named IPC objects and a
-# private /tmp (so its Xvfb display and temp files meet no other run's), under Xvfb.
+# private network namespace (loopback only) with a private /dev/shm for the named IPC objects, under Xvfb
+# (its display searched from a random number: two runs at once on one machine then rarely meet).
 # Needs root (unshare). Ends with the line "N passed, N failed".
 set -u
 cd "$(dirname "$0")/.."
@@ -12,7 +12,7 @@ classes=$(dotnet test --no-build --list-tests LANBak.slnx 2>/dev/null | grep -o 
 passed=0; failed=0; rc=0
 for c in $classes; do
 	out=$(bash ../shared/netns-run.sh unshare -m --propagation private bash -c \
-		'mount -t tmpfs none /dev/shm && mount -t tmpfs none /tmp && exec xvfb-run -a "$@"' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1) || rc=1
+		'mount -t tmpfs none /dev/shm && exec xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1) || rc=1
 	line=$(printf '%s\n' "$out" | grep -E 'Passed!|Failed!' | tail -1)
 	p=$(printf '%s' "$line" | sed -n 's/.*Passed: *\([0-9]*\).*/\1/p'); f=$(printf '%s' "$line" | sed -n 's/.*Failed: *\([0-9]*\),.*/\1/p')
 	[ -n "$p" ] || { p=0; f=1; rc=1; }
