@@ -11,8 +11,12 @@ classes=$(dotnet test --no-build --list-tests LANBak.slnx 2>/dev/null | grep -o 
 [ -n "$classes" ] || { echo "no tests found"; exit 1; }
 passed=0; failed=0; rc=0
 for c in $classes; do
-	out=$(bash ../shared/netns-run.sh unshare -m --propagation private bash -c \
-		'mount -t tmpfs none /dev/shm && exec xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1) || rc=1
+	# A class whose host could not reach its X display (seen now and then on this machine) runs once more.
+	for try in 1 2; do
+		out=$(bash ../shared/netns-run.sh unshare -m --propagation private bash -c \
+			'mount -t tmpfs none /dev/shm && exec xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1) && break
+		printf '%s\n' "$out" | grep -q 'Could not open display' || break
+	done
 	line=$(printf '%s\n' "$out" | grep -E 'Passed!|Failed!' | tail -1)
 	p=$(printf '%s' "$line" | sed -n 's/.*Passed: *\([0-9]*\).*/\1/p'); f=$(printf '%s' "$line" | sed -n 's/.*Failed: *\([0-9]*\),.*/\1/p')
 	[ -n "$p" ] || { p=0; f=1; rc=1; }
