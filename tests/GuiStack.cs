@@ -75,6 +75,7 @@ namespace LANBak.Tests
 		public static void Call(Form form, string szHandler, object e, params Func<Form, bool>[] answers)
 		{
 			Queue queue = new Queue(answers);
+			int iUnansweredTicks = 0;
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 			timer.Interval = 200;
 			timer.Tick += delegate
@@ -85,6 +86,8 @@ namespace LANBak.Tests
 						top = f;
 				if(top != null && top != form && queue.Count > 0 && ((Func<Form, bool>)queue.Peek())(top))
 					queue.Dequeue();
+				else if(top != null && top != form && ++iUnansweredTicks == 600)
+					top.Close();	// no answer fitted for two minutes: the test fails instead of waiting for ever
 			};
 			timer.Start();
 			try

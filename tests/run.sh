@@ -11,10 +11,15 @@ classes=$(dotnet test --no-build --list-tests LANBak.slnx 2>/dev/null | grep -o 
 [ -n "$classes" ] || { echo "no tests found"; exit 1; }
 passed=0; failed=0; rc=0
 for c in $classes; do
-	# A class whose host could not reach its X display (seen now and then on this machine) runs once more.
+	# A class whose host could not reach its X display, or did not end within 10 minutes (both seen now and
+	# then on these machines), runs once more. The host's own pid namespace ends all it started; bash stays its
+	# first process ("; exit"), as xvfb-run there never hears that Xvfb is ready.
 	for try in 1 2; do
-		out=$(bash ../shared/netns-run.sh unshare -m --propagation private bash -c \
-			'mount -t tmpfs none /dev/shm && exec xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1) && break
+		out=$(timeout -k 10 600 bash ../shared/netns-run.sh unshare -m -p -f --kill-child --mount-proc --propagation private bash -c \
+			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
+		code=$?
+		[ $code = 0 ] && break
+		{ [ $code = 124 ] || [ $code = 137 ]; } && { echo "${c%.}: did not end within 10 minutes (try $try)"; continue; }
 		printf '%s\n' "$out" | grep -q 'Could not open display' || break
 	done
 	line=$(printf '%s\n' "$out" | grep -E 'Passed!|Failed!' | tail -1)
