@@ -19,7 +19,7 @@ for c in $classes; do
 			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
 		code=$?
 		[ $code = 0 ] && break
-		{ [ $code = 124 ] || [ $code = 137 ]; } && { echo "${c%.}: did not end within 10 minutes (try $try)"; continue; }
+		{ [ $code = 124 ] || [ $code = 137 ]; } && { echo "${c%.}: did not end within 10 minutes (try $try)"; printf '%s\n' "$out" | tail -20; continue; }
 		printf '%s\n' "$out" | grep -q 'Could not open display' || break
 	done
 	line=$(printf '%s\n' "$out" | grep -E 'Passed!|Failed!' | tail -1)
