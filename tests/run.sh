@@ -12,15 +12,17 @@ classes=$(dotnet test --no-build --list-tests LANBak.slnx 2>/dev/null | grep -o 
 passed=0; failed=0; rc=0
 for c in $classes; do
 	# A class whose host could not reach its X display, or did not end within 10 minutes (both seen now and
-	# then on these machines), runs once more. The host's own pid namespace ends all it started; bash stays its
-	# first process ("; exit"), as xvfb-run there never hears that Xvfb is ready.
-	for try in 1 2; do
+	# then on these machines), runs again, up to three times in all; Xvfb's own messages show. The host's own
+	# pid namespace ends all it started; bash stays its first process ("; exit"), as xvfb-run there never
+	# hears that Xvfb is ready.
+	for try in 1 2 3; do
 		out=$(timeout -k 10 600 bash ../shared/netns-run.sh unshare -m -p -f --kill-child --mount-proc --propagation private bash -c \
-			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
+			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a -e /dev/stderr "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
 		code=$?
 		[ $code = 0 ] && break
 		{ [ $code = 124 ] || [ $code = 137 ]; } && { echo "${c%.}: did not end within 10 minutes (try $try)"; printf '%s\n' "$out" | tail -20; continue; }
 		printf '%s\n' "$out" | grep -q 'Could not open display' || break
+		echo "${c%.}: could not reach its X display (try $try)"; printf '%s\n' "$out" | grep -E '^\(EE\)|Fatal|_XSERVTrans|Xvfb' | head -5
 	done
 	line=$(printf '%s\n' "$out" | grep -E 'Passed!|Failed!' | tail -1)
 	p=$(printf '%s' "$line" | sed -n 's/.*Passed: *\([0-9]*\).*/\1/p'); f=$(printf '%s' "$line" | sed -n 's/.*Failed: *\([0-9]*\),.*/\1/p')
