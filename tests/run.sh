@@ -16,6 +16,8 @@ for c in $classes; do
 	# pid namespace ends all it started; bash stays its first process ("; exit"), as xvfb-run there never
 	# hears that Xvfb is ready.
 	for try in 1 2 3; do
+		# Past 65 minutes no class starts or runs again, so the run ends with its count within CI's 90.
+		[ $SECONDS -lt 3900 ] || { echo "${c%.}: not run, the run is past 65 minutes"; out=""; break; }
 		out=$(timeout -k 10 600 bash ../shared/netns-run.sh unshare -m -p -f --kill-child --mount-proc --propagation private bash -c \
 			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a -e /dev/stderr "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
 		code=$?
