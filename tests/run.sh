@@ -17,7 +17,7 @@ for c in $classes; do
 	# hears that Xvfb is ready.
 	for try in 1 2 3; do
 		# Past 65 minutes no class starts or runs again, so the run ends with its count within CI's 90.
-		[ $SECONDS -lt 3900 ] || { echo "${c%.}: not run, the run is past 65 minutes"; out=""; break; }
+		[ $SECONDS -lt 3900 ] || { echo "${c%.}: not run, the run is past 65 minutes"; out=""; code=1; break; }
 		out=$(timeout -k 10 600 bash ../shared/netns-run.sh unshare -m -p -f --kill-child --mount-proc --propagation private bash -c \
 			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a -e /dev/stderr "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
 		code=$?
@@ -26,6 +26,7 @@ for c in $classes; do
 		printf '%s\n' "$out" | grep -q 'Could not open display' || break
 		echo "${c%.}: could not reach its X display (try $try)"; printf '%s\n' "$out" | grep -E '^\(EE\)|Fatal|_XSERVTrans|Xvfb' | head -5
 	done
+	[ $code = 0 ] || rc=1
 	line=$(printf '%s\n' "$out" | grep -E 'Passed!|Failed!' | tail -1)
 	p=$(printf '%s' "$line" | sed -n 's/.*Passed: *\([0-9]*\).*/\1/p'); f=$(printf '%s' "$line" | sed -n 's/.*Failed: *\([0-9]*\),.*/\1/p')
 	[ -n "$p" ] || { p=0; f=1; rc=1; }
