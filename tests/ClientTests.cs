@@ -153,6 +153,12 @@ namespace LANBak.Tests
 			string szFile = NewFile("backup.txt", "backup job");
 			Assert.Equal("Success.", Ipc("BACKUP_JOB\n" + szFile));
 			Assert.Single(Versions(szFile));
+			// A version the server holds already, by its modified time, is not stored again
+			Assert.Equal("Success.", Ipc("BACKUP_JOB\n" + szFile));
+			Assert.Single(Versions(szFile));
+			File.SetLastWriteTime(szFile, File.GetLastWriteTime(szFile).AddMinutes(1));
+			Assert.Equal("Success.", Ipc("BACKUP_JOB\n" + szFile));
+			Assert.Equal(2, Versions(szFile).Count);
 			Assert.True(DDSErrors.IsError(Ipc("BACKUP_JOB\n" + szFile + ".missing")));
 		}
 
@@ -273,9 +279,14 @@ namespace LANBak.Tests
 						{
 							while(reader.ReadString() == "F2FDDS")
 							{
-								reader.ReadBytes(12);
-								Interlocked.Increment(ref iRefused);
-								writer.Write("F2FDDS"); writer.Write(0u); writer.Write(0); writer.Write(2u);
+								// It holds no file: an exists request (its text ends at "::") is answered no
+								bool bExists = reader.ReadUInt32() == (uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_FileExistsRequest;
+								reader.ReadBytes(8);
+								for(string szText = ""; bExists && !szText.EndsWith("::"); )
+									szText += (char)reader.ReadUInt16();
+								if(!bExists)
+									Interlocked.Increment(ref iRefused);
+								writer.Write("F2FDDS"); writer.Write(0u); writer.Write(bExists ? (int)DDSErrors.DDSERROR.FileNotExists : 0); writer.Write(2u);
 							}
 						}
 						catch(IOException)

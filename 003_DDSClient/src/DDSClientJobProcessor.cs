@@ -168,7 +168,8 @@ namespace DDSClient
 
 		/// <summary>
 		/// Compresses and encrypts the file and sends it to the primary server when its link is not
-		/// slow, else to any other; a server that refuses or is busy passes it on to the next.
+		/// slow, else to any other; a server that refuses or is busy passes it on to the next. A server
+		/// that already holds a version with the file's modified time counts as done and is sent nothing.
 		/// </summary>
 		public DDSErrors.DDSERROR BackupFile(string szPathname)
 		{
@@ -192,6 +193,7 @@ namespace DDSClient
 
 			DDSErrors.DDSERROR result = DDSErrors.DDSERROR.SERVER_NOT_FOUND;
 			string szDDSPathname = GetDDSPathname(m_szComputerName, szPathname);
+			string szMT = szFileInfo.Substring(szFileInfo.IndexOf("|MT=") + 4).Split('|')[0];
 			ArrayList excludedIPs = new ArrayList();
 			string szIP = "";
 			Socket socket = null;
@@ -206,7 +208,9 @@ namespace DDSClient
 						excludedIPs.Add(szIP);
 					bPrimary = false;
 
-					result = new DDSClientCommsEngine().DoBackupData(socket, szDDSPathname, szDataPathname, lFinalDataSize, szFileInfo, (byte[])objSD);
+					result = new DDSClientCommsEngine().DDSFileExists(socket, szDDSPathname, szMT);
+					if(result != DDSErrors.DDSERROR.DDSERROR_SUCCESS)
+						result = new DDSClientCommsEngine().DoBackupData(socket, szDDSPathname, szDataPathname, lFinalDataSize, szFileInfo, (byte[])objSD);
 					m_ddsAliveServers.ReleaseSocket(socket);
 					if(result == DDSErrors.DDSERROR.DDSERROR_SUCCESS)
 						break;
