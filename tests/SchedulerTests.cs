@@ -126,7 +126,7 @@ namespace LANBak.Tests
 		[Fact]
 		public void ScheduledRunStoresWatchFolderButExcluded()
 		{
-			string szDir = TestEnv.NewDir("sched-run");
+			string szDir = TestEnv.NewDir("Sched-Run");
 			string[] aNames = { "a.txt", "sub/b.txt", "c.tmp", "excl/d.txt" };
 			foreach(string szName in aNames)
 			{

@@ -147,8 +147,11 @@ namespace DDSScheduler
 				do
 				{
 					string szLine = sr.ReadLine();
-					// Each line is lowercased before it is parsed, so keys and values are matched
-					// case-insensitively; a null line at end of file is caught and fails startup.
+					string szCaseLine = szLine;
+					// Each line is lowercased before it is parsed, so keys are matched case-insensitively
+					// and the other values reach the lists lowercased; a watched folder keeps its case,
+					// which a case-sensitive file system needs. A null line at end of file is caught and
+					// fails startup.
 					szLine = szLine.ToLower();
 					int iIndex = szLine.IndexOf("=");
 					if( iIndex != -1 )
@@ -164,7 +167,7 @@ namespace DDSScheduler
 							// The comparison ignores case, so a value of "All drives" is never
 							// added as a folder.
 							if( string.Compare( szValue, "All drives", true ) != 0 )
-								m_Folders.Add( szValue );
+								m_Folders.Add( szCaseLine.Substring( iIndex+1 ).Trim() );
 						}
 						else if( szParam == "excludedfiletype" )
 						{
