@@ -235,6 +235,32 @@ namespace LANBak.Tests
 		}
 
 		[Fact]
+		public void FailedCopyInASubfolderKeepsTheStore()
+		{
+			// A file of the set is already at the new place, so its copy fails: nothing is deleted.
+			string szNewPath = "/dev/shm/lanbak-mgr-" + Guid.NewGuid().ToString("N");
+			Directory.CreateDirectory(Path.Combine(szNewPath, "sub"));
+			File.WriteAllText(Path.Combine(szNewPath, "sub/1.lba"), "other");
+			try
+			{
+				OnForm(delegate(Form1 form)
+				{
+					SetText(form, "m_locationTB", szNewPath);
+					m_driver.Call(form, "m_OKButton_Click", DialogDriver.Press("OK"), DialogDriver.Press("OK"));
+					Assert.True(form.Visible);
+				});
+				Assert.Equal(new object[] { "There has been a problem moving the backup set.",
+					"Failed to move the backup set - check that there is enough space on the target drive." }, m_driver.Messages.ToArray());
+				Assert.Equal("data", File.ReadAllText(Path.Combine(m_szStore, "sub/1.lba")));
+				Assert.Equal(m_szStore, Reg("DDSPath"));
+			}
+			finally
+			{
+				Directory.Delete(szNewPath, true);
+			}
+		}
+
+		[Fact]
 		public void MinimumFreeSpaceUnder200IsRefusedAndNothingWritten()
 		{
 			OnForm(delegate(Form1 form)
@@ -254,6 +280,7 @@ namespace LANBak.Tests
 		public void DrivePickerListsTheRootAndSetsTheLocationBelowIt()
 		{
 			ArrayList drives = new ArrayList();
+			int iChildren = 0;
 			OnForm(delegate(Form1 form)
 			{
 				m_driver.Call(form, "m_LocationBrowseButton_Click", delegate(Form f)
@@ -262,12 +289,15 @@ namespace LANBak.Tests
 					foreach(TreeNode node in tree.Nodes)
 						drives.Add(node.Text);
 					tree.SelectedNode = tree.Nodes[drives.IndexOf("/")];
+					iChildren = tree.SelectedNode.Nodes.Count;
 					((Button)DialogDriver.Find(f, "OK")).PerformClick();
 					return true;
 				});
 				Assert.Equal("/LBD_DEMO", Text(form, "m_locationTB"));
 			});
 			Assert.Contains("/", drives.ToArray());
+			// The drive can be expanded to browse its folders.
+			Assert.NotEqual(0, iChildren);
 		}
 
 		[Fact]
@@ -276,22 +306,30 @@ namespace LANBak.Tests
 			OnForm(delegate(Form1 form)
 			{
 				object[] none = new object[0];
+				// A free space that is not a number is refused as one under 200 is.
+				SetText(form, "m_MFDS_TB", "");
+				Assert.False((bool)m_driver.Call(form, "WriteNewDataToReg", none, DialogDriver.Press("OK")));
+				Assert.Equal("200", Text(form, "m_MFDS_TB"));
 				// A 'From' address without '@' is refused and the Notifications page shown.
 				SetText(form, "m_MFDS_TB", "200");
 				SetText(form, "FromDomainTB", "lanbak");
 				Assert.False((bool)m_driver.Call(form, "WriteNewDataToReg", none, DialogDriver.Press("OK")));
 				Assert.Equal(1, ((TabControl)DialogDriver.Get(form, "m_tabControl")).SelectedIndex);
-				// More than 10 previous versions is refused.
+				// More than 10 previous versions is refused, before the backup set is moved.
 				SetText(form, "FromDomainTB", "");
 				SetText(form, "m_MaxVersionsTB", "11");
+				SetText(form, "m_locationTB", m_szStore + "-new");
 				Assert.False((bool)m_driver.Call(form, "WriteNewDataToReg", none, DialogDriver.Press("OK")));
+				Assert.True(Directory.Exists(m_szStore));
+				SetText(form, "m_locationTB", m_szStore);
 				Assert.Equal("500", Reg("DDSMinFreeSpaceMBytes"));
 				// 200 MB, 0 versions and an empty 'From' pass; each recipient is stored followed by ';'.
 				SetText(form, "m_MaxVersionsTB", "0");
 				Recipients(form).Items.Add("bob@localhost");
 				Assert.True((bool)m_driver.Call(form, "WriteNewDataToReg", none));
 			});
-			Assert.Equal(new object[] { "'From' domain must include a '@' e.g. lanbak@backup.example",
+			Assert.Equal(new object[] { "Minimum free disk space to maintain must be greater than 199 MB.",
+				"'From' domain must include a '@' e.g. lanbak@backup.example",
 				"Number of previous versions keep must be between 0 and 10." }, m_driver.Messages.ToArray());
 			Assert.Equal("200", Reg("DDSMinFreeSpaceMBytes"));
 			Assert.Equal("0", Reg("DDSMaxPreviousVersions"));

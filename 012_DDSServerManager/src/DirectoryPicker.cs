@@ -106,7 +106,10 @@ namespace DDSServerManager
 			// construction fails.
 			System.IO.Stream resourceStream = this.GetType().Assembly.GetManifestResourceStream("DDSServerManager.FolderOpen.bmp");
 			System.Drawing.Bitmap folderImage = new Bitmap( resourceStream );
-			m_DirectoryPickerImageList.Images.Add( folderImage );
+			// The list reads the image only when its handle is made, after the stream is closed,
+			// so it gets a copy that does not need the stream.
+			m_DirectoryPickerImageList.Images.Add( new Bitmap( folderImage ) );
+			folderImage.Dispose();
 			resourceStream.Close();
 			m_DirectoryPickerTreeView.ImageList = m_DirectoryPickerImageList;
 			// Every node uses image 0, the only image loaded.
@@ -211,15 +214,19 @@ namespace DDSServerManager
 					{
                         
 						TreeNode driveNode = new TreeNode(strName, 0 , 0 );
+						// The placeholder child gives the drive an expand sign, so BeforeExpand
+						// reads its folders.
+						driveNode.Nodes.Add(new TreeNode("xxxnotpopulated", 0, 0));
 
-						if( strName == "C:" )
-						{
-							m_DirectoryPickerTreeView.SelectedNode = driveNode;
-						}
 						if( strName != "A:" )
 						{
 							// Don't add floppy drive otherwise may result in floppy access error
 							m_DirectoryPickerTreeView.Nodes.Add( driveNode );
+						}
+						// Selected once it is in the tree, or the tree does not take the selection.
+						if( strName == "C:" )
+						{
+							m_DirectoryPickerTreeView.SelectedNode = driveNode;
 						}
 					}
 				} 
@@ -231,10 +238,11 @@ namespace DDSServerManager
 		}
 
 		/// <summary>
-		/// This adds the drive nodes again without removing existing ones.
+		/// Removes every node and adds the drive nodes again.
 		/// </summary>
 		public void ClearTree()
 		{
+			m_DirectoryPickerTreeView.Nodes.Clear();
 			InitializeTree();
 		}
 

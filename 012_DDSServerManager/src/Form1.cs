@@ -243,17 +243,24 @@ namespace DDSServerManager
 		}
 
 		/// <summary>
-		/// Returns false without writing anything when a check fails. The backup set may already
-		/// have been moved by then, because the versions check comes after the move.
+		/// Returns false without writing anything when a check fails. Every check comes before
+		/// the backup set is moved.
 		/// </summary>
 		private bool WriteNewDataToReg()
 		{
 			// Validate the minimum size first.
 
-			int iResult = Convert.ToInt32( m_MFDS_TB.Text );
+			int iResult = 0;
+			try
+			{
+				iResult = Convert.ToInt32( m_MFDS_TB.Text );
+			}
+			catch
+			{
+			}
 
-			// Values up to 199 are refused, and the box is reset to the lowest accepted value,
-			// 200.
+			// Values up to 199, and text that is not a number, are refused, and the box is reset
+			// to the lowest accepted value, 200.
 			if(iResult < 200)
 			{
 				MessageBox.Show("Minimum free disk space to maintain must be greater than 199 MB.");
@@ -267,6 +274,23 @@ namespace DDSServerManager
 			{
 				MessageBox.Show("'From' domain must include a '@' e.g. lanbak@backup.example");
 				m_tabControl.SelectedTab = m_tabControl.TabPages[1];
+				return false;
+			}
+
+			// Validate the number of previous versions; text that is not a number is refused too.
+
+			int iVersions = -1;
+			try
+			{
+				iVersions = Convert.ToInt32( m_MaxVersionsTB.Text );
+			}
+			catch
+			{
+			}
+
+			if(iVersions < 0 ||iVersions > 10)
+			{
+				MessageBox.Show("Number of previous versions keep must be between 0 and 10.");
 				return false;
 			}
 
@@ -323,16 +347,6 @@ namespace DDSServerManager
 
 					MessageBox.Show("Backup data moved successfully.");
 				}
-			}
-
-			// Validate the number of previous versions
-
-			int iVersions = Convert.ToInt32( m_MaxVersionsTB.Text );
-
-			if(iVersions < 0 ||iVersions > 10)
-			{
-				MessageBox.Show("Number of previous versions keep must be between 0 and 10.");
-				return false;
 			}
 
 			string	szKey		= @"Software\TelroLin Software\LANBak\LANBak Server\";
@@ -409,8 +423,13 @@ namespace DDSServerManager
 						if(Directory.Exists(szEntry) == true)
 						{
 							// Recurses with the same iState, so each pass walks the whole tree.
-							// Each level adds its own entry count to the progress bar.
-							MoveBackupSet(szEntry, destination + "\\" + Path.GetFileName(szEntry),iState);
+							// Each level adds its own entry count to the progress bar. A failure
+							// in a subfolder fails the pass, so no source file is deleted after a
+							// copy that did not succeed.
+							if(MoveBackupSet(szEntry, destination + "\\" + Path.GetFileName(szEntry),iState) == false)
+							{
+								return false;
+							}
 						}
 						else
 						{
@@ -1168,22 +1187,33 @@ namespace DDSServerManager
 
 					// A running service is stopped, polled once a second until it stops, then
 					// started and polled until it runs, so that it picks up the new values. bStop
-					// is set to false so the user is not asked to start it again.
+					// is set to false so the user is not asked to start it again. Each wait gives
+					// up after a minute, and the catch below reports that.
 					if(m_ServiceController.CanStop == true)
 					{
 						bStop = false;
 						m_ServiceController.Stop();
 
+						int iWait = 0;
 						while(m_ServiceController.CanStop == true)
 						{
+							if(++iWait > 60)
+							{
+								throw new System.ServiceProcess.TimeoutException("The service did not stop.");
+							}
 							Thread.Sleep(1000);
 							m_ServiceController.Refresh();
 						}
 
 						m_ServiceController.Start();
 
+						iWait = 0;
 						while(m_ServiceController.CanStop == false)
 						{
+							if(++iWait > 60)
+							{
+								throw new System.ServiceProcess.TimeoutException("The service did not start.");
+							}
 							Thread.Sleep(1000);
 							m_ServiceController.Refresh();
 						}
