@@ -149,5 +149,27 @@ namespace LANBak.Tests
 			Assert.Contains("Excluding folder: " + szDir + "/excl", szLogText);
 			Assert.Contains("Successfully backed up 2 files.", szLogText);
 		}
+
+		[Fact]
+		public void BackupManagerSkipsAnUnreadableFolderAndFailsARefusedFile()
+		{
+			string szDir = TestEnv.NewDir("sched-mgr");
+			Directory.CreateDirectory(Path.Combine(szDir, "gone"));
+			File.WriteAllText(Path.Combine(szDir, "a.txt"), "a");
+			BackupManager manager = new BackupManager(Environment.MachineName);
+			manager.m_eventReadyToBackup += delegate {};
+			manager.m_eventProgress += delegate {};
+			manager.m_eventBeforeBackup += delegate { return true; };
+			manager.m_eventBeforeFolderBackup += delegate { return true; };
+			// The subfolder is gone by the time it is read: it is skipped, the rest backed up.
+			manager.m_eventBeforeFolderScan += delegate(object o, BackupManagerProgressEventArgs e) { Directory.Delete(e.m_szPathname.TrimEnd('\\')); return true; };
+			string szError = "";
+			Assert.True(manager.DoBackupRequest(szDir, ref szError), szError);
+			Assert.True(SendToTests.Stored(m_fx, Path.Combine(szDir, "a.txt")));
+			// A file the client service refuses (held open for writing) is a failure.
+			string szOpen = Path.Combine(szDir, "b.txt");
+			using(new FileStream(szOpen, FileMode.Create, FileAccess.Write))
+				Assert.False(manager.DoBackupRequest(szOpen, ref szError));
+		}
 	}
 }

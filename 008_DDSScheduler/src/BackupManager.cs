@@ -28,6 +28,7 @@ namespace DDSScheduler
 		private DDSClientServices.BrowserEngine		m_BrowserEngine = new DDSClientServices.BrowserEngine();
 		private DDSClientServices.DDSClientPeerRemotingServices	m_peerServices = new DDSClientServices.DDSClientPeerRemotingServices();
 		private string								m_szTrueLocalPath;
+		private string								m_szTrueLocalDrive;
 		private string								m_szMachine;
 		private bool								m_bPeerInited = false;
 		private int									m_iFileCount = 0;
@@ -118,10 +119,19 @@ namespace DDSScheduler
 				if( m_eventBeforeFolderScan( this, new BackupManagerProgressEventArgs( false, "", iItemCount, System.IO.Path.Combine( szPath, szDir ) + "\\" ) ) == true )
 				{
 					// A failed or cancelled subfolder scan stops the walk at once, so files in
-					// this folder and any later siblings are not visited.
-					if( ScanDirectory( szDir, bJustCounting, ref iItemCount, ref szErrorMsg ) == false )
+					// this folder and any later siblings are not visited. A subfolder that cannot
+					// be read, such as an access-denied one under a drive root, is skipped with a
+					// warning, as a file that cannot be sent is.
+					try
 					{
-						return false;
+						if( ScanDirectory( szDir, bJustCounting, ref iItemCount, ref szErrorMsg ) == false )
+						{
+							return false;
+						}
+					}
+					catch
+					{
+						m_eventProgress( this, new BackupManagerProgressEventArgs( true, "Warning: Failed to scan folder - " + szDir + " - Access denied or the folder no longer exists.", iItemCount ) );
 					}
 
 					// we've been asked to cancel
@@ -182,9 +192,9 @@ namespace DDSScheduler
 			if( szPathname.Length < 3 || ( szPathname[1] != ':' && szPathname[0] != '/' ) )
 				return false;
 
-			// The mapped prefix is worked out once from the first file's drive and reused for
-			// every later path, whatever its drive letter.
-			if( m_szTrueLocalPath == null )
+			// The mapped prefix is worked out once for a drive and reused for every later path on
+			// that drive; a path on another drive works it out again.
+			if( m_szTrueLocalPath == null || string.Compare( m_szTrueLocalDrive, szPathname.Substring( 0, 2 ), true ) != 0 )
 			{
 				// get native path name
 				DDSInteropServices.CDDSLocalInteropServicesClass i = new DDSInteropServices.CDDSLocalInteropServicesClass();
@@ -241,6 +251,8 @@ namespace DDSScheduler
 					m_peerServices.Init( m_szMachine, ref szMsg );
 					m_bPeerInited = true;
 				}
+
+				m_szTrueLocalDrive = szPathname.Substring( 0, 2 );
 			}
 
 			if( m_szTrueLocalPath == "" )
@@ -278,6 +290,8 @@ namespace DDSScheduler
 				}
 				else
 				{
+					// The file was not backed up, even when the helper call itself succeeded.
+					bRetVal = false;
 					szErrorMsg = szBackupMsg;
 					// problem allocating backup point
 					m_eventProgress( this, new BackupManagerProgressEventArgs(true, "Warning: Failed to send file to Network Backup - " + szPathname + " - " + szBackupMsg, m_iFileCount) );

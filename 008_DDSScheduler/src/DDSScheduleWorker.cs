@@ -72,6 +72,10 @@ namespace DDSScheduler
 
 		public bool Start( string szComputerName )
 		{
+			// do not start a second thread, nor reload the lists it is using
+			if( m_WorkerThread != null )
+				return false;
+
 			m_bCancelling = false;
 
 			m_szComputerName = szComputerName;
@@ -79,10 +83,8 @@ namespace DDSScheduler
 			if( InitData() == false )
 				return false;
 
-			InitWorker( szComputerName );
-
-			// do not start a second thread
-			if( m_WorkerThread != null )
+			// Without the registry data there is no trigger time, so no thread is started.
+			if( InitWorker( szComputerName ) == false )
 				return false;
 
 			// start up new "timer" thread
@@ -642,8 +644,8 @@ namespace DDSScheduler
 							// starts with, but check for an exception
 							bRetVal = true;
 
-							// found an exception
-							if( szFilename.IndexOf( aSplit[1], aSplit[0].Length ) != -1 )
+							// found an exception (a filter with nothing after the '*' has none)
+							if( aSplit[1] != "" && szFilename.IndexOf( aSplit[1], aSplit[0].Length ) != -1 )
 							{
 								bRetVal = false;
 								break;
