@@ -104,6 +104,10 @@ namespace LANBak.Tests
 			foreach(string szFile in aFiles)
 				iStored += Stored(m_fx, szFile) ? 1 : 0;
 			Assert.Equal(3, iStored);
+			// A path given after the cancelled one is not backed up either.
+			string szNext = MakeFiles(TestEnv.NewDir("sendto-cancel"), "next.txt")[0];
+			Assert.True(m_Manager.DoBackupRequest(szNext, ref szError));
+			Assert.False(Stored(m_fx, szNext));
 		}
 
 		[Fact]

@@ -12,8 +12,8 @@ namespace SyvaRo
         private System.Windows.Forms.ProgressBar SendToProgressBar;
 
         /// <summary>
-        /// All backups go through this one manager, so the mapped-drive lookup it caches applies to
-        /// every path passed in.
+        /// All backups go through this one manager, which caches the mapped-drive lookup for each
+        /// drive, and stops every path still to come after a Cancel.
         /// </summary>
         private SendToBackupManager m_SendToBackupManager = new SendToBackupManager(SystemInformation.ComputerName);
 		

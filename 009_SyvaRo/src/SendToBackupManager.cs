@@ -20,6 +20,7 @@ namespace SyvaRo
 		private bool m_bCancel = false;
 
         private string m_szTrueLocalPath = null;
+        private string m_szTrueLocalDrive = null;
 		private string m_szMachine;
 		private string m_szOurMachineName;
 		private DDSClientPeerRemotingServices m_peerServices = new DDSClientPeerRemotingServices();
@@ -32,6 +33,11 @@ namespace SyvaRo
 		public bool DoBackupRequest(string szPath,ref string szErrorMsg)
 		{
 
+			// After a cancel the paths still to come are not backed up either; they report success
+			// like the cancelled one, so the caller shows no warning.
+			if(m_bCancel)
+				return true;
+
 			// The service connection is opened and closed around each top-level path.
 			if(!m_HelperIPC.OpenIPC(false))
 			{
@@ -40,9 +46,6 @@ namespace SyvaRo
 			}
 			
 			bool bResult = false;
-			// The flag is reset for each top-level path, so a cancel stops only the current path's
-			// work.
-			m_bCancel = false;
 			try
 			{
 				FileInfo myInfo = new FileInfo(szPath);
@@ -63,8 +66,7 @@ namespace SyvaRo
 
 			m_HelperIPC.CloseIPC();
 
-			// A cancelled request reports success, so the caller shows no warning and moves on to
-			// the next path.
+			// A cancelled request reports success, so the caller shows no warning.
 			if(m_bCancel)
             {
 				bResult = true;
@@ -143,9 +145,9 @@ namespace SyvaRo
 			if(szPathname.Length < 3 || (szPathname[1] != ':' && szPathname[0] != '/'))
 				return false;
 
-            // Worked out once from the first path and reused for every later file, on the
-            // assumption that all paths share that drive.
-            if (m_szTrueLocalPath == null)
+            // Worked out once for a drive and reused for every later file on that drive; a path
+            // on another drive works it out again.
+            if (m_szTrueLocalPath == null || string.Compare(m_szTrueLocalDrive, szPathname.Substring(0, 2), true) != 0)
             {
                 // See if we're a virtual drive
                 DDSInteropServices.CDDSLocalInteropServicesClass objWELDAVIKInteropServices =
@@ -209,6 +211,7 @@ namespace SyvaRo
                 // Connects to the machine that owns the file: the remote node for a mapped drive,
                 // otherwise this computer.
                 m_peerServices.Init(m_szMachine, ref szErrorMsg);
+                m_szTrueLocalDrive = szPathname.Substring(0, 2);
             }
 
 			if(m_szTrueLocalPath == "")
