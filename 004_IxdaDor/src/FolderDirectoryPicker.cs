@@ -112,7 +112,10 @@ namespace IxdaDor
 			// image 0.
 			Stream manStream = this.GetType().Assembly.GetManifestResourceStream("IxdaDor.FolderOpen.bmp");
 			Bitmap receivedBitmap = new Bitmap(manStream);
-			FolderPickerImageList.Images.Add(receivedBitmap);
+			// The list reads the image only when its handle is made, after the stream is closed,
+			// so it gets a copy that does not need the stream.
+			FolderPickerImageList.Images.Add(new Bitmap(receivedBitmap));
+			receivedBitmap.Dispose();
 			manStream.Close();
 			FolderPickerTreeView.ImageList = FolderPickerImageList;
 			FolderPickerTreeView.ImageIndex = 0;
@@ -194,6 +197,11 @@ namespace IxdaDor
 		{
 			// Mono's TreeView drops its selection when the dialog closes, so Path keeps the last one.
 			m_strPath = e.Node.FullPath.Replace("/\\", "/");
+			// A drive node reads "C:", which means that drive's current directory; its root is "C:\".
+			if (m_strPath.EndsWith(":"))
+			{
+				m_strPath += "\\";
+			}
 			if (e.Node != null && e.Node.Nodes != null)
 			{
 				// This skips nodes with no children or several real ones. A node with a single
@@ -234,13 +242,15 @@ namespace IxdaDor
 					// Add dummy node so node will have expand buttons
 					Node.Nodes.Add(new TreeNode("xxxnotpopulated", 0, 0));
 
-					// Set default selected folder to C: drive
+					// Add node to tree
+					FolderPickerTreeView.Nodes.Add(Node);
+
+					// Set default selected folder to C: drive, once it is in the tree, or the
+					// tree does not take the selection
 					if (strText == "C:")
 					{
 						FolderPickerTreeView.SelectedNode = Node;
 					}
-					// Add node to tree
-					FolderPickerTreeView.Nodes.Add(Node);
 				}
 			}
 			catch (Exception e)
@@ -272,6 +282,10 @@ namespace IxdaDor
 					else
 					{
 						m_strPath = FolderPickerTreeView.SelectedNode.FullPath.Replace("/\\", "/");
+						if (m_strPath.EndsWith(":"))
+						{
+							m_strPath += "\\";
+						}
 					}
 				}
 				
