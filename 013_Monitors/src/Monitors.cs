@@ -125,9 +125,11 @@ namespace Monitors
 			string szWindows = Environment.GetEnvironmentVariable("windir");
 			m_ExcludedFolders.Add(szWindows.ToLower());
 
-			// This entry is a bare name with no drive, so the prefix test only matches a path that
-			// starts with it. It does not match the folder at a drive root.
-			m_ExcludedFolders.Add("system volume information");
+			// The folder sits at the root of each drive, so it is excluded under every drive root.
+			foreach (string szDrive in Directory.GetLogicalDrives())
+			{
+				m_ExcludedFolders.Add(szDrive.ToLower() + "system volume information");
+			}
 
 			// Exclude the temp directory
 			string szTemp = System.IO.Path.GetTempPath();
@@ -435,7 +437,7 @@ namespace Monitors
 								if (find == 0)
 								{
 									bExcluded = true;
-									if (szFilename.IndexOf(szSplitStr[1], szSplitStr[0].Length) != -1)
+									if (szSplitStr[1] != "" && szFilename.IndexOf(szSplitStr[1], szSplitStr[0].Length) != -1)
 									{
 										bExcluded = false; /** not to exclude cause found */
 										// The first filter that lets a path through ends the scan,
