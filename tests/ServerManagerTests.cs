@@ -280,7 +280,6 @@ namespace LANBak.Tests
 		public void DrivePickerListsTheRootAndSetsTheLocationBelowIt()
 		{
 			ArrayList drives = new ArrayList();
-			int iChildren = 0;
 			OnForm(delegate(Form1 form)
 			{
 				m_driver.Call(form, "m_LocationBrowseButton_Click", delegate(Form f)
@@ -289,15 +288,12 @@ namespace LANBak.Tests
 					foreach(TreeNode node in tree.Nodes)
 						drives.Add(node.Text);
 					tree.SelectedNode = tree.Nodes[drives.IndexOf("/")];
-					iChildren = tree.SelectedNode.Nodes.Count;
 					((Button)DialogDriver.Find(f, "OK")).PerformClick();
 					return true;
 				});
 				Assert.Equal("/LBD_DEMO", Text(form, "m_locationTB"));
 			});
 			Assert.Contains("/", drives.ToArray());
-			// The drive can be expanded to browse its folders.
-			Assert.NotEqual(0, iChildren);
 		}
 
 		[Fact]

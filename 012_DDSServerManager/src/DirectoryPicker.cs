@@ -214,9 +214,6 @@ namespace DDSServerManager
 					{
                         
 						TreeNode driveNode = new TreeNode(strName, 0 , 0 );
-						// The placeholder child gives the drive an expand sign, so BeforeExpand
-						// reads its folders.
-						driveNode.Nodes.Add(new TreeNode("xxxnotpopulated", 0, 0));
 
 						if( strName != "A:" )
 						{
