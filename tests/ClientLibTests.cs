@@ -1,13 +1,17 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using DDSClient;
+using DDSClientServices;
 using DDSInteropServices;
 using Microsoft.Win32;
 using Xunit;
 
 namespace LANBak.Tests
 {
-	/// <summary>The client's local services, through DDSDataProcessor and the lookups their callers make.</summary>
+	/// <summary>The client's local services, through DDSDataProcessor and the lookups their callers make; its list of alive servers.</summary>
 	public class ClientLibTests : IDisposable
 	{
 		private string m_szDir = Path.Combine(Path.GetTempPath(), "clientlib-" + Guid.NewGuid().ToString("N"));
@@ -73,6 +77,78 @@ namespace LANBak.Tests
 				Assert.True(bSharingViolation);
 			}
 			Assert.Equal(0u, m_iop.BackupFileNT(szSource, Path.Combine(m_szDir, "stream"), ""));
+		}
+
+		[Fact]
+		public void DamagedBackupDataFailsAndLeavesNoFileOpen()
+		{
+			string szRaw = Path.Combine(m_szDir, "damaged.raw");
+			File.WriteAllBytes(szRaw, new byte[100]);
+			Assert.Equal(DorsaLix.DDSErrors.DDSERROR.ERROR_PREPROCESS_DATA_FOR_RESTORE_FAILED,
+				DDSDataProcessor.DecryptAndDecompressData(szRaw, Path.Combine(m_szDir, "damaged.txt"), m_key, m_iv, m_iop, false));
+			Assert.False(File.Exists(szRaw));
+			System.Diagnostics.Process ls = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls",
+				"-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+			Assert.DoesNotContain("damaged.raw", ls.StandardOutput.ReadToEnd());
+		}
+
+		[Fact]
+		public void AliveServersPulseEachServerOnceAndPassOverOneThatDoesNotResolve()
+		{
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11500);
+			// Announcements may come before Start (the client service starts its UDP listener first)
+			DDSClientAliveServers servers = new DDSClientAliveServers();
+			try
+			{
+				servers.ProcessDDSServerAliveIP("LANBAK-LIVE.INVALID\n0\n1", false);
+				servers.ProcessDDSServerAliveIP("LANBAK-GONE.INVALID\n0\n1", false);
+				servers.HandlePulse();
+				servers.ProcessDDSServerAliveIP("LANBAK-LIVE.INVALID\n0\n1", false);
+				servers.HandlePulse();
+				string[] szServers = null;
+				Assert.True(servers.GetDDSServers(ref szServers));
+				Assert.Equal(new string[] { "LANBAK-LIVE.INVALID:LANBAK-LIVE.INVALID" }, szServers);
+
+				string szIP = "";
+				Socket socket = null;
+				Assert.False(servers.GetNamedDDSServerSocket("lanbak-live.invalid", ref szIP, ref socket));
+			}
+			finally
+			{
+				servers.Stop();
+			}
+		}
+
+		[Fact]
+		public void UDPListenerGoesOnAfterAMalformedAnnouncement()
+		{
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11500, "UDPMulticastPort", 8580, "UDPMulticastAddress", "224.0.0.1");
+			DDSClientAliveServers servers = new DDSClientAliveServers();
+			DDSClientUDPListener listener = new DDSClientUDPListener(servers);
+			UdpClient sender = new UdpClient();
+			listener.Start();
+			try
+			{
+				// Each announcement follows one with no separator, until it has been taken
+				string[] szServers = null;
+				foreach(string szAnnouncement in new string[] { "DDS_SERVER_ALIVE:LANBAK-UDP.INVALID\n0\n1", "DDS_SERVER_SHUTDOWN:LANBAK-UDP.INVALID" })
+				{
+					bool bAlive = szAnnouncement.StartsWith("DDS_SERVER_ALIVE");
+					for(int i = 0; i != 300 && servers.GetDDSServers(ref szServers) != bAlive; i++)
+					{
+						foreach(string szData in new string[] { "DDS_SERVER_ALIVE", szAnnouncement })
+							sender.Send(Encoding.ASCII.GetBytes(szData), szData.Length, "224.0.0.1", 8580);
+						Thread.Sleep(100);
+					}
+					Assert.Equal(bAlive, servers.GetDDSServers(ref szServers));
+				}
+			}
+			finally
+			{
+				sender.Close();
+				listener.Stop();
+				servers.Stop();
+			}
 		}
 
 		[Fact]

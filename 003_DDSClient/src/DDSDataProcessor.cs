@@ -249,33 +249,42 @@ namespace DDSClient
 
 			//Create the file streams to handle the input and output files.
 			FileStream 			inputStream = new FileStream(inName, FileMode.Open, FileAccess.Read);
-			FileStream 			outputStream = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
-			outputStream.SetLength(0);
-
-			//Create variables to help with read and write.
-			byte[] bin = new byte[4096]; //This is intermediate storage for the decryption.
-			long rdlen = 0;              //This is the total number of bytes written.
-			long totlen = inputStream.Length;    //This is the total length of the input file.
-			int len;                     //This is the number of bytes to be written at a time.
-
-
-			//Create the decrypted stream to read the file in a buffer type
-			SymmetricAlgorithm rijn; 
-			rijn = SymmetricAlgorithm.Create();
- 
-			CryptoStream decryptStream = new CryptoStream(inputStream,rijn.CreateDecryptor(rijnKey, rijnIV),CryptoStreamMode.Read);
-
-			//Read from the input file, then decrypt and write to the output file.
-			while((len = decryptStream.Read(bin, 0, 4096)) != 0)
+			FileStream 			outputStream = null;
+			try
 			{
-				outputStream.Write(bin, 0, len);
-				rdlen +=  len;
-			}
+				outputStream = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
+				outputStream.SetLength(0);
 
-			lFinalDataSize = rdlen;
-			decryptStream.Close();
-			outputStream.Close();
-			inputStream.Close();
+				//Create variables to help with read and write.
+				byte[] bin = new byte[4096]; //This is intermediate storage for the decryption.
+				long rdlen = 0;              //This is the total number of bytes written.
+				long totlen = inputStream.Length;    //This is the total length of the input file.
+				int len;                     //This is the number of bytes to be written at a time.
+
+
+				//Create the decrypted stream to read the file in a buffer type
+				SymmetricAlgorithm rijn; 
+				rijn = SymmetricAlgorithm.Create();
+ 
+				CryptoStream decryptStream = new CryptoStream(inputStream,rijn.CreateDecryptor(rijnKey, rijnIV),CryptoStreamMode.Read);
+
+				//Read from the input file, then decrypt and write to the output file.
+				while((len = decryptStream.Read(bin, 0, 4096)) != 0)
+				{
+					outputStream.Write(bin, 0, len);
+					rdlen +=  len;
+				}
+
+				lFinalDataSize = rdlen;
+				decryptStream.Close();
+			}
+			finally
+			{
+				// A wrong key or a damaged file throws above: the files are closed all the same
+				if(outputStream != null)
+					outputStream.Close();
+				inputStream.Close();
+			}
 		}
 	
 	}

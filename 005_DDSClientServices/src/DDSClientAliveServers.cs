@@ -175,8 +175,8 @@ namespace DDSClientServices
 			/// <summary>
 			/// Returns the cached socket when it is still connected. Otherwise it discards it and
 			/// opens a new TCP connection to the ClientPort registry value, or 11000 by default. It
-			/// returns false if the connect fails, and in that case m_socket is left non-null but
-			/// unconnected.
+			/// returns false if the name does not resolve or the connect fails; after a failed
+			/// connect m_socket is left non-null but unconnected.
 			/// </summary>
 			public bool CheckConnected()
 			{
@@ -200,6 +200,8 @@ namespace DDSClientServices
 				catch ( Exception e )
 				{
 					Trace.WriteLine("Execption shutting down non-connected socket: " + e.ToString());
+					m_socket.Close();
+					m_socket = null;
 				}
 				
 				int								iClientPort = 11000;
@@ -216,7 +218,17 @@ namespace DDSClientServices
 				key.Close();
 				
 				
-				IPHostEntry ipToWorkWith = Dns.Resolve(IP);
+				IPHostEntry ipToWorkWith;
+				try
+				{
+					ipToWorkWith = Dns.Resolve(IP);
+				}
+				catch (SocketException se)
+				{
+					// A name that does not resolve is a server that cannot be reached
+					Console.WriteLine("SocketException : {0}",se.ToString());
+					return false;
+				}
 				// Only the first resolved address is used, and the socket is IPv4-only.
 				IPAddress ipa = ipToWorkWith.AddressList[0];
 				IPEndPoint ipe = new IPEndPoint(ipa, iClientPort);
@@ -263,8 +275,8 @@ namespace DDSClientServices
 						if ( m_socket.Connected )
 						{
 							m_socket.Shutdown(SocketShutdown.Both);
-							m_socket.Close();
 						}
+						m_socket.Close();
 						m_socket = null;
 					}
 				}
@@ -525,10 +537,9 @@ namespace DDSClientServices
 						System.Diagnostics.Trace.WriteLine("Removing DDSServer: " + ((AliveDDSServer)aliveDDSServerArray[i]).IP );
 
 						aliveDDSServerArray.RemoveAt(i);
-						// Setting i to -1 makes the loop's i++ restart the scan at 0, because
-						// removal shifts the later entries down. Each remaining server is pulsed
-						// again, so its countdown drops by two this minute.
-						i = -1;
+						// Removal shifts the later entries down, so the loop's i++ must land on
+						// the same index again: each server is pulsed once a minute.
+						i--;
 						bTrackChange = true;
 					}
 					
@@ -653,7 +664,11 @@ namespace DDSClientServices
 							iWaitMs = iRand;
 						} while ( iRand < 5000 );
 
-						timer_ping.Change(iWaitMs, 1000);
+						// Start takes its forced servers before it makes the ping timer
+						if ( timer_ping == null )
+							timer_ping = new Timer(timerDelegate_ping, this, iWaitMs, 1000);
+						else
+							timer_ping.Change(iWaitMs, 1000);
 					}
 				}
 			}

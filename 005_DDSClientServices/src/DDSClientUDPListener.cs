@@ -125,8 +125,8 @@ namespace DDSClientServices
 			//The next two lines are used to make sure that it is safe to continue after the thread has started (above)
 			//  If you have multiple threads and then exits main while two other threads are still running (or in the middle of starting)
 			//  the application terminates unexpectedly
-			//  These two lines are convenient but actually might cause a hanging, make sure that thread is starting.
-			while (!thread.IsAlive);
+			//  A thread that has already ended (Join(0)) is not waited for.
+			while (!thread.IsAlive && !thread.Join(0));
 			{
 				//Wait for the thread to start.
 				//if your thread never seem to start, you might have the thread with you heavy lifing being called before the thread is actual ready
@@ -197,7 +197,15 @@ namespace DDSClientServices
 
 					string value = Encoding.ASCII.GetString(bin, 0, bin.Length);
 
-					HandleUPDBroadcast( value );
+					// A malformed announcement is dropped; the listener goes on with the next
+					try
+					{
+						HandleUPDBroadcast( value );
+					}
+					catch (Exception e)
+					{
+						Console.WriteLine(e.ToString());
+					}
 				}
 
 				listener.Close();
