@@ -54,6 +54,10 @@ class Requester
 			Assert.True(ipc.OpenIPC(true));
 			try
 			{
+				// Its named objects are the creating user's (and root's), not every user's
+				Process stat = Process.Start(new ProcessStartInfo("sh", "-c 'stat -c %a /dev/shm/w32-DDS_*'") { UseShellExecute = false, RedirectStandardOutput = true });
+				Assert.Equal("600 600 600 600 600", stat.StandardOutput.ReadToEnd().Trim().Replace('\n', ' '));
+
 				Process requester = StartRequester("BACKUP_JOB\n/home/a.txt", "GETFILESD_JOB\nsrv\n$ROOT\\m\\home\\a.txt");
 				string szData = "";
 				long lJobID = 0;

@@ -32,8 +32,9 @@ namespace DDSSendToHelperLibrary
         private bool InitKernelObjects( bool bCreate )
         {
             //
-            // Allocate a (generous) security descriptor and initialize it as
-            // an "allow all" security descriptor
+            // Allocate a security descriptor and initialize it without a DACL, so
+            // that the objects take the creator's default one: the creating user
+            // and the system, not every user
             //
             IntPtr securityDescriptor = (IntPtr)Win32.LocalAlloc(Win32.LPTR,
                 Win32.SECURITY_DESCRIPTOR_MIN_LENGTH);
@@ -49,7 +50,7 @@ namespace DDSSendToHelperLibrary
                 return false;
             }
 
-            if (!Win32.SetSecurityDescriptorDacl(securityDescriptor, true, (IntPtr)0, false))
+            if (!Win32.SetSecurityDescriptorDacl(securityDescriptor, false, (IntPtr)0, false))
             {
                 Win32.LocalFree(securityDescriptor);
 
@@ -536,7 +537,7 @@ namespace DDSSendToHelperLibrary
                 Win32.SetEvent(m_CompletionCodeWaitingEventHandle);
             }
 
-            return true;
+            return ret;
         }
 
         public bool SetCompletionData(byte[] byteData, long lJobID)
@@ -596,7 +597,7 @@ namespace DDSSendToHelperLibrary
                 Win32.SetEvent(m_CompletionCodeWaitingEventHandle);
             }
 
-            return true;
+            return ret;
         }
     }
 }
