@@ -233,6 +233,42 @@ namespace LANBak.Tests
 			Assert.False(browser.GetDDSClientNativeDriveLetter(Dns.GetHostName(), "nosuchshare", ref szPath));
 		}
 
+		// A request to the mini server from a socket bound to szFrom: the reply's lDataSize (1 done, 0 refused),
+		// or -1 when the caller breaks the connection off (RST) at once instead of waiting
+		private int MiniServerRequest(string szFrom, CommsEngine.DBackupMsgType msgType, string szData, bool bReset)
+		{
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.Bind(new IPEndPoint(IPAddress.Parse(szFrom), 0));
+			socket.Connect(IPAddress.Parse(m_fx.ServerName), 11301);
+			socket.ReceiveTimeout = 120000;
+			NetworkStream stream = new NetworkStream(socket, true);
+			BinaryWriter writer = new BinaryWriter(stream);
+			writer.Write("F2FDDS"); writer.Write((uint)msgType); writer.Write(0); writer.Write(0u);
+			writer.Write(System.Text.Encoding.Unicode.GetBytes(szData + "::"));
+			socket.LingerState = new LingerOption(bReset, 0);
+			BinaryReader reader = new BinaryReader(stream);
+			int iSize = bReset ? -1 : (reader.ReadString() == "F2FDDS" && reader.ReadUInt32() != 0 ? reader.ReadInt32() : -2);
+			stream.Close();
+			return iSize;
+		}
+
+		[Fact]
+		public void MiniServerBacksUpForThisMachineOnly()
+		{
+			string szFile = NewFile("peer-backup.txt", "asked for by a peer");
+			Assert.Equal(0, MiniServerRequest("127.0.0.2", CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_Peer_BackupFileRequest, szFile, false));
+			Assert.Empty(Versions(szFile));
+			Assert.Equal(1, MiniServerRequest(m_fx.ServerName, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_Peer_BackupFileRequest, szFile, false));
+			Assert.Single(Versions(szFile));
+		}
+
+		[Fact]
+		public void MiniServerOutlivesACallerThatBreaksOff()
+		{
+			MiniServerRequest(m_fx.ServerName, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_NativeDriveRequest, "lanbakdocs", true);
+			Assert.Equal(1, MiniServerRequest(m_fx.ServerName, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_NativeDriveRequest, "lanbakdocs", false));
+		}
+
 		[Fact]
 		public void ServiceStopsAtProductKeyCheck()
 		{

@@ -32,7 +32,7 @@ namespace DDSClient
 
 			oThread = new Thread(new ThreadStart(this.DDSClientMiniServerListener));
 			oThread.Start();
-			while(!oThread.IsAlive);
+			while(!oThread.IsAlive && !oThread.Join(0));
 		}
 
 		public void Stop()
@@ -102,11 +102,20 @@ namespace DDSClient
 					// get and process connection request
 					Socket s = listener.Accept();
 
-					DDSClientMiniServerCommsEngine commsEngine = new DDSClientMiniServerCommsEngine();
-					commsEngine.DoServiceRequest(s,ipcSendTo);
+					// A caller that breaks off or sends a bad request ends its own connection only
+					try
+					{
+						DDSClientMiniServerCommsEngine commsEngine = new DDSClientMiniServerCommsEngine();
+						commsEngine.DoServiceRequest(s,ipcSendTo);
 						
+						s.Shutdown(SocketShutdown.Both);
+					}
+					catch (Exception e)
+					{
+						Trace.WriteLine (e.ToString());
+					}
+
 					// close the socket connection
-					s.Shutdown(SocketShutdown.Both);
 					s.Close();
 				}
 			}
@@ -116,6 +125,7 @@ namespace DDSClient
 				Trace.WriteLine (e.ToString());
 			}
 
+			listener.Close();
 			listener = null;
 			Trace.WriteLine( "\nDDSServer Listener exiting..." );
 			ipcSendTo.CloseIPC();
@@ -221,6 +231,14 @@ namespace DDSClient
 		// Interface Request Handling
 		//-----------------------------------------------------
 		#region Interface Request Handling
+		// The client service restores and backs up for whoever asks, as this connection names no
+		// user: only a caller on this machine, which reaches the address we listen on from that
+		// same address, may have it do so. Other hosts get the failure reply.
+		private static bool	IsLocalCaller(Socket socket)
+		{
+			return ((IPEndPoint)socket.RemoteEndPoint).Address.Equals(((IPEndPoint)socket.LocalEndPoint).Address);
+		}
+
 		private bool		HandleFileRestoreRequest(ref MsgHeader msgHeader, Socket socket, long dataSize, SendToIPC ipcSendTo)
 		{			
 			// Get the caller's request
@@ -236,8 +254,8 @@ namespace DDSClient
 				    szData = szRawData;
 
 				// Communicate with Client Service
-				string szRestoredFilename;
-				ok = AskClientServiceToRestoreFile(szData, ipcSendTo, out szRestoredFilename);
+				string szRestoredFilename = "";
+				ok = IsLocalCaller(socket) && AskClientServiceToRestoreFile(szData, ipcSendTo, out szRestoredFilename);
 				if(ok == true)
 				{
 			
@@ -301,8 +319,8 @@ namespace DDSClient
 				    szData = szRawData;
 
 				// Communicate with Client Service
-				string szCompletionData;
-				ok = AskClientServiceToBackupFile(szData, ipcSendTo, out szCompletionData);
+				string szCompletionData = "";
+				ok = IsLocalCaller(socket) && AskClientServiceToBackupFile(szData, ipcSendTo, out szCompletionData);
 				if(ok == true)
 				{
 			
@@ -334,7 +352,7 @@ namespace DDSClient
 		public bool AskClientServiceToBackupFile(string szData, SendToIPC ipcSendTo, out string szCompletionData)
 		{
 			bool				ok = false;
-			string				szMsg = szData;
+			string				szMsg = "BACKUP_JOB\n"+szData;
 			string				szResult = "";
 
 			if((ok = ipcSendTo.SignalBackupRequired(szMsg, ref szResult) == true) && !DDSErrors.IsError(szResult))
