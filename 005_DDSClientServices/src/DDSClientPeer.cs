@@ -47,6 +47,8 @@ namespace DDSClientServices
 			catch (Exception e)
 			{
 				Trace.WriteLine("Execption shutting down non-connected socket: " + e.ToString());
+				m_socket.Close();
+				m_socket = null;
 			}
 
 			

@@ -39,7 +39,7 @@ namespace DDSClientServices
 
 		public const uint ACCESS_READ	 = 1;
 		public const uint ACCESS_WRITE	 = 2;
-		public const uint ACCESS_DELETE = 16;
+		public const uint ACCESS_DELETE = 0x00010000;	// the standard DELETE right
 
 
 		public const uint TOKEN_ALL_ACCESS = 0xF01FF;
@@ -130,6 +130,7 @@ namespace DDSClientServices
 			DDSErrors.DDSERROR retval = ValidateSecurity(szData,"delete");
 			if( retval != DDSErrors.DDSERROR.DDS_NOERROR )
 			{
+				m_ipcSendTo.CloseIPC();
 				return DorsaLix.DDSErrors.GetErrorString( retval);
 			}
 
@@ -176,6 +177,7 @@ namespace DDSClientServices
 			DDSErrors.DDSERROR retval = ValidateSecurity(szData,"read");
 			if( retval != DDSErrors.DDSERROR.DDS_NOERROR )
 			{
+				m_ipcSendTo.CloseIPC();
 				return DorsaLix.DDSErrors.GetErrorString( retval);
 			}
 
