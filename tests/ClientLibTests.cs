@@ -120,6 +120,44 @@ namespace LANBak.Tests
 		}
 
 		[Fact]
+		public void FolderListingGoesOnPastAServerThatCannotBeReached()
+		{
+			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11500);
+			File.WriteAllText(Path.Combine(TestEnv.DataDir, "ddsserverlist.ini"), "DDSServer=LANBAK-DOWN.INVALID\nDDSServer=127.0.0.1\n");
+			// A server that holds nothing: its folder listing is empty
+			TcpListener server = new TcpListener(System.Net.IPAddress.Loopback, 11500);
+			server.Start();
+			Socket accepted = null;
+			Thread thread = new Thread(delegate()
+			{
+				try
+				{
+					accepted = server.AcceptSocket();
+					BinaryWriter writer = new BinaryWriter(new NetworkStream(accepted, false));
+					writer.Write("F2FDDS"); writer.Write(6u); writer.Write(0); writer.Write(0u);
+				}
+				catch(SocketException)
+				{
+				}
+			});
+			thread.Start();
+			BrowserEngine engine = new BrowserEngine();
+			engine.Start();
+			try
+			{
+				Assert.Equal("DDSServer=127.0.0.1\n", engine.GetDDSFolderData("$ROOT"));
+			}
+			finally
+			{
+				engine.Stop();
+				server.Stop();
+				thread.Join();
+				if(accepted != null)
+					accepted.Close();
+			}
+		}
+
+		[Fact]
 		public void UDPListenerGoesOnAfterAMalformedAnnouncement()
 		{
 			TestEnv.SetValues(@"Software\TelroLin Software\LANBak\LANBak Client", "ClientPort", 11500, "UDPMulticastPort", 8580, "UDPMulticastAddress", "224.0.0.1");

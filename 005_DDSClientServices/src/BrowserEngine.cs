@@ -76,11 +76,17 @@ namespace DDSClientServices
 					szResult += "DDSServer=" + szDDSServerName + "\n";
 					
 
-					DBackupCommsEngine.DDSBrowserCommsEngine commsEngine = new DBackupCommsEngine.DDSBrowserCommsEngine();
-					szResult += commsEngine.GetDDSFolderData(socket ,szFullFolderPath);
-
-					// Each socket goes back to the alive-server list after its query. If the query
-					// throws, the catch below skips this release.
+					// Each socket goes back to the alive-server list after its query, and a query that
+					// throws ends that server's block only: the other servers are still asked.
+					try
+					{
+						DBackupCommsEngine.DDSBrowserCommsEngine commsEngine = new DBackupCommsEngine.DDSBrowserCommsEngine();
+						szResult += commsEngine.GetDDSFolderData(socket ,szFullFolderPath);
+					}
+					catch (System.Exception e)
+					{
+						System.Diagnostics.Trace.WriteLine("GetDDSFolderData: " + e.ToString());
+					}
 					m_ddsAliveServers.ReleaseSocket(socket);
 
 
@@ -124,10 +130,15 @@ namespace DDSClientServices
 					szResult += "DDSServer=" + szDDSServerName + "\n";
 					
 
-					DBackupCommsEngine.DDSBrowserCommsEngine commsEngine = new DBackupCommsEngine.DDSBrowserCommsEngine();
-					szResult += commsEngine.GetDDSFolderData(socket ,szFullFolderPath);
-
-					m_ddsAliveServers.ReleaseSocket(socket);
+					try
+					{
+						DBackupCommsEngine.DDSBrowserCommsEngine commsEngine = new DBackupCommsEngine.DDSBrowserCommsEngine();
+						szResult += commsEngine.GetDDSFolderData(socket ,szFullFolderPath);
+					}
+					finally
+					{
+						m_ddsAliveServers.ReleaseSocket(socket);
+					}
 
 
 				}
@@ -168,10 +179,15 @@ namespace DDSClientServices
 					szResult += "DDSServer=" + szDDSServerName + "\n";
 					
 
-					DBackupCommsEngine.DDSBrowserCommsEngine commsEngine = new DBackupCommsEngine.DDSBrowserCommsEngine();
-					szResult += commsEngine.GetDDSFolderData(socket ,szFullFolderPath);
-
-					m_ddsAliveServers.ReleaseSocket(socket);
+					try
+					{
+						DBackupCommsEngine.DDSBrowserCommsEngine commsEngine = new DBackupCommsEngine.DDSBrowserCommsEngine();
+						szResult += commsEngine.GetDDSFolderData(socket ,szFullFolderPath);
+					}
+					finally
+					{
+						m_ddsAliveServers.ReleaseSocket(socket);
+					}
 
 
 				}
@@ -277,6 +293,7 @@ namespace DDSClientServices
 			catch (System.Exception e)
 			{
 				System.Diagnostics.Trace.WriteLine("DeleteFolder: " + e.ToString());
+				bReturn = false;
 			}
 			
 			return bReturn;

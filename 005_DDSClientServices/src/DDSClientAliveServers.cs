@@ -952,15 +952,15 @@ namespace DDSClientServices
 		}
 
 		/// <summary>
-		/// iIndex is not advanced on a connect failure, so a caller looping on true stops at the
-		/// first unreachable server.
+		/// An unreachable server is passed over, so a caller looping on true gets every server
+		/// that can be reached.
 		/// </summary>
 		public bool GetNextServerSocket ( ref int iIndex, ref string szIP, ref Socket socket)
 		{
 			bool bRetVal = false;
 			lock ( aliveDDSServerArray.SyncRoot )
 			{
-				if ( aliveDDSServerArray.Count > iIndex )
+				while ( !bRetVal && aliveDDSServerArray.Count > iIndex )
 				{
 					AliveDDSServer ddsServer = ((AliveDDSServer)aliveDDSServerArray[iIndex]);
 					if ( ddsServer.CheckConnected() )
@@ -968,9 +968,9 @@ namespace DDSClientServices
 						szIP = ddsServer.IP;
 						socket = ddsServer.m_socket;
 						ddsServer.RefSocket();
-						iIndex++;
 						bRetVal = true;
 					}
+					iIndex++;
 				}
 			}
 			return bRetVal;
