@@ -664,7 +664,8 @@ namespace DDSClientServices
 							iWaitMs = iRand;
 						} while ( iRand < 5000 );
 
-						// Start takes its forced servers before it makes the ping timer
+						// A server may come before Start has made the ping timer (its forced
+						// servers, or the UDP listener, which the service starts first)
 						if ( timer_ping == null )
 							timer_ping = new Timer(timerDelegate_ping, this, iWaitMs, 1000);
 						else
