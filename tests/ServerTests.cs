@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -326,6 +327,16 @@ namespace LANBak.Tests
 		}
 
 		[Fact]
+		public void EmptySenderSettingKeepsTheDefaultSender()
+		{
+			using(SmtpSink sink = new SmtpSink())
+			{
+				Start("NotificationDomain", "");
+				Assert.True(sink.WaitFor("From: <LANBak_Server@"));
+			}
+		}
+
+		[Fact]
 		public void OutOfSpaceDiscardsAndEMails()
 		{
 			using(SmtpSink sink = new SmtpSink())
@@ -388,6 +399,127 @@ namespace LANBak.Tests
 			// The first two addresses are still served
 			using(Socket s = Connect(IPAddress.Parse("127.0.0.2")))
 				Assert.Equal(DDSErrors.DDSERROR.NoErrorSeen, new DDSClientCommsEngine().DDSFileExists(s, m_szRoot + "\\a.txt", FileTime(m_dtMT1)));
+		}
+
+		// A header, then szText in UTF-16 in two sends that split its third character
+		private static void SendSplit(Socket s, CommsEngine.DBackupMsgType type, int lDataSize, string szText)
+		{
+			MemoryStream ms = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(ms);
+			w.Write("F2FDDS");
+			w.Write((uint)type);
+			w.Write(lDataSize);
+			w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
+			w.Write(Encoding.Unicode.GetBytes(szText));
+			byte[] by = ms.ToArray();
+			s.Send(by, 24, SocketFlags.None);
+			Thread.Sleep(500);
+			s.Send(by, 24, by.Length - 24, SocketFlags.None);
+		}
+
+		[Fact]
+		public void TextSplitInsideACharacterIsRead()
+		{
+			Start();
+			BackupTwoVersions();
+			using(Socket s = Connect())
+			{
+				SendSplit(s, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_FileExistsRequest, 0, "FN=" + m_szRoot + "\\a.txt\nMT=" + FileTime(m_dtMT1) + "::");
+				s.ReceiveTimeout = 20000;
+				BinaryReader r = new BinaryReader(new NetworkStream(s));
+				Assert.Equal("F2FDDS", r.ReadString());
+				Assert.Equal((uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSServer_FileExistsResponse, r.ReadUInt32());
+				Assert.Equal(0, r.ReadInt32());
+			}
+			// A peer's mini server answers a drive request the same way
+			TcpListener peer = new TcpListener(IPAddress.Any, m_iPort + 1000);
+			peer.Start();
+			TestEnv.SetValues("Software\\TelroLin Software\\LANBak\\LANBak Client\\", "MiniServerPort", m_iPort + 1000);
+			Thread t = new Thread(delegate()
+			{
+				using(Socket s = peer.AcceptSocket())
+				{
+					SendSplit(s, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClientMiniServer_NativeDriveResponse, 1, "/srv/docs::");
+					s.Shutdown(SocketShutdown.Send);
+					while(s.Receive(new byte[4096]) > 0);
+				}
+			});
+			t.Start();
+			string szPath = "";
+			Assert.True(new DDSBrowserCommsEngine().GetDDSClientNativeDriveLetter(Dns.GetHostName(), "docs", ref szPath));
+			t.Join();
+			peer.Stop();
+			Assert.Equal("/srv/docs", szPath);
+		}
+
+		[Fact]
+		public void StoreCutOffByAResetLeavesNoTempFile()
+		{
+			Start();
+			// The server's temp files are tmp*.tmp in the temp folder; one this process holds open
+			// cannot be opened again (Mono's sharing check)
+			ArrayList alBefore = new ArrayList(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp"));
+			using(Socket s = Connect())
+			{
+				BinaryWriter w = new BinaryWriter(new NetworkStream(s));
+				w.Write("F2FDDS");
+				w.Write((uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_DataInfo);
+				w.Write(0);
+				w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
+				w.Write(Encoding.Unicode.GetBytes("OP=" + m_szRoot + "\\cut.txt|OS=20000|CT=1:2|MT=1:2|SD=0::"));
+				BinaryReader r = new BinaryReader(new NetworkStream(s));
+				Assert.Equal("F2FDDS", r.ReadString());
+				r.ReadBytes(12);
+				// Half of the data announced
+				w.Write("F2FDDS");
+				w.Write((uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_StoreData);
+				w.Write(20000);
+				w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_Literal);
+				w.Write(new byte[10000]);
+				Thread.Sleep(1000);
+				s.LingerState = new LingerOption(true, 0);
+			}
+			bool bLeft = true;
+			for(int i = 0; i < 20 && bLeft; i++)
+			{
+				Thread.Sleep(500);
+				bLeft = false;
+				foreach(string szFile in Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp"))
+				{
+					try
+					{
+						if(!alBefore.Contains(szFile))
+							File.OpenRead(szFile).Close();
+					}
+					catch(FileNotFoundException)
+					{
+					}
+					catch(IOException)
+					{
+						bLeft = true;
+					}
+				}
+			}
+			Assert.False(bLeft, "temp file of the cut store");
+		}
+
+		[Fact]
+		public void MaintenanceTimeIsStoredInTheFormItIsRead()
+		{
+			// A culture whose time has designators that en-GB does not read
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ko-KR");
+			try
+			{
+				// No stored time: the start stores one, each maintenance pass (every 5 s here) again
+				Start("NextMaintenanceTime", "", "HoursBetweenMaintenance", 0);
+				Thread.Sleep(6000);
+			}
+			finally
+			{
+				CultureInfo.DefaultThreadCurrentCulture = null;
+			}
+			string szTime = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(KEY).GetValue("NextMaintenanceTime");
+			DateTime.Parse(szTime, new CultureInfo("en-GB", true));
 		}
 	}
 }

@@ -394,6 +394,17 @@ namespace DBackupCommsEngine
         }
 
         /// <summary>
+        /// Decodes a received chunk of UTF-16 text. The decoder keeps the odd last byte of a
+        /// chunk for the next one, so a character split across two receives comes out whole.
+        /// </summary>
+        protected static string DecodeText(Decoder decoder, byte[] bytes, int index, int count)
+        {
+            char[] chars = new char[decoder.GetCharCount(bytes, index, count)];
+            decoder.GetChars(bytes, index, count, chars, 0);
+            return new string(chars);
+        }
+
+        /// <summary>
         /// Accumulates UTF-16 text until "::" appears and returns the text before it. If the peer
         /// closes first, everything received so far is returned without trimming. Exceptions yield
         /// whatever was gathered, often an empty string.
@@ -407,6 +418,7 @@ namespace DBackupCommsEngine
                 Int32 nEndTokenIndex;
                 Int32 strLen;
                 byte[] bytes;
+                Decoder decoder = Encoding.Unicode.GetDecoder();
 
                 //
                 // Make sure that the we have received the total data bytes e.g. match up with the end of string token
@@ -416,9 +428,7 @@ namespace DBackupCommsEngine
                 {
                     bytes = new byte[1024];
                     bytesReceived = receiver.Receive(bytes);
-                    // A receive that ends on an odd byte splits a UTF-16 character across two
-                    // chunks, and the decoded text for that character is then wrong.
-                    szReceivedData += Encoding.Unicode.GetString(bytes, 0, bytesReceived);
+                    szReceivedData += DecodeText(decoder, bytes, 0, bytesReceived);
                     nEndTokenIndex = szReceivedData.IndexOf("::");
                     strLen = nEndTokenIndex;
                     if (bytesReceived == 0)

@@ -236,11 +236,12 @@ namespace DBackupCommsEngine
 		private DDSErrors.DDSERROR RequestDSSFileFromServer(Socket socket, string szDDSFilePathname, string szBackupDate, string szTargetPathname)
 		{
 			DDSErrors.DDSERROR ddsErrorResult = DDSErrors.DDSERROR.DDSERROR_UNABLE_TO_COMMUNICATE;
+			FileStream fout = null;
 
 			try
 			{
 				// Open the output file
-				FileStream fout = new FileStream(szTargetPathname , FileMode.OpenOrCreate, FileAccess.Write);
+				fout = new FileStream(szTargetPathname , FileMode.OpenOrCreate, FileAccess.Write);
 				// SetLength(0) empties any existing file, because OpenOrCreate keeps old content
 				// that would otherwise survive past the restored bytes.
 				fout.SetLength(0); // As truncate doesn't seem to be working.
@@ -267,8 +268,9 @@ namespace DBackupCommsEngine
 						if (msgHeader.msgType == DBackupMsgType.DBackupMsgType_DDSServer_FileRestoreResponse && !DDSErrors.IsError(msgHeader.lDataSize))
 						{
 							// This is the default until the stream read succeeds, so a failed read
-							// leaves the partial file to be deleted below.
-							ddsErrorResult = DDSErrors.DDSERROR.DDSERROR_UNEXPECTED_END_OF_STREAM;
+							// leaves the partial file to be deleted below; an empty file has nothing
+							// to read.
+							ddsErrorResult = (msgHeader.lDataSize == 0) ? DDSErrors.DDSERROR.DDSERROR_SUCCESS : DDSErrors.DDSERROR.DDSERROR_UNEXPECTED_END_OF_STREAM;
 							long lChunkSize = 16*1024;
 							byte[]  byteIn = new byte[lChunkSize];
 
@@ -310,6 +312,12 @@ namespace DBackupCommsEngine
 			catch (System.Exception e)
 			{
 				System.Diagnostics.Trace.WriteLine(e.ToString());
+				// A socket error in the middle leaves a partial target, deleted as above.
+				if (fout != null && ddsErrorResult != DDSErrors.DDSERROR.DDSERROR_SUCCESS)
+				{
+					fout.Close();
+					System.IO.File.Delete(szTargetPathname);
+				}
 			}
 			return ddsErrorResult;
 		}

@@ -26,6 +26,7 @@ namespace DBackupCommsEngine
 		private string tempFilePathname = null;
 		
 		private	string m_szTextData;
+		private Decoder m_textDecoder = Encoding.Unicode.GetDecoder();
 		private string m_szFRTempPathname;
 		private FileStream m_fRestoredFile = null;
 
@@ -315,7 +316,7 @@ namespace DBackupCommsEngine
 
 		   			if(bytesRead > 0)
 					{
-						m_szTextData += System.Text.Encoding.Unicode.GetString(buffer, 0, bytesRead);
+						m_szTextData += DecodeText(m_textDecoder, buffer, 0, bytesRead);
 					}
 					
    					// If char A and B are ':' ...
@@ -570,7 +571,7 @@ namespace DBackupCommsEngine
 			{
 				if(iTotalBytesReceived > 0)
 				{
-					m_szTextData = System.Text.Encoding.Unicode.GetString(rxbuffer,
+					m_szTextData = DecodeText(m_textDecoder, rxbuffer,
 																		   MsgHeaderSize,
 																		   iTotalBytesReceived);
 				}
@@ -1780,7 +1781,16 @@ namespace DBackupCommsEngine
 				{
 					if(socket != null)
 					{
-						socket.Shutdown(SocketShutdown.Both);
+						// A client that dropped the connection leaves nothing to shut down; the
+						// socket and files are released all the same.
+						try
+						{
+							socket.Shutdown(SocketShutdown.Both);
+						}
+						catch(Exception e)
+						{
+							Trace.WriteLine(e.ToString());
+						}
 						socket.Close();
 						socket = null;
 					}

@@ -149,14 +149,19 @@ namespace DDSDataInterface
 								
 				// Update DB with new row
 				dbAdapter.Update(dbDataset, "DataItems");
-
-				// Skipped when an exception is thrown, leaving the connection open.
-				dbConn.Close();
-				dbConn = null;
 			}
 			catch (Exception traceEx)
 			{
 				System.Diagnostics.Trace.WriteLine (traceEx.ToString());
+			}
+			finally
+			{
+				// Also closed when Fill, Update or the identity query throws.
+				if (dbConn != null)
+				{
+					dbConn.Close();
+					dbConn = null;
+				}
 			}
 			return dataID;
 		}

@@ -193,7 +193,8 @@ namespace DDSServer
 				catch ( System.Threading.ThreadInterruptedException) 
 				{
 					// Interruption is the normal shutdown path and leaves the retry loop; any
-					// other exception closes the socket and starts over after five seconds.
+					// other exception closes the socket and starts over after five seconds, unless
+					// the interruption comes during that wait.
 					Trace.WriteLine( "DDSServer Listener exiting...");
 					bKeepRunning = false;
 				}
@@ -201,7 +202,15 @@ namespace DDSServer
 				{
 					Trace.WriteLine ( e.ToString() );
 					Trace.WriteLine ("DDSServer Listener exception.  Backing off..." );
-					Thread.Sleep( 5000 );
+					try
+					{
+						Thread.Sleep( 5000 );
+					}
+					catch ( System.Threading.ThreadInterruptedException) 
+					{
+						Trace.WriteLine( "DDSServer Listener exiting...");
+						bKeepRunning = false;
+					}
 				}
 				finally
 				{

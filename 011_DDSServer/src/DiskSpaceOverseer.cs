@@ -135,11 +135,14 @@ namespace DDSServer
 				m_szDDSDrive = m_szDDSPath.StartsWith("/") ? m_szDDSPath : m_szDDSPath.Substring(0, m_szDDSPath.IndexOf("\\")+1);
 
 				oValue = rkLANBak.GetValue("DDSMinFreeSpaceMBytes");
-				// A missing DDSMinFreeSpaceMBytes converts to 0, so the free-space target is zero.
+				// A missing DDSMinFreeSpaceMBytes keeps the 500 MB default.
 				// Any exception in this method leaves the later values at their defaults.
-				m_ulDDSMinFreeDiskSpaceBytes = Convert.ToUInt64(oValue);
-				// The registry value is in megabytes, e.g. 500 becomes 524,288,000 bytes.
-				m_ulDDSMinFreeDiskSpaceBytes *= 1024 * 1024;
+				if ( oValue != null )
+				{
+					m_ulDDSMinFreeDiskSpaceBytes = Convert.ToUInt64(oValue);
+					// The registry value is in megabytes, e.g. 500 becomes 524,288,000 bytes.
+					m_ulDDSMinFreeDiskSpaceBytes *= 1024 * 1024;
+				}
 
 				oValue = rkLANBak.GetValue( "HoursBetweenMaintenance" );
 				if ( oValue != null )
@@ -180,7 +183,7 @@ namespace DDSServer
 					rkLANBak.SetValue ( "NextMaintenanceTime", 
 						m_dtNextDDSMaintenanceTime.ToString("d", ifcDateFormat).ToString() +
 						" " +
-						m_dtNextDDSMaintenanceTime.ToShortTimeString() );
+						m_dtNextDDSMaintenanceTime.ToString("t", ifcDateFormat) );
 
 				}
 
@@ -312,12 +315,11 @@ namespace DDSServer
 			bool bReadWrite = true;
 			RegistryKey rkLANBak = Registry.LocalMachine.OpenSubKey(szKey, bReadWrite);
 
-			// Stored as an en-GB date plus a short time; the time uses the current culture while
-			// parsing uses en-GB.
+			// Stored as an en-GB date plus an en-GB short time, the culture used to parse it.
 			rkLANBak.SetValue ( "NextMaintenanceTime", 
 				m_dtNextDDSMaintenanceTime.ToString("d", ifcDateFormat).ToString() +
 				" " +
-				m_dtNextDDSMaintenanceTime.ToShortTimeString() );
+				m_dtNextDDSMaintenanceTime.ToString("t", ifcDateFormat) );
 
 			rkLANBak.Close();
 		}
@@ -344,15 +346,15 @@ namespace DDSServer
 
 					bResult = ( uiRetCode == Win32ErrorCodes.ERROR_SUCCESS || uiRetCode == Win32ErrorCodes.ERROR_DISK_FULL);
 
-					// At most one disk-full e-mail a day; if sending fails the time is not
-					// advanced and the next check two minutes later tries again.
+					// At most one disk-full e-mail a day, counted from the one sent; if sending
+					// fails the time is not advanced and the next check two minutes later tries again.
 					if ( uiRetCode == Win32ErrorCodes.ERROR_DISK_FULL && m_dtNextDiskFullNotificationTime < DateTime.Now )
 					{
 						ServerEMailer emailer = new ServerEMailer();
 
 						if( emailer.SendDiskFullEMail() ) 
 						{
-							m_dtNextDiskFullNotificationTime = m_dtNextDiskFullNotificationTime.AddDays(1);
+							m_dtNextDiskFullNotificationTime = DateTime.Now.AddDays(1);
 						}
 					}
 				}
@@ -469,9 +471,9 @@ namespace DDSServer
 			// progress also ends.
 			m_mm.InitStop();
 
-			m_MaintenanceThread.Interrupt();
 			if ( m_MaintenanceThread != null )
 			{
+				m_MaintenanceThread.Interrupt();
 				m_MaintenanceThread.Join();
 				m_MaintenanceThread = null;			
 			}

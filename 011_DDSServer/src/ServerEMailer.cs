@@ -40,7 +40,8 @@ namespace DDSServer
 					m_szNotificationEmailAddresses = objEntryVal.ToString();
 				}
 				objEntryVal = key.GetValue("NotificationDomain");
-				if (objEntryVal != null)
+				// The whole sender address; an empty one (the manager allows it) keeps the default
+				if (objEntryVal != null && objEntryVal.ToString() != "")
 				{
 					string szDomain = objEntryVal.ToString();
 					m_szFromAddress = szDomain;
