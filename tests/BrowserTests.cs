@@ -230,6 +230,27 @@ namespace LANBak.Tests
 		}
 
 		[Fact]
+		public void ACancelledFolderDeleteKeepsTheFolderAndMenusWithNothingSelectedDoNothing()
+		{
+			string szDir = TestEnv.NewDir("bcancel");
+			m_stack.Backup(Path.Combine(szDir, "a.txt"), "one");
+			m_stack.Backup(Path.Combine(szDir, "sub", "deep", "c.txt"), "see");
+			using(MainForm form = Open())
+			{
+				Go(form, szDir);
+				ListView contents = List(form, "FolderContentsListView");
+				Select(contents, "sub");
+				GuiStack.Call(form, "FFC_menuDelete_Click", null, GuiStack.Press("Yes", "SFVADeleteConfirmDlg"), GuiStack.Press("Cancel", "DeleteProgressDlg"));
+				Assert.Equal(2, contents.Items.Count);
+
+				Select(contents, "");
+				GuiStack.Call(form, "FCC_menuRestore_Click", null);
+				GuiStack.Call(form, "FFC_menuDelete_Click", null, GuiStack.Press("Yes", "SFVADeleteConfirmDlg"));
+				Assert.Equal(2, contents.Items.Count);
+			}
+		}
+
+		[Fact]
 		public void RefreshAndAboutOpen()
 		{
 			BackedUpFolder("bref");

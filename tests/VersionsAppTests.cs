@@ -172,6 +172,47 @@ namespace LANBak.Tests
 		}
 
 		[Fact]
+		public void ACancelledFolderDeleteKeepsTheFolderAndADeleteWithNothingSelectedRefreshes()
+		{
+			string szDir = TestEnv.NewDir("vcancel");
+			m_stack.Backup(Path.Combine(szDir, "a.txt"), "one");
+			m_stack.Backup(Path.Combine(szDir, "sub", "deep", "c.txt"), "see");
+			using(Form1 form = Open(szDir))
+			{
+				ListView contents = List(form, "FolderContentsListView");
+				Select(contents, "sub");
+				GuiStack.Call(form, "FCCM_Delete_Click", null, GuiStack.Press("Yes", "SFVADeleteConfirmDlg"), GuiStack.Press("Cancel", "SFVADeleteProgressDlg"));
+				Assert.Equal(2, contents.Items.Count);
+
+				Select(contents, "");
+				GuiStack.Call(form, "FCCM_Delete_Click", null, GuiStack.Press("Yes", "SFVADeleteConfirmDlg"));
+				Assert.Equal(2, contents.Items.Count);
+			}
+		}
+
+		[Fact]
+		public void PickerClearTreeListsEachDriveOnce()
+		{
+			using(DirectoryPicker picker = new DirectoryPicker())
+			{
+				TreeView tree = (TreeView)GuiStack.Get(picker, "m_DirectoryPickerTreeView");
+				picker.ClearTree();
+				int iDrives = tree.Nodes.Count;
+				Assert.NotEqual(0, iDrives);
+				picker.ClearTree();
+				Assert.Equal(iDrives, tree.Nodes.Count);
+			}
+		}
+
+		[Fact]
+		public void APathWhoseIconCannotBeReadHasNone()
+		{
+			ShellIconManager sim = new ShellIconManager();
+			Assert.Null(sim.GetFileIcon("/nonexistent/a.txt", true));
+			Assert.Null(sim.GetFileIcon("/nonexistent/a", false));
+		}
+
+		[Fact]
 		public void APathNeverBackedUpShowsAnEmptyList()
 		{
 			using(Form1 form = Open(TestEnv.NewDir("vnone")))

@@ -201,11 +201,11 @@ namespace DDSBrowser{
 						foreach(BaseTreeNode nodeChild in node.Nodes) {
 							if(nodeChild.Text == lvi.m_bfe.m_szName) {
 								string szSubFolderPath = node.FullPath + "\\" + lvi.m_bfe.m_szName;
-								DeleteFolder(nodeChild, szSubFolderPath + "\\", bJustCount);
+								bResult = DeleteFolder(nodeChild, szSubFolderPath + "\\", bJustCount);
 
-								if(bJustCount == false) {
-									// The folder itself is removed after its contents, and in the
-									// delete pass only.
+								if(bResult == true && bJustCount == false) {
+									// The folder itself is removed after its contents, in the delete
+									// pass only, and only when they were not stopped.
 									bool bResult2 = m_BrowserEngine.DeleteFolder(szSubFolderPath);
 									if(bResult2 == false) {
 										break;
@@ -213,6 +213,13 @@ namespace DDSBrowser{
 								}
 								break;
 							}
+						}
+
+						// A cancel or a declined error inside the folder stops the rest of the
+						// selection, in both passes.
+						if(bResult == false || m_bCancelDelete == true) {
+							bResult = false;
+							break;
 						}
 					}
 				}
@@ -223,8 +230,8 @@ namespace DDSBrowser{
 
 		/// <summary>
 		/// Recursive: subfolders are handled depth-first before this folder's own files.
-		/// Unpopulated nodes are filled from m_MainForm first. Results from child calls are
-		/// ignored, so a cancel or error inside a subfolder does not stop the caller.
+		/// Unpopulated nodes are filled from m_MainForm first. A cancel or declined error inside a
+		/// subfolder returns false at once, before the subfolder itself is removed.
 		/// </summary>
 		private bool DeleteFolder(BaseTreeNode baseTreeNodeFolder,
 								 string szOriginalFolderPath,
@@ -245,7 +252,9 @@ namespace DDSBrowser{
 			foreach(BaseTreeNode childNode in baseTreeNodeFolder.Nodes) {
 				string szChildFolderPath = szOriginalFolderPath + childNode.Text ;
 
-				DeleteFolder(childNode, szChildFolderPath + "\\", bJustCount);
+				if(DeleteFolder(childNode, szChildFolderPath + "\\", bJustCount) == false) {
+					return false;
+				}
 
 				if(bJustCount == false) {
 					m_BrowserEngine.DeleteFolder(szChildFolderPath);
@@ -328,6 +337,7 @@ namespace DDSBrowser{
 							string szPathname = szOriginalFolderPath + bffe.m_szName;
 							bool bResult2 = ShowContinueFailFileDeleteBox(szPathname, szDDSErrorString2);
 							if(bResult2 == false) {
+								bResult = false;
 								break;
 							}
 

@@ -41,6 +41,7 @@ namespace DDSBrowser{
 
 		// Dialog class overrides 
 		protected override void OnLoad(EventArgs e) {
+			base.OnLoad(e);
 			// Any failure leaves the remaining labels blank and the icon null rather than blocking
 			// the dialog.
 			try {

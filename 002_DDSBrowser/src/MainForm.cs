@@ -64,6 +64,7 @@ namespace DDSBrowser
 
 		private ShellIconManager m_shellIconManager = new ShellIconManager();
 		private MenuItem menuItem3;
+		private bool m_bAppExit = false;
 
 		public MainForm()
 		{
@@ -72,12 +73,11 @@ namespace DDSBrowser
 			//
 			InitializeComponent();
 
-			// If peer services fail to start, Exit is requested and the constructor returns before
-			// the engine starts or any images load. Application.Run is still called with this
-			// form.
+			// If peer services fail to start, the constructor returns before the engine starts or
+			// any images load. Application.Run is still called with this form, so OnLoad exits.
 			if( !InitPeerServices() )
 			{
-				System.Windows.Forms.Application.Exit();
+				m_bAppExit = true;
 				return;
 			}
 
@@ -292,6 +292,12 @@ namespace DDSBrowser
 
 		protected override void OnLoad( EventArgs e )
 		{
+			if( m_bAppExit )
+			{
+				System.Windows.Forms.Application.Exit();
+				return;
+			}
+
 			base.OnLoad ( e );
 			InitializeFolderTree();
 			InitializeFolderContentsView();
@@ -875,7 +881,7 @@ namespace DDSBrowser
 				
 				dlg.Dispose();
 			}
-			else
+			else if( FolderContentsListView.SelectedItems.Count == 1 )
 			{
 				// just one file was selected
 				szChosenFilename = ((DDSListViewItem)FolderContentsListView.SelectedItems[0]).m_bfe.m_szName;
@@ -969,7 +975,7 @@ namespace DDSBrowser
 				
 				dlg.Dispose();
 			}
-			else
+			else if( FileVersionsListView.SelectedItems.Count == 1 )
 			{
 				// just one file was selected
 				szChosenFilename = ((DDSListViewItem)FileVersionsListView.SelectedItems[0]).m_bfe.m_szName;
@@ -1051,8 +1057,10 @@ namespace DDSBrowser
 				ddlg.ShowDialog();
 				ddlg.Dispose();
 
-				// store the name of the selected item before refreshing
-				string szPriorSelectedItem = FolderContentsListView.SelectedItems[0].Text;
+				// store the name of the selected item, if any, before refreshing
+				string szPriorSelectedItem = "";
+				if( FolderContentsListView.SelectedItems.Count > 0 )
+					szPriorSelectedItem = FolderContentsListView.SelectedItems[0].Text;
 
 				// a delete occurred, we must refresh our view of the Folder Contents
 				RefreshCurrentlySelectedNode();
@@ -1120,7 +1128,9 @@ namespace DDSBrowser
 				// current version, I will store the current version's name, refresh the display,
 				// and repopulate the file versions display. This is not really necessary, but its
 				// a neat trick to illustrate the true result of deleting the earlier version.
-				string szCurrentVersionFilename = FolderContentsListView.SelectedItems[0].Text;
+				string szCurrentVersionFilename = "";
+				if( FolderContentsListView.SelectedItems.Count > 0 )
+					szCurrentVersionFilename = FolderContentsListView.SelectedItems[0].Text;
 				
 				RefreshCurrentlySelectedNode();
 
@@ -1167,7 +1177,7 @@ namespace DDSBrowser
 					// GetTempFileName creates an empty file. The preview goes to a different name
 					// built from that path plus "_DDS_" and the file name, so the original
 					// extension stays last for shell association. The empty temp file is deleted
-					// only on the failure path.
+					// once the restore is done.
 					string szTempPathname = System.IO.Path.GetTempFileName();
 					string szPreviewPathname = szTempPathname + @"_DDS_" + ffe.m_szName;
 				
@@ -1188,6 +1198,8 @@ namespace DDSBrowser
 							continue;
 						}
 					}
+
+					System.IO.File.Delete( szTempPathname );
 
 					// Recorded so MainForm_Closing can delete the preview copy on exit.
 					m_alTempPreviewPathnames.Add( szPreviewPathname );

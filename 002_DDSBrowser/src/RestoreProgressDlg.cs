@@ -117,8 +117,8 @@ namespace DDSBrowser
 		{
 			bool	bOk = true;
 
-			// Each pass opens its own helper connection and closes it at the end. Early returns
-			// from a failed folder skip CloseIPC.
+			// Each pass opens its own helper connection and closes it at the end, or on the early
+			// return from a failed folder.
 			if (!m_HelperIPC.OpenIPC(false))
 			{
 				return false;
@@ -206,10 +206,9 @@ namespace DDSBrowser
 																ref szReturnCode ))
 							{
 								// can the user continue????
-								string	szTargetPathname = szRestoreRootPath + fileFolderEntry.m_szName;
-								// The error box shows szRestoreRootPath plus the backed-up name,
-								// which differs from the real target when a single item was
-								// renamed.
+								// The error box shows the real target, the chosen name when a
+								// single item was renamed.
+								string	szTargetPathname = szRestoreRootPath + szFilename;
 								if (!ShowContinueFailFileRestoreBox(szTargetPathname, szReturnCode))
 								{
 									bOk = false;
@@ -239,7 +238,10 @@ namespace DDSBrowser
 								string szTargetPath = szRestoreRootPath + item.m_bfe.m_szName + @"\";
 
 								if (!RestoreFolder(subNode, szOriginalFolderPath, szTargetPath, bJustCount))
+								{
+									m_HelperIPC.CloseIPC();
 									return false;
+								}
 								break;
 							}
 						}

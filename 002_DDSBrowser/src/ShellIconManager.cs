@@ -57,7 +57,7 @@ namespace DDSBrowser
 	public struct SHFILEINFO
 	{
 		public IntPtr hIcon;
-		public IntPtr iIcon;
+		public int iIcon;
 		public uint dwAttributes;
 		/// <summary>
 		/// The sizes 260 and 80 must match the native SHFILEINFO buffers, or Marshal.SizeOf and the
@@ -185,13 +185,12 @@ namespace DDSBrowser
 			string szExt = "";
 			int iLastDot = szFilename.LastIndexOf(".");
 			if (iLastDot != -1)
-				szExt = szFilename.Substring(iLastDot);
+				szExt = szFilename.Substring(iLastDot).ToLower();
 
 			foreach (SHELL_ICON shellIcon in m_iconArray)
 			{
-				// This comparison does not lowercase the extension, unlike GetExistingIconIndex.
-				// An uppercase extension therefore misses the cache, and a name without a dot
-				// searches for "".
+				// The extension is lowercased as AddIcon stores it, so ".TXT" finds ".txt". A name
+				// without a dot searches for "".
 				if (shellIcon.szExt == szExt)
 				{
 					iImageListIndex = shellIcon.iImageListIndex;
@@ -250,6 +249,11 @@ namespace DDSBrowser
 						// is true even though nothing was added or cached.
 						iImageListIndex = 0;
 					}
+				}
+				else
+				{
+					// already cached: iImageListIndex holds its index
+					bRet = true;
 				}
 			}
 			else

@@ -89,7 +89,7 @@ namespace ShellFileVersionsApp {
 
 		protected void InitializeImages() {		
 			// Load and add images
-			System.IO.Stream StreamIcon = this.GetType().Assembly.GetManifestResourceStream("ShellFileVersionsApp.SFVAFolderOpen.bmp");
+			System.IO.Stream StreamIcon = this.GetType().Assembly.GetManifestResourceStream("ShellFileVersionsApp.FolderOpen.gif");
 			Bitmap        Icon       = new Bitmap(StreamIcon);
 				m_DirectoryPickerImageList.Images.Add(Icon);
 				StreamIcon.Close();        
@@ -145,14 +145,13 @@ namespace ShellFileVersionsApp {
 		}
 
 		/// <summary>
-		/// Returns for a node with no children, or with several children whose first is not the
-		/// placeholder. A node with exactly one child is listed again on every selection, whether
-		/// that child is the placeholder or not.
+		/// Returns for a node with no children, or whose first child is not the placeholder, so
+		/// only a node still holding the placeholder is listed.
 		/// </summary>
 		private void m_DirectoryPickerTreeView_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e) {
 			if ( ( e.Node != null ) && ( e.Node.Nodes != null ) )
 			{
-				if  ( ( ( e.Node.Nodes.Count > 1 ) && ( e.Node.Nodes[0].Text != "xxxnotpopulated" ) ) || ( e.Node.Nodes.Count == 0 ) )
+				if  ( ( e.Node.Nodes.Count == 0 ) || ( e.Node.Nodes[0].Text != "xxxnotpopulated" ) )
 				{
 					return;
 				}
@@ -182,6 +181,7 @@ namespace ShellFileVersionsApp {
 
 		public void ClearTree()
 		{
+			m_DirectoryPickerTreeView.Nodes.Clear();
 			InitializeTree();
 		}
 

@@ -1634,9 +1634,11 @@ namespace ShellFileVersionsApp
 				dpd.ShowDialog();
 				dpd.Dispose();
 
-				// The name is read before the refresh because the refresh clears the list. This
-				// requires at least one selected item.
-				string szCName = FolderContentsListView.SelectedItems[0].Text;
+				// The name, if any item is selected, is read before the refresh because the
+				// refresh clears the list.
+				string szCName = "";
+				if(FolderContentsListView.SelectedItems.Count > 0)
+					szCName = FolderContentsListView.SelectedItems[0].Text;
 
 				RefreshCurrentlySelectedNode();
 				// Attempt to reselect the name the user just selected prior to the delete:
@@ -1674,7 +1676,8 @@ namespace ShellFileVersionsApp
 			// Restore the currently selected folder contents from Network Backup:
 			string szRestorePath;
 			bool bConfirmed=false;
-			szRestorePath = "";
+			// the local folder of the file, so that the version goes back to its place
+			szRestorePath = m_szOriginalPath + "\\";
 			string szFinalRestorePathname;
 			szFinalRestorePathname = "";
 
@@ -1727,7 +1730,9 @@ namespace ShellFileVersionsApp
 
 				// The same reselection as the folder-contents delete, but keyed on the
 				// folder-contents selection rather than the versions list.
-				string szCName = FolderContentsListView.SelectedItems[0].Text;
+				string szCName = "";
+				if(FolderContentsListView.SelectedItems.Count > 0)
+					szCName = FolderContentsListView.SelectedItems[0].Text;
 
 				RefreshCurrentlySelectedNode();
 				// Attempt to reselect the name the user just selected prior to the delete:

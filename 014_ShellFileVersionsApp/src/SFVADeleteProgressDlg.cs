@@ -251,11 +251,11 @@ namespace ShellFileVersionsApp
 								string szDeletePath;
 								szDeletePath = node.FullPath + "\\" + bfe.m_szName;
 								// Contents go first, then the folder itself; in the counting pass
-								// the folder is never deleted. Its return value is not checked, so
-								// cancel or stop inside a folder does not end this loop.
-								DeleteFolder (folderNode, szDeletePath + "\\", bJustCount);
+								// the folder is never deleted, nor is it when cancel or a stop
+								// inside the folder ended its contents.
+								bOK = DeleteFolder (folderNode, szDeletePath + "\\", bJustCount);
 
-								if (bJustCount || m_BrowserEngine.DeleteFolder(szDeletePath))
+								if (!bOK || bJustCount || m_BrowserEngine.DeleteFolder(szDeletePath))
 								{
 									break;
 								}
@@ -264,6 +264,13 @@ namespace ShellFileVersionsApp
 									break;
 								}
 							}
+						}
+
+						// A cancel or stop inside the folder ends the whole selection.
+						if (!bOK || m_bCancelDelete)
+						{
+							bOK = false;
+							break;
 						}
 					}
 				}
@@ -299,8 +306,12 @@ namespace ShellFileVersionsApp
 			{
 				string szNewFolderPath;
 				szNewFolderPath = szOriginalFolderPath + node.Text;
-				// DeleteFolder takes the trailing backslash...
-				DeleteFolder (node, szNewFolderPath + "\\", bJustCount);
+				// DeleteFolder takes the trailing backslash; a cancel or stop inside the
+				// subfolder keeps it and ends this folder too...
+				if (!DeleteFolder (node, szNewFolderPath + "\\", bJustCount))
+				{
+					return (false);
+				}
 
 				//... the browser engine's DeleteFolder doesn't.
 				if (!bJustCount)
@@ -391,8 +402,7 @@ namespace ShellFileVersionsApp
 							string szPathname = szOriginalFolderPath + bffe.m_szName;
 							if (!ShowContinueFailFileDeleteBox (szPathname, status2))
 							{
-								// Leaves bOK true, so the caller is not told that the user chose
-								// to stop.
+								bOK = false;
 								break;
 							}
 							else

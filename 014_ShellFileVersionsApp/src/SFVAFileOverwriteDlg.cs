@@ -195,6 +195,7 @@ namespace ShellFileVersionsApp
 
 		protected override void OnLoad(EventArgs e)
 		{
+			base.OnLoad(e);
 			// Any failure, such as a missing existing file, is swallowed and leaves the labels
 			// partly filled; the dialog still opens.
 			try

@@ -353,7 +353,7 @@ namespace ShellFileVersionsApp
 
 			bRetVal = m_BrowserEngine.RestoreRemoteFile(m_peerServices, szDDSIP,
 				szFullDDSPathname, szBackupDate, szCreatedTicks, 
-				szLastModifiedTicks, "", false, out error);
+				szLastModifiedTicks, szTargetPathname, false, out error);
 			if(bRetVal == false) 
 			{
 				if(error == null)

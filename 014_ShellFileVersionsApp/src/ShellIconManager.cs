@@ -50,14 +50,20 @@ namespace ShellFileVersionsApp
 			{
 				// Get the icon without SHGFI_USEFILEATTRIBUTES flag.
 				// The function gets the icon (32x32) of a real file.
-				Win32.SHGetFileInfo(szFilename, 
+				nint retVal = Win32.SHGetFileInfo(szFilename, 
 					0, ref m_shinfo, (uint)Marshal.SizeOf(m_shinfo), 
 					(uint)Win32.FileInfoFlags.SHGFI_ICON | 
 					(uint)Win32.FileInfoFlags.SHGFI_LARGEICON);
-
-				// Copy (clone) the returned icon to a new object, thus allowing us to clean-up properly.
-				icon = (Icon)Icon.FromHandle(m_shinfo.hIcon).Clone();
-				Win32.DestroyIcon(m_shinfo.hIcon);		// Then Cleanup the old icon.
+				if(retVal != IntPtr.Zero)
+				{
+					// Copy (clone) the returned icon to a new object, thus allowing us to clean-up properly.
+					icon = (Icon)Icon.FromHandle(m_shinfo.hIcon).Clone();
+					Win32.DestroyIcon(m_shinfo.hIcon);		// Then Cleanup the old icon.
+				}
+				else
+				{
+					icon = null;
+				}
 			}
 			else
 			{
@@ -97,10 +103,16 @@ namespace ShellFileVersionsApp
 						0, ref m_shinfo, 
 						(uint)Marshal.SizeOf(m_shinfo), (uint)Win32.FileInfoFlags.SHGFI_ICON | 
 						(uint)Win32.FileInfoFlags.SHGFI_SMALLICON);
-
-					// Copy (clone) the returned icon to a new object, thus allowing us to clean-up properly
-					icon = (Icon)Icon.FromHandle(m_shinfo.hIcon).Clone();
-					Win32.DestroyIcon(m_shinfo.hIcon);		// Then Cleanup the old icon
+					if(retVal != IntPtr.Zero)
+					{
+						// Copy (clone) the returned icon to a new object, thus allowing us to clean-up properly
+						icon = (Icon)Icon.FromHandle(m_shinfo.hIcon).Clone();
+						Win32.DestroyIcon(m_shinfo.hIcon);		// Then Cleanup the old icon
+					}
+					else
+					{
+						icon = null;
+					}
 				}
 			}
 

@@ -45,7 +45,7 @@ namespace ShellFileVersionsApp
 	public struct SHFILEINFO
 	{
 		public IntPtr hIcon;
-		public IntPtr iIcon;
+		public int iIcon;
 		public uint dwAttributes;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=260)]
 		public string szDisplayName;
