@@ -357,10 +357,7 @@ namespace LANBak.Tests
 			using(Socket s = Connect())
 			{
 				BinaryWriter w = new BinaryWriter(new NetworkStream(s));
-				w.Write("F2FDDS");
-				w.Write((uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_StoreData);
-				w.Write(4);
-				w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_Literal);
+				WriteHeader(w, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_StoreData, 4, CommsEngine.DBackupMsgDataType.DBackupMsgDataType_Literal);
 				w.Write(new byte[] { 1, 2, 3, 4 });
 				w.Flush();
 				s.ReceiveTimeout = 20000;
@@ -401,15 +398,21 @@ namespace LANBak.Tests
 				Assert.Equal(DDSErrors.DDSERROR.NoErrorSeen, new DDSClientCommsEngine().DDSFileExists(s, m_szRoot + "\\a.txt", FileTime(m_dtMT1)));
 		}
 
+		// The 19-byte header as the engines write it
+		private static void WriteHeader(BinaryWriter w, CommsEngine.DBackupMsgType type, int lDataSize, CommsEngine.DBackupMsgDataType dataType)
+		{
+			w.Write("F2FDDS");
+			w.Write((uint)type);
+			w.Write(lDataSize);
+			w.Write((uint)dataType);
+		}
+
 		// A header, then szText in UTF-16 in two sends that split its third character
 		private static void SendSplit(Socket s, CommsEngine.DBackupMsgType type, int lDataSize, string szText)
 		{
 			MemoryStream ms = new MemoryStream();
 			BinaryWriter w = new BinaryWriter(ms);
-			w.Write("F2FDDS");
-			w.Write((uint)type);
-			w.Write(lDataSize);
-			w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
+			WriteHeader(w, type, lDataSize, CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
 			w.Write(Encoding.Unicode.GetBytes(szText));
 			byte[] by = ms.ToArray();
 			s.Send(by, 24, SocketFlags.None);
@@ -462,19 +465,13 @@ namespace LANBak.Tests
 			using(Socket s = Connect())
 			{
 				BinaryWriter w = new BinaryWriter(new NetworkStream(s));
-				w.Write("F2FDDS");
-				w.Write((uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_DataInfo);
-				w.Write(0);
-				w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
+				WriteHeader(w, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_DataInfo, 0, CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
 				w.Write(Encoding.Unicode.GetBytes("OP=" + m_szRoot + "\\cut.txt|OS=20000|CT=1:2|MT=1:2|SD=0::"));
 				BinaryReader r = new BinaryReader(new NetworkStream(s));
 				Assert.Equal("F2FDDS", r.ReadString());
 				r.ReadBytes(12);
 				// Half of the data announced
-				w.Write("F2FDDS");
-				w.Write((uint)CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_StoreData);
-				w.Write(20000);
-				w.Write((uint)CommsEngine.DBackupMsgDataType.DBackupMsgDataType_Literal);
+				WriteHeader(w, CommsEngine.DBackupMsgType.DBackupMsgType_DDSClient_StoreData, 20000, CommsEngine.DBackupMsgDataType.DBackupMsgDataType_Literal);
 				w.Write(new byte[10000]);
 				Thread.Sleep(1000);
 				s.LingerState = new LingerOption(true, 0);
