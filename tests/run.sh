@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Builds, then runs each test class in a test host of its own: the parts keep process-wide state
 # (the remoting configuration, the registry root, the client's singletons). Each host runs in a
-# private network namespace (loopback only) with a private /dev/shm for the named IPC objects, under Xvfb
+# private network namespace (loopback only) with a private /dev/shm for the named IPC objects and an empty
+# ~/.mono (Mono's file dialogs otherwise open in the folder an earlier run left there), under Xvfb
 # (its display searched from a random number: two runs at once on one machine then rarely meet).
 # Needs root (unshare). Ends with the line "N passed, N failed".
 set -u
@@ -19,7 +20,7 @@ for c in $classes; do
 		# Past 65 minutes no class starts or runs again, so the run ends with its count within CI's 90.
 		[ $SECONDS -lt 3900 ] || { echo "${c%.}: not run, the run is past 65 minutes"; out=""; code=1; break; }
 		out=$(timeout -k 10 600 bash ../shared/netns-run.sh unshare -m -p -f --kill-child --mount-proc --propagation private bash -c \
-			'mount -t tmpfs none /dev/shm && xvfb-run -n $((RANDOM % 900 + 100)) -a -e /dev/stderr "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
+			'mount -t tmpfs none /dev/shm && mkdir -p ~/.mono && mount -t tmpfs none ~/.mono && xvfb-run -n $((RANDOM % 900 + 100)) -a -e /dev/stderr "$@"; exit $?' run dotnet test --no-build LANBak.slnx --filter "FullyQualifiedName~$c" 2>&1)
 		code=$?
 		[ $code = 0 ] && break
 		{ [ $code = 124 ] || [ $code = 137 ]; } && { echo "${c%.}: did not end within 10 minutes (try $try)"; printf '%s\n' "$out" | tail -20; continue; }
