@@ -110,20 +110,27 @@ namespace LANBak.Tests
 
 		private void Start(params object[] extraValues)
 		{
-			m_iPort = Interlocked.Increment(ref s_iPort);
-			m_szStore = Path.Combine(TestEnv.NewDir("server"), "store");
-			TestEnv.SetValues(KEY, "ServerPort", m_iPort, "DDSPath", m_szStore, "DDSMinFreeSpaceMBytes", "0",
-				"DDSMaxPreviousVersions", "2", "HoursBetweenMaintenance", 168, "NextMaintenanceTime", NextWeek(),
-				"UDPMulticastPort", MCAST_PORT, "UDPMulticastAddress", "224.0.0.1", "SMTPServer", "127.0.0.1",
-				"NotificationDomain", "LANBak_Server@localhost", "NotificationToEMailAddresses", "admin@localhost;");
-			TestEnv.SetValues(KEY, extraValues);
-			m_server = new DDSServerAsync();
-			string szError = "";
-			Assert.True(m_server.Start("TESTSRV", ref szError), szError);
-			// Ready once the maintenance thread has opened the store (it makes DDSPath) and the
-			// listener accepts
-			for(int i = 0; i < 300 && !Directory.Exists(m_szStore); i++)
-				Thread.Sleep(100);
+			// Mono's registry now and then reads a value as missing while several threads read the key
+			// at once; the maintenance thread, shared by the servers of this process, then keeps the last
+			// test's DDSPath. A start that did not make its own store is made once more.
+			for(int iTry = 0; iTry < 2 && (iTry == 0 || !Directory.Exists(m_szStore)); iTry++)
+			{
+				Stop();
+				m_iPort = Interlocked.Increment(ref s_iPort);
+				m_szStore = Path.Combine(TestEnv.NewDir("server"), "store");
+				TestEnv.SetValues(KEY, "ServerPort", m_iPort, "DDSPath", m_szStore, "DDSMinFreeSpaceMBytes", "0",
+					"DDSMaxPreviousVersions", "2", "HoursBetweenMaintenance", 168, "NextMaintenanceTime", NextWeek(),
+					"UDPMulticastPort", MCAST_PORT, "UDPMulticastAddress", "224.0.0.1", "SMTPServer", "127.0.0.1",
+					"NotificationDomain", "LANBak_Server@localhost", "NotificationToEMailAddresses", "admin@localhost;");
+				TestEnv.SetValues(KEY, extraValues);
+				m_server = new DDSServerAsync();
+				string szError = "";
+				Assert.True(m_server.Start("TESTSRV", ref szError), szError);
+				// Ready once the maintenance thread has opened the store (it makes DDSPath) and the
+				// listener accepts
+				for(int i = 0; i < 300 && !Directory.Exists(m_szStore); i++)
+					Thread.Sleep(100);
+			}
 			for(int i = 0; ; i++)
 			{
 				try
