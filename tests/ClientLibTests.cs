@@ -87,9 +87,7 @@ namespace LANBak.Tests
 			Assert.Equal(DorsaLix.DDSErrors.DDSERROR.ERROR_PREPROCESS_DATA_FOR_RESTORE_FAILED,
 				DDSDataProcessor.DecryptAndDecompressData(szRaw, Path.Combine(m_szDir, "damaged.txt"), m_key, m_iv, m_iop, false));
 			Assert.False(File.Exists(szRaw));
-			System.Diagnostics.Process ls = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls",
-				"-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
-			Assert.DoesNotContain("damaged.raw", ls.StandardOutput.ReadToEnd());
+			Assert.DoesNotContain("damaged.raw", TestEnv.OpenFiles());
 		}
 
 		[Fact]
@@ -134,7 +132,7 @@ namespace LANBak.Tests
 				{
 					accepted = server.AcceptSocket();
 					BinaryWriter writer = new BinaryWriter(new NetworkStream(accepted, false));
-					writer.Write("F2FDDS"); writer.Write(6u); writer.Write(0); writer.Write(0u);
+					ServerTests.WriteHeader(writer, DBackupCommsEngine.CommsEngine.DBackupMsgType.DBackupMsgType_DDSServer_FolderInfoResponse, 0, DBackupCommsEngine.CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
 				}
 				catch(SocketException)
 				{

@@ -243,7 +243,7 @@ namespace LANBak.Tests
 			socket.ReceiveTimeout = 120000;
 			NetworkStream stream = new NetworkStream(socket, true);
 			BinaryWriter writer = new BinaryWriter(stream);
-			writer.Write("F2FDDS"); writer.Write((uint)msgType); writer.Write(0); writer.Write(0u);
+			ServerTests.WriteHeader(writer, msgType, 0, CommsEngine.DBackupMsgDataType.DBackupMsgDataType_String);
 			writer.Write(System.Text.Encoding.Unicode.GetBytes(szData + "::"));
 			socket.LingerState = new LingerOption(bReset, 0);
 			BinaryReader reader = new BinaryReader(stream);
@@ -322,7 +322,7 @@ namespace LANBak.Tests
 									szText += (char)reader.ReadUInt16();
 								if(!bExists)
 									Interlocked.Increment(ref iRefused);
-								writer.Write("F2FDDS"); writer.Write(0u); writer.Write(bExists ? (int)DDSErrors.DDSERROR.FileNotExists : 0); writer.Write(2u);
+								ServerTests.WriteHeader(writer, CommsEngine.DBackupMsgType.DBackupMsgType_Ack, bExists ? (int)DDSErrors.DDSERROR.FileNotExists : 0, CommsEngine.DBackupMsgDataType.DBackupMsgDataType_Literal);
 							}
 						}
 						catch(IOException)

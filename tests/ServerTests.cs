@@ -406,7 +406,7 @@ namespace LANBak.Tests
 		}
 
 		// The 19-byte header as the engines write it
-		private static void WriteHeader(BinaryWriter w, CommsEngine.DBackupMsgType type, int lDataSize, CommsEngine.DBackupMsgDataType dataType)
+		internal static void WriteHeader(BinaryWriter w, CommsEngine.DBackupMsgType type, int lDataSize, CommsEngine.DBackupMsgDataType dataType)
 		{
 			w.Write("F2FDDS");
 			w.Write((uint)type);

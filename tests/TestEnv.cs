@@ -44,6 +44,16 @@ namespace LANBak.Tests
 		}
 
 		/// <summary>
+		/// The files this process holds open, as `ls -l /proc/PID/fd` lists them.
+		/// </summary>
+		public static string OpenFiles()
+		{
+			System.Diagnostics.Process ls = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls",
+				"-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+			return ls.StandardOutput.ReadToEnd();
+		}
+
+		/// <summary>
 		/// Writes name/value pairs under HKLM\szKey (created if missing); a null value deletes the name.
 		/// </summary>
 		public static void SetValues(string szKey, params object[] nameValues)
