@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LANBak.Tests
 {
-	/// <summary>DDSBrowser (002): MainForm's listing rules, and its jobs through its own handlers.</summary>
+	/// <summary>DDSBrowser: MainForm's listing rules, and its jobs through its own handlers.</summary>
 	public class BrowserListingTests
 	{
 		[Fact]

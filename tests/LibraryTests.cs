@@ -11,7 +11,7 @@ using Xunit;
 namespace LANBak.Tests
 {
 	/// <summary>
-	/// The libraries 004 (folder picker, under Xvfb) and 006 (DDSAdoManager's fragment file).
+	/// The libraries IxdaDor (folder picker, under Xvfb) and DDSDataInterface (DDSAdoManager's fragment file).
 	/// </summary>
 	public class LibraryTests
 	{

@@ -87,7 +87,7 @@ namespace LANBak.Tests
 	}
 
 	/// <summary>
-	/// The backup server's jobs, each through its own DDSServerAsync (as 015 starts it) with a fresh
+	/// The backup server's jobs, each through its own DDSServerAsync (as Win9xDDSServerApp starts it) with a fresh
 	/// DDSPath, and the client engines on this machine. Runs inside the loopback-only namespace.
 	/// </summary>
 	public class ServerTests : IDisposable

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LANBak.Tests
 {
-	/// <summary>ShellFileVersionsApp (014): Form1 opened for a path, driven through its own handlers.</summary>
+	/// <summary>ShellFileVersionsApp: Form1 opened for a path, driven through its own handlers.</summary>
 	[Collection("gui")]
 	public class VersionsAppTests
 	{

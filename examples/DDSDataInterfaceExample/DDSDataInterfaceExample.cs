@@ -6,7 +6,7 @@ using DDSDataInterface;
 namespace DDSDataInterfaceExample
 {
 	/// <summary>
-	/// Example of library 006: writes two data blocks through DDSAdoManager into its fragment file
+	/// Example of the library DDSDataInterface: writes two data blocks through DDSAdoManager into its fragment file
 	/// c:\dds\dds1.dds and prints where each block begins and what EndDataBlockWrite returned: the
 	/// new record's id, or -1 when the Jet database cannot be reached, as on this machine. With no
 	/// drive letters here, "c:/dds" is a folder of the working folder.

@@ -5,7 +5,7 @@ using IxdaDor;
 namespace IxdaDorExample
 {
 	/// <summary>
-	/// Example of library 004: shows FolderPickerDlg and prints the path chosen, then shows
+	/// Example of the library IxdaDor: shows FolderPickerDlg and prints the path chosen, then shows
 	/// StartServiceDlg and prints the answer.
 	/// </summary>
 	class IxdaDorExample
