@@ -169,7 +169,7 @@ namespace DBackupCommsEngine
 				
 				File.Delete(tempFilePathname);
 				tempFilePathname = null;
-				if(uiRC == 0)
+				if(uiRC == Win32ErrorCodes.ERROR_SUCCESS)
 				{
 					// Good
 					Trace.WriteLine("Server backup OK: " + szPathname);
@@ -179,12 +179,12 @@ namespace DBackupCommsEngine
 				{
 				    DDSERROR ErrorCode = DDSERROR.BackupDataReceiveFail;
 				    
-				    if(uiRC == 170)
+				    if(uiRC == Win32ErrorCodes.ERROR_BUSY)
 				    {
 				        // channel locked
 				        ErrorCode = DDSERROR.BackupDataChannelLocked;
 				    }
-				    else if(uiRC == 3)
+				    else if(uiRC == Win32ErrorCodes.ERROR_PATH_NOT_FOUND)
 				    {
 				        // path not found
 				        ErrorCode = DDSERROR.PathOrFileNotFound;
@@ -1137,7 +1137,7 @@ namespace DBackupCommsEngine
 			uint uiStgSize = 0;
 			string szDateTime = "";
 
-			if(uiSearchHandle == 0)
+			if(uiSearchHandle == Win32ErrorCodes.ERROR_SUCCESS)
 			{
 				bRet = true;
 				bool bMoreFiles = m_f2fDDSDataStore.FindFirstFileA(ref szFileName,
@@ -1170,7 +1170,7 @@ namespace DBackupCommsEngine
 				m_f2fDDSDataStore.EndFindNextFile("");
 			}
 			
-			if(uiSearchHandle == 0)
+			if(uiSearchHandle == Win32ErrorCodes.ERROR_SUCCESS)
 			{
 				// Send OpenDDS errors to Bkup_client
 				bRet = this.SendDDSFolderData(DDSERROR.NoErrorSeen, folderinfo.ToString());
@@ -1178,7 +1178,7 @@ namespace DBackupCommsEngine
 			else
 			{	
 				DDSErrors.DDSERROR ErrorCode = DDSERROR.FolderDataRetrieveFail;
-				if(uiSearchHandle == 170)
+				if(uiSearchHandle == Win32ErrorCodes.ERROR_BUSY)
 				{
 					ErrorCode = DDSERROR.FolderChannelLocked;
 				}
@@ -1249,13 +1249,13 @@ namespace DBackupCommsEngine
 			{
 				object returnData = null;
 				uint uiErrCode = m_f2fDDSDataStore.GetFileSDData(szDDSPathname, szBackupDate, "", ref returnData);
-                if( uiErrCode == 0 )
+                if( uiErrCode == Win32ErrorCodes.ERROR_SUCCESS )
 				{
 					m_byteInMemoryTxData = (byte[]) returnData;
 					DDSRetCode = DDSERROR.NoErrorSeen;
 					bDataOK = true;
 				}
-				else if(uiErrCode == 170 )
+				else if(uiErrCode == Win32ErrorCodes.ERROR_BUSY )
 				{
 					DDSRetCode = DDSERROR.FileRestoreChannelLocked;				
 				}
@@ -1376,7 +1376,7 @@ namespace DBackupCommsEngine
 			{
 				m_szFRTempPathname = System.IO.Path.GetTempFileName();
 				uint uiErrCode = m_f2fDDSDataStore.RestoreFile(szDDSPathname, szBackupDate, "", m_szFRTempPathname);
-                if( uiErrCode == 0 )
+                if( uiErrCode == Win32ErrorCodes.ERROR_SUCCESS )
 				{
 					try
 					{
@@ -1391,7 +1391,7 @@ namespace DBackupCommsEngine
 						DDSRetCode = DDSERROR.FileRestoreFail;
 					}
 				} // restore OK
-				else if(uiErrCode == 170 )
+				else if(uiErrCode == Win32ErrorCodes.ERROR_BUSY )
 				{
 					DDSRetCode = DDSERROR.FileRestoreChannelLocked;				
 				}
@@ -1461,12 +1461,12 @@ namespace DBackupCommsEngine
 			if(this.GetDeleteInfo(m_szTextData, out szDDSPathname, out szBackupDate, ref bRecycle))
 			{
 				uint uiErrorRetCode = this.m_f2fDDSDataStore.DeleteDDSFile(szDDSPathname, szBackupDate, bRecycle);
-				if(uiErrorRetCode == 0)
+				if(uiErrorRetCode == Win32ErrorCodes.ERROR_SUCCESS)
 				{
 					DDSRetCode = DDSERROR.NoErrorSeen;
 					bDataOK = true;
 				}
-				else if(uiErrorRetCode == 170)
+				else if(uiErrorRetCode == Win32ErrorCodes.ERROR_BUSY)
 				{
 					DDSRetCode = DDSERROR.FileDeleteChannelLocked;
 				}
@@ -1574,12 +1574,12 @@ namespace DBackupCommsEngine
 			{
 				uint uiRetCode = m_f2fDDSDataStore.DeleteDDSFolder(szDDSPathname);
 				
-				if(uiRetCode == 0)
+				if(uiRetCode == Win32ErrorCodes.ERROR_SUCCESS)
 				{
 				    DDSRetCode = DDSERROR.NoErrorSeen;
 					bDataOK = true;
 				}
-				else if(uiRetCode == 170)
+				else if(uiRetCode == Win32ErrorCodes.ERROR_BUSY)
 				{
 				    DDSRetCode = DDSERROR.FileDeleteChannelLocked;
 				}
@@ -1677,16 +1677,16 @@ namespace DBackupCommsEngine
 																	  szModifiedDate,
 																		"");
 				
-				if(uiRetCode == 0)
+				if(uiRetCode == Win32ErrorCodes.ERROR_SUCCESS)
 				{
 					DDSRetCode = DDSERROR.NoErrorSeen;
 					bDataOK = true;
 				}
-				else if(uiRetCode == 170)
+				else if(uiRetCode == Win32ErrorCodes.ERROR_BUSY)
 				{
 					DDSRetCode = DDSERROR.FileExistsChannelLocked;
 				}
-				else if(uiRetCode == 2)
+				else if(uiRetCode == Win32ErrorCodes.ERROR_FILE_NOT_FOUND)
 				{
 					// DS_ERRORS.DDS_E_PATH_NOT_FOUND
 				    DDSRetCode = DDSERROR.PathNotFound;
