@@ -1128,7 +1128,7 @@ namespace DBackupCommsEngine
 
 			StringBuilder folderinfo = new StringBuilder(64000);		
 			
-			uint uiSearchHandle = m_f2fDDSDataStore.BeginFindFiles(m_szTextData, "");
+			uint uiRetCode = m_f2fDDSDataStore.BeginFindFiles(m_szTextData, "");
 	        
 			string szFileName="";
 			string szParent="";
@@ -1137,7 +1137,7 @@ namespace DBackupCommsEngine
 			uint uiStgSize = 0;
 			string szDateTime = "";
 
-			if(uiSearchHandle == Win32ErrorCodes.ERROR_SUCCESS)
+			if(uiRetCode == Win32ErrorCodes.ERROR_SUCCESS)
 			{
 				bRet = true;
 				bool bMoreFiles = m_f2fDDSDataStore.FindFirstFileA(ref szFileName,
@@ -1170,7 +1170,7 @@ namespace DBackupCommsEngine
 				m_f2fDDSDataStore.EndFindNextFile("");
 			}
 			
-			if(uiSearchHandle == Win32ErrorCodes.ERROR_SUCCESS)
+			if(uiRetCode == Win32ErrorCodes.ERROR_SUCCESS)
 			{
 				// Send OpenDDS errors to Bkup_client
 				bRet = this.SendDDSFolderData(DDSERROR.NoErrorSeen, folderinfo.ToString());
@@ -1178,7 +1178,7 @@ namespace DBackupCommsEngine
 			else
 			{	
 				DDSErrors.DDSERROR ErrorCode = DDSERROR.FolderDataRetrieveFail;
-				if(uiSearchHandle == Win32ErrorCodes.ERROR_BUSY)
+				if(uiRetCode == Win32ErrorCodes.ERROR_BUSY)
 				{
 					ErrorCode = DDSERROR.FolderChannelLocked;
 				}
