@@ -72,7 +72,7 @@ namespace DBackupCommsEngine
 					{
 						// The server accepts by replying with message type 0 and a data size of 1;
 						// anything else counts as a refusal.
-						if ((int)msgHeader.msgType == 0 &&
+						if (msgHeader.msgType == DBackupMsgType.DBackupMsgType_Ack &&
 							msgHeader.lDataSize == 1)
 						{
 							dataTransferResultCode = DDSErrors.DDSERROR.DDSERROR_SUCCESS;
@@ -106,13 +106,13 @@ namespace DBackupCommsEngine
 				msgHeader.dataType = DBackupMsgDataType.DBackupMsgDataType_Literal;
 				// The announced size is the text length plus 3, while the payload sent is the text
 				// with "::" appended.
-				msgHeader.lDataSize = (int)(szInfo.Length+3);
+				msgHeader.lDataSize = szInfo.Length+3;
 
 				if (SendMsgHeader(socket, msgHeader, szInfo+"::"))
 				{
 					if (ReceiveMsgHeader(socket, ref msgHeader))
 					{
-						if ((int)msgHeader.msgType == 0 &&
+						if (msgHeader.msgType == DBackupMsgType.DBackupMsgType_Ack &&
 							msgHeader.lDataSize == 1)
 						{
 							dataTransferResultCode = DDSErrors.DDSERROR.DDSERROR_SUCCESS;
