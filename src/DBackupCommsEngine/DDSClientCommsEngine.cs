@@ -471,7 +471,7 @@ namespace DBackupCommsEngine
 							sdStream.Close();
 							bool bReceivedData = (lRemaining == 0);
 
-							resultCode = bReceivedData ? resultCode = DDSErrors.DDSERROR.DDSERROR_SUCCESS : resultCode = DDSErrors.DDSERROR.DDSERROR_UNEXPECTED_END_OF_STREAM;
+							resultCode = bReceivedData ? DDSErrors.DDSERROR.DDSERROR_SUCCESS : DDSErrors.DDSERROR.DDSERROR_UNEXPECTED_END_OF_STREAM;
 						}
 						else
 						{
