@@ -185,14 +185,14 @@ namespace DBackupCommsEngine
                 return false;
             }
 
-            MemoryStream netStream = null;
+            MemoryStream memStream = null;
             BinaryReader binReader = null;
             try
             {
                 // Reads only the first dataLengthInBuffer bytes, so stale bytes past the received
                 // length are never parsed.
-                netStream = new MemoryStream(buffer, 0, dataLengthInBuffer);
-                binReader = new BinaryReader(netStream);
+                memStream = new MemoryStream(buffer, 0, dataLengthInBuffer);
+                binReader = new BinaryReader(memStream);
 
                 msgHeader.szSignature = binReader.ReadString();
                 if (msgHeader.szSignature == szDDSMsgSignature)
@@ -216,9 +216,9 @@ namespace DBackupCommsEngine
             {
                 binReader.Close();
             }
-            if(netStream != null)
+            if(memStream != null)
             {
-                netStream.Close();
+                memStream.Close();
             }
             return bResult;
         }
