@@ -138,13 +138,13 @@ namespace ShellFileVersionsApp
 			int iIndex = szTime.IndexOf(":");
 			if ( iIndex != -1 )
 			{
-				string szSS = szTime.Substring( 0 , iIndex );
-				string szHH = szTime.Substring( iIndex + 1 );
+				string szHigh = szTime.Substring( 0 , iIndex );
+				string szLow = szTime.Substring( iIndex + 1 );
 
-				long lSS = System.Convert.ToInt64(szSS, 10 );
-				long lHH = System.Convert.ToInt64(szHH, 10 );
+				long lHigh = System.Convert.ToInt64(szHigh, 10 );
+				long lLow = System.Convert.ToInt64(szLow, 10 );
 
-				long fulllong = (lSS << 32) + lHH;
+				long fulllong = (lHigh << 32) + lLow;
 
 				// FromFileTime reads 100-nanosecond units since 1601 UTC and returns local time.
 				dt = DateTime.FromFileTime( fulllong );

@@ -17,11 +17,11 @@ namespace ShellFileVersionsApp
 		{
 		}
 
-		public bool SetBackupTime( string szBackupTimeAsFTString )
+		public bool SetBackupTime( string szBackupTimeAsTicksString )
 		{
-			m_szBackupTime = szBackupTimeAsFTString;
+			m_szBackupTime = szBackupTimeAsTicksString;
 
-			return (SetTimeFromTicksString( szBackupTimeAsFTString, ref m_dtBackupTime ));
+			return (SetTimeFromTicksString( szBackupTimeAsTicksString, ref m_dtBackupTime ));
 		}
 
     /// <summary>
