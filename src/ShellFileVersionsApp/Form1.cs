@@ -855,8 +855,8 @@ namespace ShellFileVersionsApp
 									BaseTreeNode tempNode = new BaseTreeNode("");
 									// This empty child gives the new node an expand glyph.
 									// ParseRawFolderData clears it when the node is populated, but
-									// only if the node is marked not-populated. BaseTreeNode's
-									// default status is not shown here.
+									// only if the node is marked not-populated, which a new
+									// BaseTreeNode is by default.
 									newNode.Nodes.Add(tempNode);
 
 									// Used to list subfolder contents, but not yet added as a proper
@@ -1440,15 +1440,13 @@ namespace ShellFileVersionsApp
 			// This 'fake' root was neccessary because FolderTreeView.FullPath fails when a node
 			// name contains DOT characters...
 			// Here we chop off the m_btnRootTreeNode.Parent full path from e.Node.FullPath
-			string FP;
 			// Strips everything up to and including the separator after the root node's parent,
 			// leaving a path relative to the starting folder. For example, with m_szFullDDSPath
 			// "$ROOT\PC\C:\Data", the parent path "$ROOT\PC\C:" has length 11, so
 			// "$ROOT\PC\C:\Data\Sub" becomes "Data\Sub". This needs m_btnRootTreeNode and its
 			// parent to be non-null, which holds once InitializeFolderTree has built at least two
 			// levels.
-			FP = e.Node.FullPath.Substring(m_btnRootTreeNode.Parent.FullPath.Length+1);
-			this.m_PathLabel.Text = FP;
+			this.m_PathLabel.Text = e.Node.FullPath.Substring(m_btnRootTreeNode.Parent.FullPath.Length+1);
 		}
 
 		private void FolderContentsListView_SelectedIndexChanged(object sender, System.EventArgs e)
