@@ -50,7 +50,7 @@ namespace ShellFileVersionsApp
 			{
 				// Get the icon without SHGFI_USEFILEATTRIBUTES flag.
 				// The function gets the icon (32x32) of a real file.
-				nint retVal = Win32.SHGetFileInfo(szFilename, 
+				IntPtr retVal = Win32.SHGetFileInfo(szFilename, 
 					0, ref m_shinfo, (uint)Marshal.SizeOf(m_shinfo), 
 					(uint)Win32.FileInfoFlags.SHGFI_ICON | 
 					(uint)Win32.FileInfoFlags.SHGFI_LARGEICON);
@@ -78,7 +78,7 @@ namespace ShellFileVersionsApp
 					// the file need not exist.
 					string szExt = szFilename.Substring(iLastDotPos);
 
-					nint retVal = Win32.SHGetFileInfo(szExt,
+					IntPtr retVal = Win32.SHGetFileInfo(szExt,
 						(uint)Win32.FileAttributes.FILE_ATTRIBUTE_NORMAL, ref m_shinfo, 
 						(uint)Marshal.SizeOf(m_shinfo), (uint)Win32.FileInfoFlags.SHGFI_ICON | 
 						(uint)Win32.FileInfoFlags.SHGFI_DISPLAYNAME | 
@@ -99,7 +99,7 @@ namespace ShellFileVersionsApp
 				else
 				{
 					// Extension doesn't exist so just get icon.
-					nint retVal = Win32.SHGetFileInfo(szFilename,
+					IntPtr retVal = Win32.SHGetFileInfo(szFilename,
 						0, ref m_shinfo, 
 						(uint)Marshal.SizeOf(m_shinfo), (uint)Win32.FileInfoFlags.SHGFI_ICON | 
 						(uint)Win32.FileInfoFlags.SHGFI_SMALLICON);
@@ -172,7 +172,7 @@ namespace ShellFileVersionsApp
 				if(iImageListIndex == -1)
 				{
 					// Get the small icon and add it to the Imagelist
-					nint retVal = Win32.SHGetFileInfo(szExt,
+					IntPtr retVal = Win32.SHGetFileInfo(szExt,
 						(uint)Win32.FileAttributes.FILE_ATTRIBUTE_NORMAL,
 						ref m_shinfo, (uint)Marshal.SizeOf(m_shinfo), 
 						(uint)Win32.FileInfoFlags.SHGFI_ICON | 
@@ -217,7 +217,7 @@ namespace ShellFileVersionsApp
 		}
 
         // The DoShellExecute member function executes the specified file.
-		public void DoShellExecute(nint hwnd, string szPathname)
+		public void DoShellExecute(IntPtr hwnd, string szPathname)
 		{
 			Win32.ShellExecute(hwnd, "open",
 				szPathname, "", "", 1 );
