@@ -81,7 +81,7 @@ namespace DDSSendToHelperLibrary
                     {
                         if(bCreate)
                         {
-                            m_MMFHandle = Win32.CreateFileMapping(0xFFFFFFFF, ref sa, Win32.PAGE_READWRITE, 0, 4096, "DDS_SendToBufferName");
+                            m_MMFHandle = Win32.CreateFileMapping(0xFFFFFFFF, ref sa, Win32.PAGE_READWRITE, 0, BufferSize, "DDS_SendToBufferName");
                             bufferMapped = m_MMFHandle != IntPtr.Zero;
                         }
                         else
@@ -124,7 +124,7 @@ namespace DDSSendToHelperLibrary
             if (m_FileMappingHandle != IntPtr.Zero)
             {
                 m_FMPtr = Win32.MapViewOfFile(m_FileMappingHandle, Win32.FILE_MAP_WRITE,
-                    0, 0, 4096);
+                    0, 0, BufferSize);
                 ret = true;
             }
 
@@ -445,7 +445,7 @@ namespace DDSSendToHelperLibrary
                 cc.Append( '\0' );
 
                 // convert to a jobid
-                lJobID = (long)Convert.ToInt64(cc.ToString());
+                lJobID = Convert.ToInt64(cc.ToString());
 
                 byte* pByte = (byte*)p;
                 int* pLength = (int*)pByte;
