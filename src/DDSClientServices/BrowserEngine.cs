@@ -57,13 +57,13 @@ namespace DDSClientServices
 			string szResult="";
 			try
 			{
-				int iSocket=0;
+				int iIndex=0;
 				string szDDSServerName="";
 
 				System.Net.Sockets.Socket socket=null;
-				// Walks every alive server in turn; iSocket carries the position between calls, so
+				// Walks every alive server in turn; iIndex carries the position between calls, so
 				// it must start at 0.
-				while(m_ddsAliveServers.GetNextServerSocket(ref iSocket, ref szDDSServerName, ref socket))
+				while(m_ddsAliveServers.GetNextServerSocket(ref iIndex, ref szDDSServerName, ref socket))
 				{
 
 					// A blank line separates one server's block from the next, so the first block
@@ -274,13 +274,13 @@ namespace DDSClientServices
 			
 			try
 			{
-				int iSocket=0;
+				int iIndex=0;
 				string szIP="";
 				
 				// The same folder delete goes to each server in turn, and the loop stops at the
 				// first failure. The result is false if there are no servers or a delete fails,
 				// but servers already done stay deleted.
-				while(m_ddsAliveServers.GetNextServerIP(ref iSocket, ref szIP))
+				while(m_ddsAliveServers.GetNextServerIP(ref iIndex, ref szIP))
 				{
 					bReturn  = commsEngine.DeleteDDSFolder(szIP ,szFullDDSPath);
 					

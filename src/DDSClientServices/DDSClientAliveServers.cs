@@ -732,18 +732,18 @@ namespace DDSClientServices
 				{
 					iRandIndex = randomNumbers.Next((aliveDDSServerArray.Count));
 
-					bool bOk = false;
+					bool bExcluded = false;
 					string szServerIP = ((AliveDDSServer)aliveDDSServerArray[iRandIndex]).IP;
 					for ( int j = 0; j != excludedIPs.Count; j++ )
 					{
 						if ( (string)excludedIPs[j] == szServerIP )
 						{
-							bOk = true;
+							bExcluded = true;
 							break;
 						}
 					}
 
-					if ( bOk == false )
+					if ( bExcluded == false )
 					{
 						szIP = szServerIP;
 						excludedIPs.Add( szServerIP );
@@ -774,18 +774,18 @@ namespace DDSClientServices
 				{
 					iRandIndex = (iRandStart + i) % aliveDDSServerArray.Count;
 
-					bool bOk = false;
+					bool bExcluded = false;
 					string szServerIP = ((AliveDDSServer)aliveDDSServerArray[iRandIndex]).IP;
 					for ( int j = 0; j != excludedIPs.Count; j++ )
 					{
 						if ( (string)excludedIPs[j] == szServerIP )
 						{
-							bOk = true;
+							bExcluded = true;
 							break;
 						}
 					}
 
-					if ( bOk == false )
+					if ( bExcluded == false )
 					{
 						AliveDDSServer ddsServer = ((AliveDDSServer)aliveDDSServerArray[iRandIndex]);
 

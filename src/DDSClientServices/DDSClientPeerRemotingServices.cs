@@ -243,17 +243,17 @@ namespace DDSClientServices
 				return DorsaLix.DDSErrors.GetErrorString( DDSErrors.DDSERROR.DDS_ESOFTIPC );
 			}
 
-			String szPrmimaryServer = DorsaLix.DDSErrors.GetErrorString( DDSErrors.DDSERROR.DDS_ESOFTIPC );
+			String szPrimaryServer = DorsaLix.DDSErrors.GetErrorString( DDSErrors.DDSERROR.DDS_ESOFTIPC );
 			try
 			{
-				szPrmimaryServer = m_RemotingServerImplObj.DDSClientGetPrimaryDDSServer( );
+				szPrimaryServer = m_RemotingServerImplObj.DDSClientGetPrimaryDDSServer( );
 			}
 			catch
 			{
-				szPrmimaryServer = DorsaLix.DDSErrors.GetErrorString( DDSErrors.DDSERROR.DDS_ESOFTIPC );
+				szPrimaryServer = DorsaLix.DDSErrors.GetErrorString( DDSErrors.DDSERROR.DDS_ESOFTIPC );
 			}
 
-			return szPrmimaryServer;
+			return szPrimaryServer;
 		}
 
 

@@ -200,7 +200,7 @@ namespace DDSClientServices
 					// A malformed announcement is dropped; the listener goes on with the next
 					try
 					{
-						HandleUPDBroadcast( value );
+						HandleUDPBroadcast( value );
 					}
 					catch (Exception e)
 					{
@@ -218,7 +218,7 @@ namespace DDSClientServices
 			CleanUp();
 		}
 
-		void HandleUPDBroadcast(string szData)
+		void HandleUDPBroadcast(string szData)
 		{
 			char[] szSeparator = { ':' };
 			String[] szArgs;
