@@ -35,16 +35,14 @@ namespace DDSClientServices
         {
             // return a list of active dds servers...
 
-            bool bReturn = m_ddsAliveServers.GetDDSServers(ref ActiveServers);
-            return bReturn;
+            return m_ddsAliveServers.GetDDSServers(ref ActiveServers);
         }
 
 
 		// Reload the list of DDS servers
 		public bool Refresh()
 		{
-			bool bReturn =  m_ddsAliveServers.LoadServersFromDDSServerListINI();
-			return bReturn;
+			return m_ddsAliveServers.LoadServersFromDDSServerListINI();
 		}
 
         /*
@@ -261,9 +259,7 @@ namespace DDSClientServices
 			// error strings included.
 			string szDeleteFileData = szDDSIP + "\n" + szFullDDSPathname + "\n" + szBackupDate;
 			
-			string szResult;
-				szResult = remotingServices.DDSClientPeerServices_DeleteFile(szDeleteFileData);
-			return szResult;
+			return remotingServices.DDSClientPeerServices_DeleteFile(szDeleteFileData);
 		}
 
 		public bool DeleteFolder(string szFullDDSPath)

@@ -152,9 +152,9 @@ namespace DDSClientServices
 					{
 						// Only calculate the ping if we've had a good count (i.e. one we could ping at least once).
 						if ( difference < m_iMinPingMs )
-							m_iMinPingMs = (int)difference;
+							m_iMinPingMs = difference;
 
-						m_iCurrentPingTotalMs += (int)difference;
+						m_iCurrentPingTotalMs += difference;
 					}
 				}
 
