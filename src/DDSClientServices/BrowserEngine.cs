@@ -35,16 +35,14 @@ namespace DDSClientServices
         {
             // return a list of active dds servers...
 
-            bool bReturn = m_ddsAliveServers.GetDDSServers(ref ActiveServers);
-            return bReturn;
+            return m_ddsAliveServers.GetDDSServers(ref ActiveServers);
         }
 
 
 		// Reload the list of DDS servers
 		public bool Refresh()
 		{
-			bool bReturn =  m_ddsAliveServers.LoadServersFromDDSServerListINI();
-			return bReturn;
+			return m_ddsAliveServers.LoadServersFromDDSServerListINI();
 		}
 
         /*
@@ -57,13 +55,13 @@ namespace DDSClientServices
 			string szResult="";
 			try
 			{
-				int iSocket=0;
+				int iIndex=0;
 				string szDDSServerName="";
 
 				System.Net.Sockets.Socket socket=null;
-				// Walks every alive server in turn; iSocket carries the position between calls, so
+				// Walks every alive server in turn; iIndex carries the position between calls, so
 				// it must start at 0.
-				while(m_ddsAliveServers.GetNextServerSocket(ref iSocket, ref szDDSServerName, ref socket))
+				while(m_ddsAliveServers.GetNextServerSocket(ref iIndex, ref szDDSServerName, ref socket))
 				{
 
 					// A blank line separates one server's block from the next, so the first block
@@ -261,9 +259,7 @@ namespace DDSClientServices
 			// error strings included.
 			string szDeleteFileData = szDDSIP + "\n" + szFullDDSPathname + "\n" + szBackupDate;
 			
-			string szResult;
-				szResult = remotingServices.DDSClientPeerServices_DeleteFile(szDeleteFileData);
-			return szResult;
+			return remotingServices.DDSClientPeerServices_DeleteFile(szDeleteFileData);
 		}
 
 		public bool DeleteFolder(string szFullDDSPath)
@@ -274,13 +270,13 @@ namespace DDSClientServices
 			
 			try
 			{
-				int iSocket=0;
+				int iIndex=0;
 				string szIP="";
 				
 				// The same folder delete goes to each server in turn, and the loop stops at the
 				// first failure. The result is false if there are no servers or a delete fails,
 				// but servers already done stay deleted.
-				while(m_ddsAliveServers.GetNextServerIP(ref iSocket, ref szIP))
+				while(m_ddsAliveServers.GetNextServerIP(ref iIndex, ref szIP))
 				{
 					bReturn  = commsEngine.DeleteDDSFolder(szIP ,szFullDDSPath);
 					
