@@ -163,26 +163,26 @@ namespace SyvaRo
                     {
                         // Get the node name
                         m_szMachine = szShare.Substring(2, iSlashSlash - 2);
-                        string szPart2 = szShare.Substring(iSlashSlash + 1);
+                        string szRemoteShare = szShare.Substring(iSlashSlash + 1);
 
-                        string szRemoteShareName = "";
-                        iSlashSlash = szPart2.IndexOf(@"\");
+                        string szShareSubfolder = "";
+                        iSlashSlash = szRemoteShare.IndexOf(@"\");
                         if (iSlashSlash != -1)
                         {
-                            szRemoteShareName = szPart2.Substring(iSlashSlash + 1);
-                            szPart2 = szPart2.Substring(0, iSlashSlash);
+                            szShareSubfolder = szRemoteShare.Substring(iSlashSlash + 1);
+                            szRemoteShare = szRemoteShare.Substring(0, iSlashSlash);
                         }
 
                         DBackupCommsEngine.DDSBrowserCommsEngine myComms = new DBackupCommsEngine.DDSBrowserCommsEngine();
 
                         m_szTrueLocalPath = "";
                         myComms.GetDDSClientNativeDriveLetter(m_szMachine,
-                            szPart2,
+                            szRemoteShare,
                             ref m_szTrueLocalPath);
 
                         // The remote machine's local drive for the share, plus any subfolder after
                         // the share name, e.g. "D:" and "sub" give "D:\sub".
-                        m_szTrueLocalPath = Path.Combine(m_szTrueLocalPath, szRemoteShareName);
+                        m_szTrueLocalPath = Path.Combine(m_szTrueLocalPath, szShareSubfolder);
                         // Two characters or fewer means no local drive was returned, so the file
                         // lives on a machine that cannot back it up.
                         if (m_szTrueLocalPath.Length > 2)
