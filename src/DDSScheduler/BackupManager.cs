@@ -197,11 +197,11 @@ namespace DDSScheduler
 			if( m_szTrueLocalPath == null || string.Compare( m_szTrueLocalDrive, szPathname.Substring( 0, 2 ), true ) != 0 )
 			{
 				// get native path name
-				DDSInteropServices.CDDSLocalInteropServicesClass i = new DDSInteropServices.CDDSLocalInteropServicesClass();
+				DDSInteropServices.CDDSLocalInteropServicesClass localInterop = new DDSInteropServices.CDDSLocalInteropServicesClass();
 				string szShareName;
 				uint uiRetVal;
 			
-				uiRetVal = i.GetShareNameFromDriveLetter( szPathname.Substring( 0, 2 ), out szShareName );
+				uiRetVal = localInterop.GetShareNameFromDriveLetter( szPathname.Substring( 0, 2 ), out szShareName );
 			
 				if( uiRetVal == 0 )
 				{
