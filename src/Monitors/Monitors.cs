@@ -422,9 +422,9 @@ namespace Monitors
 						char[] szSplitStrParam = { '*' }; // split param string
 						string[] szSplitStr = null; // split string
 						int find;
-						foreach (string szURLFilter in m_FolderFilters)
+						foreach (string szFolderFilter in m_FolderFilters)
 						{
-							szSplitStr = szURLFilter.Split(szSplitStrParam);
+							szSplitStr = szFolderFilter.Split(szSplitStrParam);
 							// Filters with no '*' or with more than one '*' are ignored.
 							if (szSplitStr.Length == 2)
 							{
