@@ -181,7 +181,7 @@ namespace DDSServer
 					m_dtNextDDSMaintenanceTime = m_dtNextDDSMaintenanceTime.AddHours(m_dblHoursBetweenMaintenanceOp);
 					
 					rkLANBak.SetValue ( "NextMaintenanceTime", 
-						m_dtNextDDSMaintenanceTime.ToString("d", ifcDateFormat).ToString() +
+						m_dtNextDDSMaintenanceTime.ToString("d", ifcDateFormat) +
 						" " +
 						m_dtNextDDSMaintenanceTime.ToString("t", ifcDateFormat) );
 
@@ -317,7 +317,7 @@ namespace DDSServer
 
 			// Stored as an en-GB date plus an en-GB short time, the culture used to parse it.
 			rkLANBak.SetValue ( "NextMaintenanceTime", 
-				m_dtNextDDSMaintenanceTime.ToString("d", ifcDateFormat).ToString() +
+				m_dtNextDDSMaintenanceTime.ToString("d", ifcDateFormat) +
 				" " +
 				m_dtNextDDSMaintenanceTime.ToString("t", ifcDateFormat) );
 
