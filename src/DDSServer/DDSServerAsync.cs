@@ -97,9 +97,9 @@ namespace DDSServer
 		public static void WriteLogEntry( string sz ) 
 		{
 			// Opened in append mode, so every entry is added to the end of the file.
-			TextWriter witer = new StreamWriter("c:\\DDSServerLog.obj", true );
-			witer.WriteLine( sz );
-			witer.Close();
+			TextWriter writer = new StreamWriter("c:\\DDSServerLog.obj", true );
+			writer.WriteLine( sz );
+			writer.Close();
 		}
 
 
@@ -240,9 +240,9 @@ namespace DDSServer
 
 				// Receiving runs on this pool thread; an exception is only traced and the client
 				// socket is not closed here.
-				DBackupCommsEngine.DDSServerCommsEngineAsync ddsServerETS = 
+				DBackupCommsEngine.DDSServerCommsEngineAsync ddsServerCommsEngine = 
 					new DBackupCommsEngine.DDSServerCommsEngineAsync( clientSocket, m_ddsServerMaintenanceModule.GetDDSDataStore(), bAllowed );
-				ddsServerETS.DoRecieveBackupData();
+				ddsServerCommsEngine.DoRecieveBackupData();
 			}
 			catch ( System.Exception e )
 			{
