@@ -43,8 +43,7 @@ namespace DDSServer
 				// The whole sender address; an empty one (the manager allows it) keeps the default
 				if (objEntryVal != null && objEntryVal.ToString() != "")
 				{
-					string szDomain = objEntryVal.ToString();
-					m_szFromAddress = szDomain;
+					m_szFromAddress = objEntryVal.ToString();
 				}
 
 				key.Close();
