@@ -118,9 +118,8 @@ namespace DDSServerManager
 
 		protected string BuildDirectory(TreeNode aNode)
 		{
-			TreeNode tempNode = aNode;
-			string path = tempNode.Text;
-			if (tempNode.Text[tempNode.Text.Length - 1] != '\\')
+			string path = aNode.Text;
+			if (aNode.Text[aNode.Text.Length - 1] != '\\')
 				path = path + @"\";
 			return path;		
 		}
