@@ -1401,9 +1401,9 @@ namespace DDSServerManager
 		    
 			try
 			{
-				string szFile				= System.Environment.GetEnvironmentVariable("windir");
+				string szLogDir				= System.Environment.GetEnvironmentVariable("windir");
 		        
-				sw							= new StreamWriter( szFile + @"\LANBakServer.log",true);
+				sw							= new StreamWriter( szLogDir + @"\LANBakServer.log",true);
 				DateTime				dt	= System.DateTime.Now;
 
 				sw.WriteLine("");
