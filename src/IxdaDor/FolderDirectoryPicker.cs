@@ -123,10 +123,8 @@ namespace IxdaDor
 
 		protected string BuildDirectory(TreeNode aNode)
 		{
-			TreeNode Node = aNode;
-
-			string strPath = Node.Text;
-			if (Node.Text[Node.Text.Length - 1] != '\\')
+			string strPath = aNode.Text;
+			if (aNode.Text[aNode.Text.Length - 1] != '\\')
 			{
 				strPath += "\\";
 			}
@@ -135,9 +133,8 @@ namespace IxdaDor
 
 		protected void PopulateNode(TreeNode aNode)
 		{
-			TreeNode Node = aNode;
 			// Old children are removed first, so repopulating never duplicates folders.
-			Node.Nodes.Clear();
+			aNode.Nodes.Clear();
 
 			this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 			
@@ -146,7 +143,7 @@ namespace IxdaDor
 				// FullPath joins node texts with backslashes, so "C:" then "Windows" gives
 				// "C:\Windows". The trailing backslash is added so that a bare drive becomes "C:\"
 				// and not the drive's current directory.
-				string strNodePath = Node.FullPath;
+				string strNodePath = aNode.FullPath;
 				if (strNodePath[strNodePath.Length - 1] != '\\')
 				{
 					strNodePath += "\\";
@@ -178,16 +175,16 @@ namespace IxdaDor
 					// The placeholder child gives the node an expand button. BeforeExpand replaces
 					// it with real folders the first time the node opens.
 					subNode.Nodes.Add(new TreeNode("xxxnotpopulated", 0, 0));
-					Node.Nodes.Add(subNode);
+					aNode.Nodes.Add(subNode);
 				}
-				Node.Expand();
+				aNode.Expand();
 			}
 			catch  // Nothing bad...
 			{
 				// Drive doesn't exist / Not ready.
 				MessageBox.Show("The device is not ready", "Warning", 
 					MessageBoxButtons.OK, MessageBoxIcon.Warning);
-				FolderPickerTreeView.SelectedNode = Node;
+				FolderPickerTreeView.SelectedNode = aNode;
 			}
 			// The catch swallows errors, so the cursor is restored on both paths.
 			this.Cursor = System.Windows.Forms.Cursors.Arrow;
