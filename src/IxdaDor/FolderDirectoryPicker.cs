@@ -218,19 +218,19 @@ namespace IxdaDor
 				// Get logical drives
 				string[] strDrives = Directory.GetLogicalDrives();
 
-				foreach (string i in strDrives)
+				foreach (string strDrive in strDrives)
 				{
 					// Strip last backslash if exists
 					string strText;
-					if (i.IndexOf("\\") != -1)
+					if (strDrive.IndexOf("\\") != -1)
 					{
 						// Drive strings end in a backslash ("C:\"). Node text becomes "C:" so
 						// FullPath builds "C:\Windows" without a doubled separator.
-						strText = i.Substring(0,i.Length-1);
+						strText = strDrive.Substring(0,strDrive.Length-1);
 					}
 					else
 					{
-						strText = i;
+						strText = strDrive;
 					}
 
 					// Create node
