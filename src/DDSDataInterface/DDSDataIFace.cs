@@ -7,7 +7,7 @@ namespace DDSDataInterface
 	{
 		/// <summary>
 		/// Implementations return false when the item cannot be opened; the only implementation
-		/// shown always returns false.
+		/// here, DDSAdoManager, always returns false.
 		/// </summary>
 		public abstract bool OpenDataItem(int iItemID);
 		public abstract bool WriteDataBlock(byte[] Data, int iDataLength);
