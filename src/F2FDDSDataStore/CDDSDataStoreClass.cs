@@ -634,19 +634,19 @@ namespace F2FDDSDataStore
 				string szLine;
 				while ((szLine = sr.ReadLine()) != null)
 				{
-					string[] f = szLine.Split(new char[] { '\t' }, 9);
-					if (f.Length != 9 || szLine == INDEX_HEADER)
+					string[] aszFields = szLine.Split(new char[] { '\t' }, 9);
+					if (aszFields.Length != 9 || szLine == INDEX_HEADER)
 						continue;
 					FileVersion fv = new FileVersion();
-					fv.lBT = Convert.ToInt64(f[0]);
-					fv.lCT = Convert.ToInt64(f[1]);
-					fv.lMT = Convert.ToInt64(f[2]);
-					fv.lOS = Convert.ToInt64(f[3]);
-					fv.iSD = Convert.ToInt32(f[4]);
-					fv.lCS = Convert.ToInt64(f[5]);
-					fv.bRecycled = (f[6] == "1");
-					fv.szLba = f[7];
-					fv.szPath = f[8];
+					fv.lBT = Convert.ToInt64(aszFields[0]);
+					fv.lCT = Convert.ToInt64(aszFields[1]);
+					fv.lMT = Convert.ToInt64(aszFields[2]);
+					fv.lOS = Convert.ToInt64(aszFields[3]);
+					fv.iSD = Convert.ToInt32(aszFields[4]);
+					fv.lCS = Convert.ToInt64(aszFields[5]);
+					fv.bRecycled = (aszFields[6] == "1");
+					fv.szLba = aszFields[7];
+					fv.szPath = aszFields[8];
 					string szKey = fv.szPath.ToLowerInvariant();
 					if (m_htFiles[szKey] == null)
 						m_htFiles[szKey] = new ArrayList();
