@@ -1359,7 +1359,7 @@ namespace DDSBrowser
 			bool bRet = true;
 
 			BaseTreeNode xpnNode = null;
-			string szSWCPath = "";
+			string szName = "";
 
 			string szType = "";
 			string szLine;
@@ -1422,12 +1422,12 @@ namespace DDSBrowser
 					// arrive in any order before that, and an unknown tag is ignored.
 					if( szLeftText == "N" )
 					{
-						szSWCPath = szLine;
+						szName = szLine;
 					}
 					else if( szLeftText == "x" )
 					{
 						// last tag of the entry. Process this entry
-						if( szSWCPath != "" )
+						if( szName != "" )
 						{
 							if( szType == "DIR" )
 							{
@@ -1437,15 +1437,15 @@ namespace DDSBrowser
 								// match for lookups.
 								if( parentNode.m_tntType == BaseTreeNode.TREENODE_TYPE.TNT_MACHINE )
 								{
-									szSWCPath = szSWCPath.Replace( "~", ":" ).ToUpper();
+									szName = szName.Replace( "~", ":" ).ToUpper();
 								}
 								// Duplicate directory names from the reply are collapsed into one
 								// tree node and one folder entry.
-								BaseFolderEntry bfe = parentNode.FindExistingFolderEntry( BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_DIR, szSWCPath );
+								BaseFolderEntry bfe = parentNode.FindExistingFolderEntry( BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_DIR, szName );
 								if( bfe == null )
 								{
 									// add a sub-node to represent the new folder
-									xpnNode = new BaseTreeNode( szSWCPath );
+									xpnNode = new BaseTreeNode( szName );
 									
 									if( parentNode.m_tntType == BaseTreeNode.TREENODE_TYPE.TNT_ROOT )
 									{
@@ -1466,7 +1466,7 @@ namespace DDSBrowser
 									xpnNode.Nodes.Add( xpnDummyChildNode );
 
 									DirectoryFileFolderEntry ddfe = new DirectoryFileFolderEntry();
-									ddfe.m_szName = szSWCPath;
+									ddfe.m_szName = szName;
 								
 									parentNode.m_alFolderContents.Add( ddfe );
 								}
@@ -1477,11 +1477,11 @@ namespace DDSBrowser
 								// shown in the folder list. Each later record with the same name
 								// becomes an earlier version, so the server's record order decides
 								// which one counts as current.
-								BaseFolderEntry bfe = parentNode.FindExistingFolderEntry( BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE, szSWCPath );
+								BaseFolderEntry bfe = parentNode.FindExistingFolderEntry( BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE, szName );
 								if( bfe == null )
 								{
 									PrimaryFileFolderEntry pffe = new PrimaryFileFolderEntry();
-									pffe.m_szName = szSWCPath;
+									pffe.m_szName = szName;
 									pffe.m_lOriginalSize = nSize;
 									pffe.m_lCompressedSize = nCompressedSize;
 									pffe.m_szHostDDSName = szDDSIP;
@@ -1497,7 +1497,7 @@ namespace DDSBrowser
 									PrimaryFileFolderEntry pffe = (PrimaryFileFolderEntry) bfe;
 									// this is a file version of an existing file
 									FileFolderEntry ffeVersion = new FileFolderEntry();
-									ffeVersion.m_szName = szSWCPath;
+									ffeVersion.m_szName = szName;
 									ffeVersion.m_lOriginalSize = nSize;
 									ffeVersion.m_lCompressedSize = nCompressedSize;
 									ffeVersion.m_szHostDDSName = szDDSIP;
@@ -1512,7 +1512,7 @@ namespace DDSBrowser
 
 						// Reset after every "x", so values never carry over into the next entry. A
 						// missing "S" or "CS" therefore yields 0.
-						szSWCPath = "";
+						szName = "";
 						szType = "";
 						szBackupTime = "";
 						szCreationTime = "";
