@@ -276,9 +276,9 @@ namespace DDSBrowser
          bool bSuccess = true;
          // m_alFolderContents holds this folder's entries. Only file entries add to the counts and
          // sizes here, because subfolders were already handled by the recursion above.
-         for (int area = 0; area != baseTreeNodeFolder.m_alFolderContents.Count; area++)
+         for (int iEntry = 0; iEntry != baseTreeNodeFolder.m_alFolderContents.Count; iEntry++)
          {
-            BaseFolderEntry bfe = (BaseFolderEntry) baseTreeNodeFolder.m_alFolderContents[area];
+            BaseFolderEntry bfe = (BaseFolderEntry) baseTreeNodeFolder.m_alFolderContents[iEntry];
             if (bfe.EntryType == BaseFolderEntry.FOLDER_ENTRY_TYPE.FE_FILE)
             {
                m_iTotalPrimaryFiles++;
