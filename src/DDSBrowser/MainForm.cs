@@ -819,8 +819,6 @@ namespace DDSBrowser
 
 		private void FolderContentsListView_DoubleClick(object sender, System.EventArgs e)
 		{
-			BaseTreeNode node = (BaseTreeNode) FolderTreeView.SelectedNode;
-
 			DDSListViewItem lvi = (DDSListViewItem) FolderContentsListView.SelectedItems[0];
 
 			// Folder-like rows are recognised by their Type column text, so these strings must
@@ -914,8 +912,6 @@ namespace DDSBrowser
 				// them.
 				if( result != System.Windows.Forms.DialogResult.Cancel )
 				{
-					BaseTreeNode xpnNode = (BaseTreeNode) FolderTreeView.SelectedNode;
-
 					RestoreProgressDlg dlg = new RestoreProgressDlg( m_peerServices );
 					dlg.RestorePermissions = ( result == System.Windows.Forms.DialogResult.Yes );
 					dlg.m_szRestoreRootPath = szChosenPath;
@@ -1004,8 +1000,6 @@ namespace DDSBrowser
 
 				if( result != System.Windows.Forms.DialogResult.Cancel )
 				{
-					BaseTreeNode xpnNode = (BaseTreeNode) FolderTreeView.SelectedNode;
-
 					RestoreProgressDlg dlg = new RestoreProgressDlg( m_peerServices );
 					dlg.RestorePermissions = ( result == System.Windows.Forms.DialogResult.Yes );
 					dlg.m_szRestoreRootPath = szChosenPath;
@@ -1045,8 +1039,6 @@ namespace DDSBrowser
 
 			if( result == System.Windows.Forms.DialogResult.Yes )
 			{
-				BaseTreeNode xpnNode = (BaseTreeNode) FolderTreeView.SelectedNode;
-
 				DeleteProgressDlg ddlg = new DeleteProgressDlg( m_peerServices );
 				ddlg.m_node = (BaseTreeNode) FolderTreeView.SelectedNode;
 				ddlg.m_SelectedItems = FolderContentsListView.SelectedItems;
@@ -1114,8 +1106,6 @@ namespace DDSBrowser
 
 			if( result == System.Windows.Forms.DialogResult.Yes )
 			{
-				BaseTreeNode xpnNode = (BaseTreeNode) FolderTreeView.SelectedNode;
-
 				DeleteProgressDlg ddlg = new DeleteProgressDlg( m_peerServices );
 				ddlg.m_node = (BaseTreeNode) FolderTreeView.SelectedNode;
 				ddlg.m_SelectedItems = FileVersionsListView.SelectedItems;
@@ -1354,7 +1344,6 @@ namespace DDSBrowser
 		protected bool ParseRawFolderData( BaseTreeNode parentNode, string szFolderData )
 		{
 			parentNode.Nodes.Clear();
-			ArrayList alChildren = new ArrayList();
 
 			bool bRet = true;
 
