@@ -261,10 +261,10 @@ namespace DDSBrowser{
 				}
 			}
 
-			string szToPath = "";
+			string szStatus = "";
 			if(bJustCount == true) {
-				szToPath = "Scanning " + szOriginalFolderPath;
-				SetProgressInfo(szToPath, "", 0);
+				szStatus = "Scanning " + szOriginalFolderPath;
+				SetProgressInfo(szStatus, "", 0);
 			}
 
 			bool bResult = true;
@@ -378,12 +378,12 @@ namespace DDSBrowser{
 		/// messages is possible while DoEvents runs.
 		/// </summary>
 		private void SetProgressInfo(string szFile,
-									 string szToPath,
+									 string szFromPath,
 									 int iItemNumber)
 		{
 			StatusLabel.Text = szFile;
-			if(szToPath != "") {
-				StatusLabel.Text += "\nfrom " + szToPath;
+			if(szFromPath != "") {
+				StatusLabel.Text += "\nfrom " + szFromPath;
 			}
 
 			// Must lie within the bar's Minimum..Maximum or the assignment throws.
