@@ -439,12 +439,12 @@ namespace ShellFileVersionsApp
 			return(iRes == DialogResult.Yes);
 		}
 
-		private void SetProgressInfo (string szFile, string szToPath, int iItemNumber)
+		private void SetProgressInfo (string szFile, string szFromPath, int iItemNumber)
 		{
 			StatusLabel.Text = szFile;
-			if (szToPath != "")
+			if (szFromPath != "")
 			{
-				StatusLabel.Text += "\nfrom "+szToPath;
+				StatusLabel.Text += "\nfrom "+szFromPath;
 			}
 			// The value must stay within 0 and the bar's maximum set by InitProgressBar, or the
 			// ProgressBar throws.
