@@ -32,7 +32,7 @@ namespace DDSBrowser{
 		private System.ComponentModel.Container components = null;
 
 		public bool m_bYesToAll = false;
-		private System.Drawing.Icon m_AppIcon = null;
+		private System.Drawing.Icon m_FileIcon = null;
 
 		// Constructor(s) 
 		public FileOverwriteDlg() {
@@ -62,7 +62,7 @@ namespace DDSBrowser{
 				ShellIconManager sysIconManager = new ShellIconManager();
 				// One icon, looked up by file name, is drawn for both the existing and the new
 				// file.
-				m_AppIcon = sysIconManager.GetFileIcon(m_szFilename, true);
+				m_FileIcon = sysIconManager.GetFileIcon(m_szFilename, true);
 			}
 			catch 
 			{
@@ -218,7 +218,7 @@ namespace DDSBrowser{
 		/// </summary>
 		private void ExistingIcon_Paint(object sender, System.Windows.Forms.PaintEventArgs e) {
 			try {
-				e.Graphics.DrawIcon(m_AppIcon, 0, 0);
+				e.Graphics.DrawIcon(m_FileIcon, 0, 0);
 			}
 			catch {
 			}
@@ -226,7 +226,7 @@ namespace DDSBrowser{
 
 		private void NewIcon_Paint(object sender, System.Windows.Forms.PaintEventArgs e) {
 			try {
-				e.Graphics.DrawIcon(m_AppIcon, 0, 0);
+				e.Graphics.DrawIcon(m_FileIcon, 0, 0);
 			}
 			catch {
 			}
