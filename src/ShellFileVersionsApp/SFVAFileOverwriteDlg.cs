@@ -29,7 +29,7 @@ namespace ShellFileVersionsApp
 		public string m_szFilename;
 		private System.Windows.Forms.PictureBox ExistingIcon;
 		public bool m_bYesToAll = false;
-		private System.Drawing.Icon m_AppIcon = null;
+		private System.Drawing.Icon m_FileIcon = null;
 
 		/// <summary>
 		/// Required designer variable.
@@ -219,7 +219,7 @@ namespace ShellFileVersionsApp
 				ShellIconManager sim = new ShellIconManager();
 				// One icon, found from the file name, is used for both pictures, since both files
 				// share that name.
-				m_AppIcon = sim.GetFileIcon (m_szFilename, true);
+				m_FileIcon = sim.GetFileIcon (m_szFilename, true);
 			}
 			catch
 			{
@@ -236,9 +236,9 @@ namespace ShellFileVersionsApp
 		{
 			try
 			{
-				// m_AppIcon stays null if OnLoad failed; the exception from drawing is swallowed
+				// m_FileIcon stays null if OnLoad failed; the exception from drawing is swallowed
 				// and the box stays blank.
-				e.Graphics.DrawIcon(m_AppIcon, 0, 0);
+				e.Graphics.DrawIcon(m_FileIcon, 0, 0);
 			}
 			catch
 			{
@@ -249,7 +249,7 @@ namespace ShellFileVersionsApp
 		{
 			try
 			{									 
-				e.Graphics.DrawIcon (m_AppIcon, 0,0);
+				e.Graphics.DrawIcon (m_FileIcon, 0,0);
 			}
 			catch
 			{
